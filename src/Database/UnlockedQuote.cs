@@ -1,0 +1,14 @@
+namespace ObviZo.Database
+{
+    /// <summary>
+    /// A null SourceMilestoneId means the quote does not come from a milestone.
+    /// </summary>
+    public class UnlockedQuote
+    {
+        public long Id { get; set; }
+        public string QuoteText { get; set; } = "";
+        public string Category { get; set; } = "";
+        public string UnlockDate { get; set; } = "";
+        public long? SourceMilestoneId { get; set; }
+    }
+}
