@@ -6,8 +6,10 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using ObviZo.Audio;
 using ObviZo.Core;
 using ObviZo.Database;
+using ObviZo.Steam;
 using ObviZo.UI;
 
 namespace ObviZo;
@@ -249,7 +251,7 @@ public partial class App : Application
                     if (kind == MemorySpeakKind.DefaultWake)
                         Engine.RecordIdleResume();
                     else if (!string.IsNullOrWhiteSpace(line))
-                        MainWindow?.ShowFloatingText(line, isBalloon: true, duration: 0);
+                        MainWindow?.ShowFloatingText(line, isQuote: true, delayMs: 0);
                     // Long gap → absence nudge, parallel to the memory line.
                     if (idle >= TimeSpan.FromMinutes(30))
                         ChatNudgeHost.Fire(ChatNudgeKind.Miss);
@@ -352,14 +354,14 @@ public partial class App : Application
             {
                 var foxVisible = true;
                 try { foxVisible = TravelPlanner.FoxVisible(TravelRuntime.Load(Repo)); } catch { }
-                var memGreet = MemoryRuntime.SpeakBoot(Repo, _bootAway, DateTime.Now, foxVisible);
+                var memGreet = MemoryRuntime.SpeakBoot(Repo, _bootAway, DateTime.Now, foxVisible, justMet);
                 if (!string.IsNullOrWhiteSpace(memGreet))
-                    mw.ShowFloatingText(memGreet, isBalloon: true, duration: 0);
+                    mw.ShowFloatingText(memGreet, isQuote: true, delayMs: 0);
                 else
                 {
                     var greeting = CharacterManager.GetDialogue("idle");
                     if (greeting != null)
-                        mw.ShowFloatingText(greeting, isBalloon: true, duration: 0);
+                        mw.ShowFloatingText(greeting, isQuote: true, delayMs: 0);
                 }
             }
             // Festival greeting overlay.
@@ -368,7 +370,7 @@ public partial class App : Application
             {
                 var greeting = CharacterManager.GetFestivalDialogue(festivalKey);
                 if (greeting != null)
-                    mw.ShowFloatingText(greeting, isBalloon: true, duration: 3000);
+                    mw.ShowFloatingText(greeting, isQuote: true, delayMs: 3000);
             }
 
             // Consecutive-day check-in reaction (only on a real streak, >= 2 days)
@@ -376,13 +378,13 @@ public partial class App : Application
             {
                 var streak = CharacterManager.GetDialogue("react_streak");
                 if (streak != null)
-                    mw.ShowFloatingText(streak, isBalloon: true, duration: 5500);
+                    mw.ShowFloatingText(streak, isQuote: true, delayMs: 5500);
             }
 
             if (!justMet)
             {
                 DeskTools.RestoreVisibleNotes();
-                DeskTools.MaybeRemind(text => mw.ShowFloatingText(text, isBalloon: true, duration: 8000), delayMs: 11000);
+                DeskTools.MaybeRemind(text => mw.ShowFloatingText(text, isQuote: true, delayMs: 8000), aiStartAfterMs: 11000);
             }
             if (openChat)
                 OpenChat();
@@ -440,7 +442,7 @@ public partial class App : Application
     {
         if (!FeatureFlags.AiEnabled)
         {
-            MainWindow?.ShowFloatingText(I18n.T("demo.chat.disabled"), isBalloon: true, duration: 0);
+            MainWindow?.ShowFloatingText(I18n.T("demo.chat.disabled"), isQuote: true, delayMs: 0);
             return;
         }
         var charId = Engine.ActiveCharacterId;

@@ -86,7 +86,7 @@ namespace ObviZo
                 ChatNudgeHost.Fire(ChatNudgeKind.Return, TravelPlanner.DestName(snap.Dest));
             }
             // The travel hint only shows for a fresh offer that comes from None.
-            if (snap.Phase == TravelPhase.Offered && previous == TravelPhase.None)
+            if (snap.Phase == TravelPhase.Offered && previous == TravelPhase.Idle)
                 ShowFloatingText(I18n.T("travel.bang_hint"), isQuote: true);
         }
 

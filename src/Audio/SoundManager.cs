@@ -75,9 +75,10 @@ public class SoundManager : IDisposable
                 {
                     using var ms = new MemoryStream(bytes);
                     using var wave = new WaveFileReader(ms);
-                    using var device = new WaveOutEvent
+                    using var device = new WaveOut
                     {
-                        DesiredLatency = 80
+                        BufferMilliseconds = 40,
+                        NumberOfBuffers = 2
                     };
                     device.Init(wave);
                     device.Volume = Volume;

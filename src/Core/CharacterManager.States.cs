@@ -25,6 +25,9 @@ public record AnimConfig(bool Loop, AnimState? NextState)
         [AnimState.ThrowStart] = new AnimConfig(Loop: false, NextState: AnimState.ThrowLoop),
         [AnimState.ThrowLoop]  = new AnimConfig(Loop: true,  NextState: null),
         [AnimState.ThrowLand]  = new AnimConfig(Loop: false, NextState: AnimState.Idle),
+        [AnimState.Happy]      = new AnimConfig(Loop: false, NextState: AnimState.Idle),
+        [AnimState.Jump]       = new AnimConfig(Loop: false, NextState: AnimState.Idle),
+        [AnimState.Motion]     = new AnimConfig(Loop: false, NextState: AnimState.Idle),
     };
 
     public bool CanIdleTimeout { get; init; }
@@ -57,6 +60,9 @@ public static class AnimStateInfo
         AnimState.ThrowStart => "throw_start",
         AnimState.ThrowLoop => "throw_loop",
         AnimState.ThrowLand => "throw_land",
+        AnimState.Happy => "happy",
+        AnimState.Jump => "jump",
+        AnimState.Motion => "motion",
         _ => "idle",
     };
 }

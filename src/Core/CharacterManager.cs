@@ -1,3 +1,4 @@
+using System.IO;
 using ObviZo.Database;
 
 namespace ObviZo.Core;

@@ -1,6 +1,3 @@
-using ObviZo.Orbit;
-using ObviZo.Ui.Chat;
-
 namespace ObviZo.Core;
 
 /// <summary>

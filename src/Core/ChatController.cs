@@ -1,3 +1,4 @@
+using System.Net.Http;
 using ObviZo.Database;
 using ObviZo.Database.Dao;
 using static System.Math;

@@ -20,7 +20,7 @@ namespace ObviZo.Core
             int twos    = counts.GetValueOrDefault(DoudizhuRank.Two);
             int bombs   = counts.Values.Count(v => v == 4);
             bool hasRocket = jokers == 2;
-            if (view.Difficulty == DoudizhuDifficulty.Simple)
+            if (view.Difficulty == DoudizhuDifficulty.Easy)
             {
                 // The Simple score counts a joker as 2, a Two as 1 and a bomb as 3. For example,
                 // one joker and one Two give 3, which is enough to call.
@@ -53,7 +53,7 @@ namespace ObviZo.Core
         static IReadOnlyList<DoudizhuCard> Lead(DoudizhuAiView view, IReadOnlyList<DoudizhuCard> hand)
         {
             Dictionary<DoudizhuRank, int> counts = RankCounts(hand);
-            if (view.Difficulty == DoudizhuDifficulty.Simple)
+            if (view.Difficulty == DoudizhuDifficulty.Easy)
             {
                 // Simple AI: the lowest single, then the first pair, triple, bomb,
                 // otherwise the lowest card.
@@ -144,7 +144,7 @@ namespace ObviZo.Core
 
             // Simple AI never bombs. When only bombs can beat, it passes.
             List<List<DoudizhuCard>> keep = beats.Where(c => !IsBomb(c)).ToList();
-            if (view.Difficulty == DoudizhuDifficulty.Simple)
+            if (view.Difficulty == DoudizhuDifficulty.Easy)
             {
                 return keep.Count > 0 ? keep.OrderBy(c => DoudizhuRules.Parse(c).MainRank).First() : Array.Empty<DoudizhuCard>();
             }

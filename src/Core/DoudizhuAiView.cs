@@ -14,7 +14,7 @@ public sealed class DoudizhuAiView
         int currentSeat,
         IReadOnlyList<DoudizhuCard> hand,
         IReadOnlyList<DoudizhuCard> bottomCards,
-        DoudizhuCombo? lastCombo,
+        DoudizhuCombo lastCombo,
         int lastPlaySeat,
         bool freeLead,
         IReadOnlyList<int> remainingCounts,
@@ -43,7 +43,7 @@ public sealed class DoudizhuAiView
     public int CurrentSeat { get; }
     public IReadOnlyList<DoudizhuCard> Hand { get; }
     public IReadOnlyList<DoudizhuCard> BottomCards { get; }
-    public DoudizhuCombo? LastCombo { get; }
+    public DoudizhuCombo LastCombo { get; }
     public int LastPlaySeat { get; }
     public bool FreeLead { get; }
     public IReadOnlyList<int> RemainingCounts { get; }

@@ -1,15 +1,5 @@
 namespace ObviZo.Core;
 
-public enum DoudizhuEventType
-{
-    CallLandlord,
-    DeclineLandlord,
-    RevealBottom,
-    Play,
-    Pass,
-    Finish,
-}
-
 /// <summary>
 /// 公共部分的牌面变化。只含公开信息，一张都不能泄漏别家手牌。
 /// </summary>

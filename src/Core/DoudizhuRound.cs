@@ -27,11 +27,11 @@ public sealed class DoudizhuRound
     /// <summary>公共部分带完整历史：叫地主、翻底牌、出牌、过牌、胜利。</summary>
     public IReadOnlyList<DoudizhuEvent> PublicEvents => _events;
 
-    public const int SeatPlayer = 0;
+    public const int PlayerSeat = 0;
 
-    public const int SeatFox = 1;
+    public const int FoxSeat = 1;
 
-    public const int SeatPuppet = 2;
+    public const int PuppetSeat = 2;
 
     private readonly List<DoudizhuCard>[] _hands;
     private readonly List<DoudizhuEvent> _events = [];

@@ -9,7 +9,7 @@ public enum AddressTier { FamilyDirect, Sibling, Other }
 public enum AnimState
 {
     Idle, Active, LevelUp, Squish, Hit, Sleep, Spin, Tickle, Pet, Gomoku,
-    DragStart, DragLoop, DragEnd, ThrowStart, ThrowLoop, ThrowLand
+    DragStart, DragLoop, DragEnd, ThrowStart, ThrowLoop, ThrowLand, Happy, Jump, Motion
 }
 
 public enum BranchTie { None, Clash, Combine }

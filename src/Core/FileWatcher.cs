@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace ObviZo.Core;
 
 public class FileWatcher : IDisposable

@@ -1,16 +1,6 @@
 namespace ObviZo.Core;
 
 /// <summary>
-/// The part of the fox a click lands on.
-/// </summary>
-public enum FoxClickPart
-{
-    Body,
-    Head,
-    Tail,
-}
-
-/// <summary>
 /// Tells which part of the fox a click hit, from its position relative to the fox's box.
 /// Clicks outside the box, or on an empty box, count as body.
 /// </summary>

@@ -1,8 +1,5 @@
 namespace ObviZo.Core
 {
-    // Who holds a square: the player or the fox.
-    public enum GomokuSide { None, Player, Fox }
-
     // Gomoku on 15x15: five or more in a row along any line wins.
     //
     // Move choice lives in GomokuAi.

@@ -15,7 +15,7 @@ public static class HideSeekOwnership
 		// Only the file name is checked here; the full recorded target is compared in Owns.
 		if (!Path.GetFileName(target).Equals("ObviZo.exe", StringComparison.OrdinalIgnoreCase)) return false;
 		var wake = HideSeekWake.Parse(args);
-		return wake is HideSeekWakeKind.Seek or HideSeekWakeKind.Play;
+		return wake is HideSeekWakeKind.Found or HideSeekWakeKind.Decoy;
 	}
 
 	/// <summary>True when the file at entry.Path is still exactly what we wrote.</summary>

@@ -1,4 +1,4 @@
-using Facepunch.Steamworks;
+using ObviZo.Steam;
 
 namespace ObviZo.Core;
 

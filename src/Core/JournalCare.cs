@@ -71,7 +71,7 @@ public static class JournalCarePlanner
         {
             // A fresh diary entry guarantees a line at the first dawn slot of the day. In other
             // slots it raises the odds to 70%.
-            if (state.Fresh && firstPeriodOfDay && slot == CareSlot.Dawn)
+            if (state.Fresh && firstPeriodOfDay && slot == CareSlot.Period)
                 say = true;
             else if (state.Fresh)
                 say = roll < FreshChance;

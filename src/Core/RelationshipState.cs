@@ -4,8 +4,6 @@ using ObviZo.Database.Dao;
 
 namespace ObviZo.Core;
 
-public enum ConfessionKind { None, AlreadyAccepted, SameDay, Reject, FirstAccept }
-
 /// <summary>
 /// 告白这一格的判定结果。显示文本已经按 locale 渲染好，调用方拿来就能说。
 /// </summary>

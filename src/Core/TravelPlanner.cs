@@ -1,12 +1,6 @@
 namespace ObviZo.Core;
 
 /// <summary>
-/// Who is away, offered trip, or a letter waiting. One phase at a time.
-/// Idle with UsedMask = 0 and OfferIndex = -1 (after <see cref="Empty"/>) is the fresh state.
-/// </summary>
-public enum TravelPhase { Idle, Offered, Away, Letter }
-
-/// <summary>
 /// Persisted as JSON under one settings key; renaming a field makes older saved state deserialize
 /// with defaults for it.
 /// </summary>

@@ -19,7 +19,7 @@ public static class ChatNudgeHost
 
     /// <summary>Fire-and-forget; every failure is swallowed. Safe to call from any thread:
     /// it dispatches.</summary>
-    public static void Fire(ChatNudgeKind kind, string detail)
+    public static void Fire(ChatNudgeKind kind, string detail = "")
     {
         // Only one Run may be active at a time: a second call while one is running returns at once
         // rather than waiting.

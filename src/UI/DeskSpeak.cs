@@ -131,7 +131,7 @@ public static class DeskSpeak
         if (Interlocked.CompareExchange(ref _inflight, 1, 0) != 0)
             return;
         // Uses TryBegin's default cooldown, not the event or mention cooldown.
-        if (!DeskAiReact.TryBegin(ref _lastAi, now))
+        if (!DeskAiReact.TryBegin(ref _lastAi, now, false))
         {
             Interlocked.Exchange(ref _inflight, 0);
             return;

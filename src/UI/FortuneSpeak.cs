@@ -28,18 +28,18 @@ public static class FortuneSpeak
             ? I18n.T("fortune.speak.term",
                 new[] { ("term", SolarTerms.Names[card.SolarTermIndex]) })
             : I18n.T($"fortune.speak.appear.{Pick(card, AppearPool)}");
-        App.MainWindow?.ShowFloatingText(line, alwaysShow: true, durationMs: 0);
+        App.MainWindow?.ShowFloatingText(line, isQuote: true, delayMs: 0);
     }
 
     /// <summary>还没填生日——不编运势，只认这件事。</summary>
     public static void NeedBirth()
         => App.MainWindow?.ShowFloatingText(I18n.T("fortune.speak.need_birth"),
-            alwaysShow: true, durationMs: 0);
+            isQuote: true, delayMs: 0);
 
     /// <summary>今天已经读过牌了。</summary>
     public static void AlreadyRead()
         => App.MainWindow?.ShowFloatingText(I18n.T("fortune.speak.already"),
-            alwaysShow: true, durationMs: 0);
+            isQuote: true, delayMs: 0);
 
     // ── 再问：要不要靠近点 ───────────────────────────────────
 
@@ -80,7 +80,7 @@ public static class FortuneSpeak
             {
                 new AiChatService.Msg("system", persona + "\n\n" + SystemExtra()),
                 new AiChatService.Msg("user",   ExplainCue(chart, day)),
-            }, stream: false, cts.Token, enableReasoning: false).ConfigureAwait(false);
+            }, webSearch: false, cts.Token, thinking: false).ConfigureAwait(false);
 
             // The reply is capped at 700 characters, not the default 400, and trimmed again so the
             // cut leaves no trailing space.

@@ -19,19 +19,19 @@ public static class GomokuGame
         // busy line.
         if (HideSeekGame.IsPlaying)
         {
-            App.MainWindow?.ShowFloatingText(I18n.T("gomoku.busy_seek"), alwaysShow: true, durationMs: 0);
+            App.MainWindow?.ShowFloatingText(I18n.T("gomoku.busy_seek"), isQuote: true, delayMs: 0);
             return;
         }
 
         if (FeihuaGame.IsOpen)
         {
-            App.MainWindow?.ShowFloatingText(I18n.T("feihua.busy"), alwaysShow: true, durationMs: 0);
+            App.MainWindow?.ShowFloatingText(I18n.T("feihua.busy"), isQuote: true, delayMs: 0);
             return;
         }
 
         if (DoudizhuGame.IsOpen)
         {
-            App.MainWindow?.ShowFloatingText(I18n.T("doudizhu.busy"), alwaysShow: true, durationMs: 0);
+            App.MainWindow?.ShowFloatingText(I18n.T("doudizhu.busy"), isQuote: true, delayMs: 0);
             return;
         }
 

@@ -52,7 +52,7 @@ public static class GomokuSpeak
     private static void OnStone(GomokuBoard board, int x, int y, GomokuSide who)
     {
         var mood = GomokuLook.Feel(board, x, y, who);
-        if (mood != GomokuLook.Mood.Quiet) { _quiet = 0; Speak(BeatFor(mood), who, board.Stones); return; }
+        if (mood != GomokuLook.Mood.None) { _quiet = 0; Speak(BeatFor(mood), who, board.Stones); return; }
 
         _quiet++;
         // The count covers quiet stones from both sides, but only a fox stone can trigger the lull
@@ -149,7 +149,7 @@ public static class GomokuSpeak
     private static void Show(string text, bool interrupt = false)
     {
         if (string.IsNullOrWhiteSpace(text) || text.StartsWith("gomoku.", StringComparison.Ordinal)) return;
-        App.MainWindow?.ShowFloatingText(text, alwaysShow: true, durationMs: 0, interrupt: interrupt);
+        App.MainWindow?.ShowFloatingText(text, isQuote: true, delayMs: 0, interrupt: interrupt);
     }
 
     /// <param name="fallback">
@@ -186,7 +186,7 @@ public static class GomokuSpeak
             {
                 new AiChatService.Msg("system", GomokuTalk.SystemExtra(locale, vocative) + "\n\n" + ChatLanguage.LockRule(locale)),
                 new AiChatService.Msg("user", cue),
-            }, stream: false, _cts.Token, enableReasoning: false).ConfigureAwait(false);
+            }, webSearch: false, _cts.Token, thinking: false).ConfigureAwait(false);
 
             // The generation moved on while waiting, so nothing is shown, not even the fallback.
             if (gen != _gen) return;

@@ -426,7 +426,7 @@ public sealed class GomokuWindow : Window
         }
         catch { }
         _status.Text = I18n.T(who == GomokuSide.Fox ? "gomoku.status.fox" : "gomoku.status.you");
-        GomokuSpeak.OnOver(who == GomokuSide.Fox ? GomokuBeat.WonFox : GomokuBeat.WonPlayer,
+        GomokuSpeak.OnOver(who == GomokuSide.Fox ? GomokuBeat.FoxWin : GomokuBeat.PlayerWin,
             _board.Stones);
         return true;
     }

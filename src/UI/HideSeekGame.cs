@@ -448,7 +448,7 @@ public static class HideSeekGame
             // Ownership is decided by what the file actually points to now, not by the manifest
             // alone. Read failures propagate to the caller.
             var (target, args) = ReadShortcut(entry.Path);
-            return HideSeekOwnership.Owns(entry, target, args);
+            return HideSeekOwnership.Owns(entry, target, args, null);
         }
         if (entry.Kind == "footprint")
         {
@@ -590,7 +590,7 @@ public static class HideSeekGame
             // Roots are labelled by their place; deeper folders are labelled by their own name and
             // counted as Other.
             var label = depth == 0 ? place.ToString() : Path.GetFileName(path);
-            var spotPlace = depth == 0 ? place : HideSeekPlace.Other;
+            var spotPlace = depth == 0 ? place : HideSeekPlace.Nested;
             var sketch = HideSeekPlanner.Sketch(
                 path, spotPlace, label, files.Select(Path.GetFileName)!, depth, rootPath, lastName);
             // Only depths 2, 3 and 5 are pooled, at most 25 each. Depths 0 and 1 go to the

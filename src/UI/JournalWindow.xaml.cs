@@ -381,6 +381,11 @@ namespace ObviZo.UI
             OpenBook();
         }
 
+        private void OnDragWindow(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ChangedButton == MouseButton.Left) DragMove();
+        }
+
         private static string PageLabel(int pageNo) => I18n.T("journal.page_no", ("n", pageNo.ToString()));
 
         /// <summary>

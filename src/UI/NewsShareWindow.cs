@@ -108,7 +108,7 @@ public sealed class NewsShareWindow : Window
                     new ObviZo.Core.AiChatService.Msg("system",
                         persona + "\n" + extra + "\n" + ObviZo.Core.ChatLanguage.LockRule(locale)),
                     new ObviZo.Core.AiChatService.Msg("user", cue),
-                }, search: true).ConfigureAwait(true);
+                }, webSearch: true).ConfigureAwait(true);
             text = (text ?? "").Trim();
             // An empty reply counts as a failure, so it lands in the catch, raises the retry count
             // and is never cached.

@@ -14,7 +14,7 @@ namespace ObviZo.UI;
 /// </summary>
 public class TrayIcon : IDisposable
 {
-    private readonly Hardcodet.Wpf.TaskbarNotification.TaskbarIcon _icon;
+    private readonly H.NotifyIcon.TaskbarIcon _icon;
 
     public event Action? OnExitRequested;
     public event Action? OnSettingsRequested;
@@ -25,7 +25,7 @@ public class TrayIcon : IDisposable
 
     public TrayIcon()
     {
-        _icon = new Hardcodet.Wpf.TaskbarNotification.TaskbarIcon
+        _icon = new H.NotifyIcon.TaskbarIcon
         {
             ToolTipText = I18n.T("tray.tip"),
             Icon = LoadAppIcon(),
@@ -91,6 +91,7 @@ public class TrayIcon : IDisposable
                 else { App.MainWindow.Show(); App.MainWindow.Activate(); }
             }
         };
+        _icon.ForceCreate();
     }
 
     // 托盘就用应用图标；缺失或读取失败时回退系统默认图标

@@ -8,7 +8,7 @@ namespace ObviZo.Database.Dao;
 /// </summary>
 public class CharacterDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
 
     /// <summary>
     /// Column aliases map snake_case columns onto Character properties so Dapper can bind them by
@@ -22,7 +22,7 @@ unlock_date AS UnlockDate, last_active AS LastActive,
 affinity_level AS AffinityLevel, affinity_points AS AffinityPoints,
 consecutive_days AS ConsecutiveDays, last_login_date AS LastLoginDate";
 
-    public CharacterDao(Core.Database db) => _db = db;
+    public CharacterDao(Database db) => _db = db;
 
     /// <summary>
     /// On conflict, created_at and the affinity and login-streak columns are kept, so an upsert

@@ -7,9 +7,9 @@ namespace ObviZo.Database.Dao;
 /// </summary>
 public class ChatDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
 
-    public ChatDao(Core.Database db) => _db = db;
+    public ChatDao(Database db) => _db = db;
 
     public long Add(string role, string content, string? characterId = null)
     {

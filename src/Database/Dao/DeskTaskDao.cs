@@ -7,9 +7,9 @@ namespace ObviZo.Database.Dao;
 /// </summary>
 public class DeskTaskDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
 
-    public DeskTaskDao(Core.Database db) => _db = db;
+    public DeskTaskDao(Database db) => _db = db;
 
     public DeskTask Add(string title, string dueDate)
     {

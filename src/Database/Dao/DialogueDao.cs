@@ -8,10 +8,10 @@ namespace ObviZo.Database.Dao;
 /// </summary>
 public class DialogueDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
     private readonly Random _rng = new();
 
-    public DialogueDao(Core.Database db) => _db = db;
+    public DialogueDao(Database db) => _db = db;
 
     /// <summary>
     /// Column values bind by name from the Dialogue properties.

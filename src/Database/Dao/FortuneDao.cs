@@ -7,9 +7,9 @@ namespace ObviZo.Database.Dao;
 /// </summary>
 public class FortuneDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
 
-    public FortuneDao(Core.Database db) => _db = db;
+    public FortuneDao(Database db) => _db = db;
 
     public bool WasRead(string date)
     {

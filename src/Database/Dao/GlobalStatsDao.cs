@@ -7,9 +7,9 @@ namespace ObviZo.Database.Dao;
 /// </summary>
 public class GlobalStatsDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
 
-    public GlobalStatsDao(Core.Database db) => _db = db;
+    public GlobalStatsDao(Database db) => _db = db;
 
     public void InitIfMissing()
     {

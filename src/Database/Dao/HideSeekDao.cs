@@ -5,9 +5,9 @@ namespace ObviZo.Database.Dao;
 
 public class HideSeekDao
 {
-    private readonly Core.Database _db;
+    private readonly Database _db;
 
-    public HideSeekDao(Core.Database db) => _db = db;
+    public HideSeekDao(Database db) => _db = db;
 
     /// <summary>
     /// Evaluates against the earlier times before this run is stored, so the new time is not

@@ -11,13 +11,13 @@ namespace ObviZo.Database.Dao;
 /// global_stats.</summary>
 public class MeritDao
 {
-    private readonly Infrastructure.Database _db;
+    private readonly Database _db;
     private readonly CharacterDao _characterDao;
     private readonly RankDao _rankDao;
 
     public const double DAILY_MERIT_CAP = 120d;
 
-    public MeritDao(Infrastructure.Database db, CharacterDao characterDao, RankDao rankDao)
+    public MeritDao(Database db, CharacterDao characterDao, RankDao rankDao)
     {
         _db = db;
         _characterDao = characterDao;

@@ -8,9 +8,9 @@ namespace ObviZo.Database.Dao;
 /// <summary>&#167;5.6: milestone storage and unlocking per character.</summary>
 public class MilestoneDao
 {
-    private readonly Infrastructure.Database _db;
+    private readonly Database _db;
 
-    public MilestoneDao(Infrastructure.Database db)
+    public MilestoneDao(Database db)
     {
         _db = db;
     }
