@@ -1,0 +1,26 @@
+using ObviZo.Database;
+
+namespace ObviZo.Tests;
+
+/// <summary>A fresh database in a temp file, opened, migrated and seeded as the program's start does.</summary>
+public sealed class TestDb : IDisposable
+{
+    public string Dir { get; } = Path.Combine(Path.GetTempPath(), "obvizo-test-" + Guid.NewGuid().ToString("N"));
+    public Database.Database Db { get; }
+    public Repo Repo { get; }
+
+    public TestDb()
+    {
+        Directory.CreateDirectory(Dir);
+        Db = new Database.Database(Path.Combine(Dir, "obvizo.db"));
+        Db.InitSchema();
+        Repo = new Repo(Db);
+        Seed.SeedAll(Repo, force: false);
+    }
+
+    public void Dispose()
+    {
+        Db.Dispose();
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
