@@ -33,7 +33,6 @@ namespace Steamworks
     {
         internal static readonly Dictionary<string, int> Stats = new();
         internal static readonly HashSet<string> Unlocked = new();
-        internal static readonly Dictionary<string, (int Current, int Max)> Progress = new();
 
         public static bool RequestCurrentStats() => true;
 
@@ -45,13 +44,7 @@ namespace Steamworks
             return true;
         }
 
-        public static int GetStatInt(string name) => Stats.TryGetValue(name, out var v) ? v : 0;
-
-        public static bool IndicateAchievementProgress(string achName, int curProg, int maxProg)
-        {
-            Progress[achName] = (curProg, maxProg);
-            return true;
-        }
+        public static bool IndicateAchievementProgress(string achName, int curProg, int maxProg) => curProg < maxProg;
     }
 
     public static class SteamFriends
