@@ -139,6 +139,7 @@ public partial class App : Application
         CsvDialogueImporter.ImportAll(Repo, AssetsRoot, I18n.Language);
         UserProfile.Load(Repo);
         UiTheme.Apply(Repo.Settings.Get("ui_font"));
+        DoudizhuGame.Enabled = Repo.Settings.GetBool("doudizhu_enabled");
 
         // Mods must load BEFORE we read merit caches / settings — otherwise
         // mod-seeded characters did not exist yet when the engine

@@ -101,6 +101,7 @@ namespace ObviZo
                 Opacity = App.Repo!.Settings.GetFloat("opacity");
             }
             catch { Opacity = 0.95; }
+            Topmost = App.Repo!.Settings.GetBool("always_on_top");
 
             // Position: bottom-right of the work area
             var workArea = SystemParameters.WorkArea;

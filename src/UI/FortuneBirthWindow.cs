@@ -122,6 +122,8 @@ public sealed class FortuneBirthWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             Margin = new Thickness(0, 16, 0, 0),
         };
+        if (profile != null)
+            actions.Children.Add(TextButton(I18n.T("fortune.birth.forget"), new SolidColorBrush(Mute), () => { FortuneRuntime.Forget(App.Repo); Close(); }));
         actions.Children.Add(TextButton(I18n.T("fortune.birth.cancel"), new SolidColorBrush(Mute), Close));
         actions.Children.Add(TextButton(I18n.T("fortune.birth.confirm"), new SolidColorBrush(Cinnabar), Commit));
         stack.Children.Add(actions);

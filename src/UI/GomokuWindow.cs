@@ -389,6 +389,7 @@ public sealed class GomokuWindow : Window
 
     private void NoteGomoku(string result)
     {
+        PlayNow.Clear();
         // Each game is logged at most once. The flag is set only after the logger returns, so a
         // failed write can be retried when the window closes.
         if (_gomokuNoted) return;

@@ -96,7 +96,7 @@ namespace ObviZo.UI
         {
             if (sender is CheckBox cb && cb.Tag is string name)
             {
-                // Uses the checkbox state after the click. The Tag holds the mod name bound in the
+                // Uses the checkbox state after the click. The Tag holds the mod id bound in the
                 // template.
                 App.ModLoader?.Enable(name, cb.IsChecked == true);
                 StatusText.Text = $"{name}: {(cb.IsChecked == true ? "启用" : "禁用")}";

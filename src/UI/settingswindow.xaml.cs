@@ -53,6 +53,7 @@ public partial class SettingsWindow : Window
         AutoStartCheck.Content = I18n.T("settings.autostart");
         AlwaysOnTopCheck.Content = I18n.T("settings.topmost");
         ShowFloatingTextCheck.Content = I18n.T("settings.floating");
+        DoudizhuCheck.Content = I18n.T("settings.doudizhu");
         LanguageLabel.Text = I18n.T("settings.language");
         LanguageHint.Text = I18n.T("settings.language_restart");
         UiFontPreview.Text = I18n.T("settings.font_preview");
@@ -317,6 +318,7 @@ public partial class SettingsWindow : Window
         AutoStartCheck.IsChecked = s.GetBool("auto_start");
         AlwaysOnTopCheck.IsChecked = s.GetBool("always_on_top");
         ShowFloatingTextCheck.IsChecked = s.GetBool("show_floating_text");
+        DoudizhuCheck.IsChecked = s.GetBool("doudizhu_enabled");
         // The slider clamps the stored value to its 0.2 to 1 range, so a smaller stored opacity is
         // shown as 0.2.
         OpacitySlider.Value = s.GetFloat("opacity");
@@ -417,6 +419,8 @@ public partial class SettingsWindow : Window
         s.Set("auto_start", (AutoStartCheck.IsChecked == true).ToString().ToLower());
         s.Set("always_on_top", (AlwaysOnTopCheck.IsChecked == true).ToString().ToLower());
         s.Set("show_floating_text", (ShowFloatingTextCheck.IsChecked == true).ToString().ToLower());
+        s.Set("doudizhu_enabled", (DoudizhuCheck.IsChecked == true).ToString().ToLower());
+        DoudizhuGame.Enabled = DoudizhuCheck.IsChecked == true;
         // Numbers are written with two decimals in invariant culture, so 0.875 is stored as
         // "0.88".
         s.Set("opacity", OpacitySlider.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));

@@ -28,6 +28,7 @@ public class SettingsDao
         ["listen_keyboard"]  = "true",
         ["listen_files"]     = "true",
         ["show_floating_text"] = "true",
+        ["doudizhu_enabled"] = "false",
         ["language"]         = "zh-CN",
         ["onboarded"]        = "false",
         ["user_gender"]      = "",
