@@ -56,14 +56,14 @@ public static class LoginStory
     /// <summary>
     /// Blank lines are removed before parsing, so a quoted field can't span lines here.
     /// </summary>
-    private static List<string> ReadLines(string path) =>
+    internal static List<string> ReadLines(string path) =>
         CsvDialogueImporter.DecodeCsvBytes(File.ReadAllBytes(path))
             .Split('\n')
             .Select(l => l.TrimEnd('\r'))
             .Where(l => l.Trim().Length > 0)
             .ToList();
 
-    private static string[] CsvSplit(string line)
+    internal static string[] CsvSplit(string line)
     {
         var fields = new List<string>();
         int i = 0;
