@@ -1,0 +1,88 @@
+using ObviZo.Core;
+
+namespace ObviZo.Tests;
+
+[Collection("static")]
+public class DialogueImportTests
+{
+    private const string Header = "source_id,character_id,dialogue_type,text,time_period,min_rank,min_affinity,weight\n";
+
+    /// <summary>The repository's src/Assets, found by walking up to the folder that holds ObviZo.sln.</summary>
+    private static string ShippedAssets()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "ObviZo.sln"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, "src", "Assets");
+    }
+
+    private static string WriteCsv(TestDb t, string body)
+    {
+        var assets = Path.Combine(t.Dir, "Assets");
+        Directory.CreateDirectory(Path.Combine(assets, "dialogues"));
+        File.WriteAllText(Path.Combine(assets, "dialogues", "lines.csv"), Header + body);
+        return assets;
+    }
+
+    [Fact]
+    public void ImportingTheSameCsvTwiceAddsItsLinesOnce()
+    {
+        using var t = new TestDb();
+        var assets = WriteCsv(t, "t_1,loli,react_pet,一,,,,\nt_2,loli,react_pet,二\n");
+        int before = t.Repo.Dialogues.CountFor("loli");
+
+        CsvDialogueImporter.ImportAll(t.Repo, assets, I18n.Hans);
+        CsvDialogueImporter.ImportAll(t.Repo, assets, I18n.Hans);
+
+        Assert.Equal(before + 2, t.Repo.Dialogues.CountFor("loli"));
+    }
+
+    [Fact]
+    public void AnEditedLineUpdatesTheStoredRow()
+    {
+        I18n.ResetToHans();
+        using var t = new TestDb();
+        var assets = WriteCsv(t, "t_1,loli,react_pet,旧\n");
+        CsvDialogueImporter.ImportAll(t.Repo, assets, I18n.Hans);
+
+        WriteCsv(t, "t_1,loli,react_pet,\"新, \"\"好\"\"\"\n");
+        CsvDialogueImporter.ImportAll(t.Repo, assets, I18n.Hans);
+
+        var lines = t.Repo.Dialogues.GetReactionCandidates("loli", "react_pet", 0, 0);
+        Assert.Equal("新, \"好\"", Assert.Single(lines).Text);
+    }
+
+    [Fact]
+    public void ShippedDialoguesImportAndAFestivalLineComesBackOnItsDay()
+    {
+        I18n.ResetToHans();
+        using var t = new TestDb();
+        CsvDialogueImporter.ImportAll(t.Repo, ShippedAssets(), I18n.Hans);
+
+        var key = FestivalCalendar.GetTodayKey(new DateTime(2025, 9, 15));
+        var fox = t.Repo.Characters.Get("loli")!;
+        var line = t.Repo.Dialogues.GetRandom("loli", "festival", fox.CurrentRank, key,
+            fox.AffinityLevel, fallbackWithoutPeriod: false);
+
+        Assert.Contains("中秋", line);
+    }
+
+    [Fact]
+    public void OnboardingStoryLoadsItsBeatsAndChoiceFromTheShippedFile()
+    {
+        I18n.ResetToHans();
+        var beats = LoginStory.Load(ShippedAssets());
+
+        var choice = Assert.Single(beats, b => b.Type == "choice");
+        Assert.Equal(new[] { "哥哥", "姐姐" }, choice.ChoiceOptions.Split('|'));
+        Assert.Contains(beats, b => b.Type == "confirm");
+    }
+
+    [Fact]
+    public void BytesThatAreNotUtf8DecodeAsGb18030()
+    {
+        // 狐小满 in GB18030.
+        var bytes = new byte[] { 0xBA, 0xFC, 0xD0, 0xA1, 0xC2, 0xFA };
+
+        Assert.Equal("狐小满", CsvDialogueImporter.DecodeCsvBytes(bytes));
+    }
+}
