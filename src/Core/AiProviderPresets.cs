@@ -10,7 +10,7 @@ public static class AiProviderPresets
     public readonly record struct Preset(string Name, string Url, string Model);
 
     /// <summary>
-    /// Urls are given with or without /v1; BuildEndpoint normalises both forms.
+    /// Urls are given with or without /v1, or as a full chat endpoint; BuildEndpoint normalises all three.
     /// </summary>
     public static readonly Preset[] All =
     {
@@ -22,9 +22,9 @@ public static class AiProviderPresets
         new("OpenRouter", "https://openrouter.ai/api/v1", "openai/gpt-4o-mini"),
         // 硅基流动 SiliconFlow — 国内 OpenAI 兼容推理平台
         new("硅基流动", "https://api.siliconflow.cn/v1", "deepseek-ai/DeepSeek-V3"),
-        new("智谱 GLM", "https://open.bigmodel.cn/api/paas/v4", "glm-4-flash"),
+        new("智谱 GLM", "https://open.bigmodel.cn/api/paas/v4/chat/completions", "glm-4-flash"),
         // Google Gemini 的 OpenAI 兼容端点
-        new("Gemini", "https://generativelanguage.googleapis.com/v1beta/openai", "gemini-2.0-flash"),
+        new("Gemini", "https://generativelanguage.googleapis.com/v1beta/openai/chat/completions", "gemini-2.0-flash"),
         new("Groq", "https://api.groq.com/openai/v1", "llama-3.3-70b-versatile"),
         new("Ollama", "http://localhost:11434/v1", "llama3.1"),
     };

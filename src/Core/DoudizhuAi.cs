@@ -153,12 +153,11 @@ namespace ObviZo.Core
             // opponent is close to going out; candidates are scored by the turns
             // the remaining hand needs, and ties are broken at random.
             bool forced = (view.Role == DoudizhuRole.Landlord
-                ? view.RemainingCounts[view.LandlordSeat] <= 2
-                : Enumerable.Range(0, 3).Where(s => s != view.Seat).Any(s => view.RemainingCounts[s] <= 2));
+                ? Enumerable.Range(0, 3).Where(s => s != view.Seat).Any(s => view.RemainingCounts[s] <= 2)
+                : view.RemainingCounts[view.LandlordSeat] <= 2);
 
             // Bombs join the pool only when no non-bomb beat exists and an opponent holds 2 or
-            // fewer cards. A Landlord checks only its own seat's count by LandlordSeat, so this
-            // depends on that seat being the one that matters.
+            // fewer cards. A Landlord checks both farmers; a farmer checks only the Landlord.
             List<List<DoudizhuCard>> pool = keep.Count > 0 ? keep : (forced ? beats : keep);
             if (pool.Count == 0) return Array.Empty<DoudizhuCard>();
             // The remaining turn count dominates the cost, while lower rank and more cards shed

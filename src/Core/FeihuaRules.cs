@@ -212,7 +212,7 @@ public static class FeihuaRules
     {
         if (n >= 14 && n % 7 == 0)
             return 7;
-        if (n >= 10 && n % 5 == 0)
+        if (n >= 10 && n != 15 && n % 5 == 0)
             return 5;
         return n switch
         {

@@ -38,6 +38,7 @@ public static class FestivalCalendar
         if (s.Contains("感恩")) return "thanksgiving";
         if (s.Contains("圣诞")) return "christmas";
         if (s.Contains("国庆")) return "national_day";
+        if (s.Contains("劳动")) return "labor";
         if (s.Contains("元旦")) return "new_year";
         if (s.Contains("清明")) return "qingming";
         if (s.Contains("端午")) return "duanwu";

@@ -103,7 +103,9 @@ public static class LetterTypesetter
         return p.StartsWith("{称呼}，", StringComparison.Ordinal)
             || p.Contains("小满觉得", StringComparison.Ordinal)
             || p.Contains("小满想说", StringComparison.Ordinal)
-            || p.Contains("小满想告诉", StringComparison.Ordinal);
+            || p.Contains("小满想告诉", StringComparison.Ordinal)
+            || p.Contains("小滿覺得", StringComparison.Ordinal)
+            || p.Contains("小滿想說", StringComparison.Ordinal);
     }
 
     /// <summary>

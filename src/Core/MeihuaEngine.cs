@@ -109,9 +109,11 @@ public static class MeihuaEngine
     /// </summary>
     private static (int Month, int Day) LunarMonthDay(DateTime now)
     {
-        // Month comes straight from GetMonth; in a leap year it counts the leap month in sequence.
+        // GetMonth counts a leap year's months 1–13; from the leap month on, one is taken off so
+        // the leap month keeps the number of the month it repeats.
         var lunar = new ChineseLunisolarCalendar();
-        return (lunar.GetMonth(now), lunar.GetDayOfMonth(now));
+        int month = lunar.GetMonth(now), leap = lunar.GetLeapMonth(lunar.GetYear(now));
+        return (leap > 0 && month >= leap ? month - 1 : month, lunar.GetDayOfMonth(now));
     }
 
     /// <summary>
@@ -123,9 +125,9 @@ public static class MeihuaEngine
         try
         {
             int ganzhiYear = now.Year;
-            // Term index 2 is used as 立春; dates before it belong to the previous ganzhi year.
-            var thisSpring = SolarTerms.Term(ganzhiYear, 2);
-            var nextSpring = SolarTerms.Term(ganzhiYear + 1, 2);
+            // Term index 0 is 立春; dates before it belong to the previous ganzhi year.
+            var thisSpring = SolarTerms.Term(ganzhiYear, 0);
+            var nextSpring = SolarTerms.Term(ganzhiYear + 1, 0);
             if (now < thisSpring)
                 ganzhiYear--;
             else if (now >= nextSpring)

@@ -411,8 +411,9 @@ public class MeritEngine : IDisposable
         {
             active = ActiveCharacterId;
         }
+        var firstToday = _repo.Characters.Get(active)?.LastLoginDate != TimeUtils.Today();
         var newDays = _repo.Characters.UpdateConsecutiveLogin(active);
-        _repo.Characters.AddAffinityPoints(active, 1);
+        if (firstToday) _repo.Characters.AddAffinityPoints(active, 1);
         TryUnlockStories(active, speak: true);
         return newDays;
     }

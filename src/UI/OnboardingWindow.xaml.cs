@@ -83,7 +83,7 @@ public partial class OnboardingWindow : Window
         ChoicePanel.Visibility = Visibility.Visible;
         // Options come as one "|"-separated string; with none given, the two default addresses are
         // offered.
-        var options = (choiceBeat.ChoiceOptions ?? I18n.T("address.brother") + "|" + I18n.T("address.sister")).Split('|');
+        var options = (string.IsNullOrWhiteSpace(choiceBeat.ChoiceOptions) ? I18n.T("address.brother") + "|" + I18n.T("address.sister") : choiceBeat.ChoiceOptions).Split('|');
         foreach (var raw in options)
         {
             var label = raw.Trim();

@@ -167,7 +167,7 @@ ORDER BY rowid", new { B = batchId }).AsList();
                     // A run is valued as per-event merit times row count, e.g. 5 clicks give 0.4 *
                     // 5 = 2.0 before bonuses.
                     var r = WriteSlice(tx, c, per * run.Count(), ref total,
-                        run.Key.EventType, ts, d, run.Key.Night);
+                        run.Key.EventType, ts, d, run.Key.Night, run.Count());
                     // The total is stored back even when the run gains nothing.
                     day[(c.Id, d)] = total;
                     // A capped run writes nothing, but its rows are still marked applied below.
@@ -335,7 +335,7 @@ WHERE date = @D AND character_id = @C",
     /// <paramref name="todayTotal"/> by the gain.</summary>
     private MeritEventResult? WriteSlice(
         IDbTransaction tx, Character ch, double listedGain, ref double todayTotal,
-        string eventType, string timestamp, string date, bool nightBonus)
+        string eventType, string timestamp, string date, bool nightBonus, int count = 1)
     {
         var raw = listedGain;
         // Bonuses apply before the cap: night doubles, then streaks add 15% per day capped at 7
@@ -383,11 +383,11 @@ ON CONFLICT(date, character_id) DO UPDATE SET
             : $@"
 INSERT INTO daily_stats
   (date, character_id, total_merit, {field})
-VALUES (@D, @C, @M, 1)
+VALUES (@D, @C, @M, @N)
 ON CONFLICT(date, character_id) DO UPDATE SET
   total_merit = total_merit + excluded.total_merit,
   {field} = {field} + excluded.{field}";
-        _db.Connection.Execute(upsert, new { D = date, C = ch.Id, M = gained }, transaction: tx);
+        _db.Connection.Execute(upsert, new { D = date, C = ch.Id, M = gained, N = count }, transaction: tx);
 
         // §5.5 global_stats update (totalMerit + lastActiveCharacter).
         _db.Connection.Execute(@"
