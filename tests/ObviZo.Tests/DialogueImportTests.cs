@@ -7,14 +7,6 @@ public class DialogueImportTests
 {
     private const string Header = "source_id,character_id,dialogue_type,text,time_period,min_rank,min_affinity,weight\n";
 
-    /// <summary>The repository's src/Assets, found by walking up to the folder that holds ObviZo.sln.</summary>
-    private static string ShippedAssets()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "ObviZo.sln"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "src", "Assets");
-    }
-
     private static string WriteCsv(TestDb t, string body)
     {
         var assets = Path.Combine(t.Dir, "Assets");
@@ -56,7 +48,7 @@ public class DialogueImportTests
     {
         I18n.ResetToHans();
         using var t = new TestDb();
-        CsvDialogueImporter.ImportAll(t.Repo, ShippedAssets(), I18n.Hans);
+        CsvDialogueImporter.ImportAll(t.Repo, TestDb.ShippedAssets(), I18n.Hans);
 
         var key = FestivalCalendar.GetTodayKey(new DateTime(2025, 9, 15));
         var fox = t.Repo.Characters.Get("loli")!;
@@ -70,7 +62,7 @@ public class DialogueImportTests
     public void OnboardingStoryLoadsItsBeatsAndChoiceFromTheShippedFile()
     {
         I18n.ResetToHans();
-        var beats = LoginStory.Load(ShippedAssets());
+        var beats = LoginStory.Load(TestDb.ShippedAssets());
 
         var choice = Assert.Single(beats, b => b.Type == "choice");
         Assert.Equal(new[] { "哥哥", "姐姐" }, choice.ChoiceOptions.Split('|'));

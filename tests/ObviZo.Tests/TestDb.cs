@@ -18,6 +18,14 @@ public sealed class TestDb : IDisposable
         Seed.SeedAll(Repo, force: false);
     }
 
+    /// <summary>The repository's src/Assets, found by walking up to the folder that holds ObviZo.sln.</summary>
+    public static string ShippedAssets()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "ObviZo.sln"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, "src", "Assets");
+    }
+
     public void Dispose()
     {
         Db.Dispose();
