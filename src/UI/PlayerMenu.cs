@@ -62,6 +62,7 @@ public static class PlayerMenu
         var play = new StackPanel();
         play.Children.Add(CellRow("seek", I18n.T("menu.hide_seek"), () => Run(win, HideSeekGame.Start), nested: true));
         play.Children.Add(CellRow("gomoku", I18n.T("menu.gomoku"), () => Run(win, GomokuGame.Start), nested: true));
+        play.Children.Add(CellRow("feihua", I18n.T("menu.feihua"), () => Run(win, FeihuaGame.Start), nested: true));
         root.Children.Add(SectionLabel("menu.section.play"));
         root.Children.Add(FolderRow("spark", I18n.T("menu.fate"), play));
         root.Children.Add(CellRow("coin", I18n.T("menu.fortune"), () => Run(win, () => FortuneCardWindow.Open(owner))));
