@@ -1,0 +1,66 @@
+using ObviZo.Core;
+
+namespace ObviZo.Tests;
+
+public class FeihuaTests
+{
+    /// <summary>The shipped src/Assets folder, found by walking up from the test output.</summary>
+    private static string AssetsRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "src", "Assets")))
+            dir = dir.Parent;
+        Assert.NotNull(dir);
+        return Path.Combine(dir!.FullName, "src", "Assets");
+    }
+
+    [Theory]
+    [InlineData("zh-CN")]
+    [InlineData("en")]
+    public void ShippedBookGivesASeedInEachPack(string locale)
+    {
+        var book = FeihuaBook.LoadFromAssets(AssetsRoot());
+
+        Assert.NotNull(book.PickSeed(FeihuaRules.PackFor(locale), new Random(1)));
+    }
+
+    [Fact]
+    public void RoundAcceptsASeedLineRejectsOneWithoutAndRefusesARepeat()
+    {
+        var book = FeihuaBook.Parse("zh\t月\t举头望明月，低头思故乡\nzh\t月\t床前明月光，疑是地上霜\n" +
+                                    "zh\t月\t海上生明月，天涯共此时\nzh\t月\t明月松间照，清泉石上流\n");
+        var seed = book.PickSeed("zh", new Random(1));
+        Assert.Equal("月", seed);
+        var used = new HashSet<string>();
+
+        Assert.Equal(FeihuaReject.Ok, FeihuaRules.Check("月落乌啼霜满天", seed!, used, english: false));
+        Assert.Equal(FeihuaReject.NoSeed, FeihuaRules.Check("白日依山尽", seed!, used, english: false));
+        used.Add(FeihuaRules.UseKey("月落乌啼霜满天", english: false));
+        Assert.Equal(FeihuaReject.Repeat, FeihuaRules.Check("月落乌啼，霜满天！", seed!, used, english: false));
+    }
+
+    [Fact]
+    public void FoxHasNoLineOnceEveryBookLineOfTheSeedIsUsed()
+    {
+        var book = FeihuaBook.Parse("zh\t月\t举头望明月，低头思故乡\nzh\t月\t床前明月光，疑是地上霜\n");
+        var used = new HashSet<string>();
+
+        var line = book.PickLine("zh", "月", used, new Random(1));
+        Assert.NotNull(line);
+        used.Add(FeihuaRules.UseKey(line!, english: false));
+        used.Add(FeihuaRules.UseKey(book.PickLine("zh", "月", used, new Random(1))!, english: false));
+
+        Assert.Null(book.PickLine("zh", "月", used, new Random(1)));
+    }
+
+    [Fact]
+    public void FoxReplyIsParsedIntoItsLineAndTalk()
+    {
+        var ok = FeihuaTalk.TryParse("接：海上生明月，天涯共此时\n话：小满又接上了，哼。", "月", english: false,
+            out var talk, out var line);
+
+        Assert.True(ok);
+        Assert.Equal("海上生明月，天涯共此时。", line);
+        Assert.Equal("小满又接上了，哼。", talk);
+    }
+}
