@@ -4,22 +4,12 @@ namespace ObviZo.Tests;
 
 public class FeihuaTests
 {
-    /// <summary>The shipped src/Assets folder, found by walking up from the test output.</summary>
-    private static string AssetsRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "src", "Assets")))
-            dir = dir.Parent;
-        Assert.NotNull(dir);
-        return Path.Combine(dir!.FullName, "src", "Assets");
-    }
-
     [Theory]
     [InlineData("zh-CN")]
     [InlineData("en")]
     public void ShippedBookGivesASeedInEachPack(string locale)
     {
-        var book = FeihuaBook.LoadFromAssets(AssetsRoot());
+        var book = FeihuaBook.LoadFromAssets(TestDb.ShippedAssets());
 
         Assert.NotNull(book.PickSeed(FeihuaRules.PackFor(locale), new Random(1)));
     }
