@@ -4,7 +4,8 @@
 // JSON bubbles for a chat turn or nudge, 【】 sections and care lines for a portrait fold, a letter for
 // a travel letter, 接：/话： lines for feihua, plain text for the rest.
 // A request carrying the builtin $web_search tool gets one tool_calls round first (echoed back by
-// the client); the stand-in searches nothing.
+// the client); the stand-in searches nothing. A plain-text reply to a request with enable_search
+// set says it searched and found nothing.
 // Usage: dotnet run --project stubs/ai-server -- PORT
 using System.Net;
 using System.Runtime.InteropServices;
@@ -82,6 +83,7 @@ static class Server
 
         JsonObject message;
         string finish = "stop";
+        var searched = req["enable_search"] is JsonValue es && es.TryGetValue<bool>(out var on) && on;
         var wantsSearch = req["tools"] is JsonArray tools
             && tools.Any(t => t?["function"]?["name"]?.GetValue<string>() == "$web_search");
         if (wantsSearch && !msgs.Any(m => m?["role"]?.GetValue<string>() == "tool"))
@@ -103,7 +105,7 @@ static class Server
         }
         else
         {
-            message = new JsonObject { ["role"] = "assistant", ["content"] = Reply.Build(system, user, all) };
+            message = new JsonObject { ["role"] = "assistant", ["content"] = Reply.Build(system, user, all, searched) };
         }
 
         return new JsonObject
@@ -139,7 +141,7 @@ static class Reply
     static readonly JsonSerializerOptions Plain = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     static readonly string[] Titles = ["【这个人是谁】", "【最近在经历】", "【情绪和怎样安慰】", "【关系里的人】", "【还没完的事】", "【已经过去】"];
 
-    public static string Build(string system, string user, string all)
+    public static string Build(string system, string user, string all, bool searched)
     {
         var loc = Locale(system, user);
         if (system.Contains("\"bubbles\":[", StringComparison.Ordinal)) return Bubbles(system, user, loc);
@@ -148,7 +150,7 @@ static class Reply
             || system.Contains("writing one letter home from", StringComparison.Ordinal)) return Letter(system, user, loc);
         var seed = Regex.Match(all, "(?:指定字是|The word is )「(.+?)」");
         if (seed.Success) return Feihua(all, seed.Groups[1].Value, loc);
-        return PlainText(user, loc);
+        return PlainText(user, loc, searched);
     }
 
     // The language lock or bubble rule the caller embeds names the locale; otherwise the script decides.
@@ -310,17 +312,24 @@ static class Reply
             : $"接：小满第{round}回接{seed}，{seed}字落在心头上。\n话：{Snip(line, 12)}？这句小满也接得住。";
     }
 
-    static string PlainText(string user, string loc)
+    static string PlainText(string user, string loc, bool searched)
     {
         var lines = user.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && l != "（无）").ToList();
         // A transcript (用户: / 角色: lines) is told by what the user said; anything else by its last line.
         var userSaid = lines.Where(l => l.StartsWith("用户: ", StringComparison.Ordinal)).Select(l => l[4..]).ToList();
         var last = userSaid.Count > 0 ? string.Join("；", userSaid) : lines.Count > 0 ? lines[^1] : "";
-        return loc switch
+        var read = loc switch
         {
             "en" => Ascii(last) is { Length: > 0 } a ? "Xiaoman read it: " + Snip(a, 60) : $"Xiaoman read all {user.Length} characters.",
             "zh-Hant" => "小滿看到了：" + Snip(last, 40),
             _ => "小满看到了：" + Snip(last, 40),
+        };
+        if (!searched) return read;
+        return read + loc switch
+        {
+            "en" => " Searched the web and found nothing.",
+            "zh-Hant" => "\n聯網搜過了，什麼也沒搜到。",
+            _ => "\n联网搜过了，什么也没搜到。",
         };
     }
 
