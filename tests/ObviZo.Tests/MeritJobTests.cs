@@ -12,7 +12,8 @@ public class MeritJobTests
     [Fact]
     public void Job01_start_one_instance_names_its_lock_and_wake_event_by_the_resolved_app_id()
     {
-        // A 64-bit game id keeps the app id in its low 24 bits; nothing usable falls back to the official id.
+        // A 64-bit game id keeps the app id in its low 24 bits; nothing usable falls back to the
+        // official id.
         var demo = SteamAppIds.Resolve(null, ((1UL << 40) | SteamAppIds.Demo).ToString(), "480");
         var official = SteamAppIds.Resolve(" ", "0", "not an id");
 
@@ -20,7 +21,8 @@ public class MeritJobTests
         Assert.Equal(SteamAppIds.Official, official);
         Assert.EndsWith("." + demo, SteamAppIds.SingleInstanceMutexName(demo));
         Assert.EndsWith("." + demo, SteamAppIds.WakeEventName(demo));
-        Assert.NotEqual(SteamAppIds.SingleInstanceMutexName(demo), SteamAppIds.SingleInstanceMutexName(official));
+        Assert.NotEqual(SteamAppIds.SingleInstanceMutexName(demo),
+            SteamAppIds.SingleInstanceMutexName(official));
         Assert.NotEqual(SteamAppIds.SingleInstanceMutexName(demo), SteamAppIds.WakeEventName(demo));
     }
 
@@ -45,7 +47,8 @@ public class MeritJobTests
     // The tracker has no clock seam: its minute timer's Tick is driven directly, and the last
     // input is set back to stand for minutes without input.
     static void Tick(FocusTracker f) =>
-        typeof(FocusTracker).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(f, null);
+        typeof(FocusTracker).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(f, null);
 
     static void QuietFor(FocusTracker f, TimeSpan span) =>
         typeof(FocusTracker).GetField("_lastInputTime", BindingFlags.NonPublic | BindingFlags.Instance)!
@@ -97,7 +100,8 @@ public class MeritJobTests
         Assert.Equal(1, rank);
         Assert.Equal(rank, t.Repo.Ranks.CalculateRank("loli", t.Repo.Characters.Get("loli")!.TotalMerit));
         Assert.Equal("金丹", I18n.RankName(rank));
-        Assert.Contains("第一件事", t.Repo.Dialogues.GetRandomExactRank("loli", "main_story", rank, int.MaxValue));
+        Assert.Contains("第一件事",
+            t.Repo.Dialogues.GetRandomExactRank("loli", "main_story", rank, int.MaxValue));
     }
 
     [Fact]
@@ -135,7 +139,8 @@ public class MeritJobTests
         Assert.Equal(3, reached.Count);
         Assert.All(reached, m => Assert.Equal(500, m.Threshold));
         Assert.Equal(3, t.Repo.Quotes.Count());
-        Assert.Equal("心若静，一切皆静；心若安，一切皆安。", Assert.Single(t.Repo.Quotes.GetAll("zen")).QuoteText);
+        Assert.Equal("心若静，一切皆静；心若安，一切皆安。",
+            Assert.Single(t.Repo.Quotes.GetAll("zen")).QuoteText);
     }
 
     [Fact]
@@ -170,7 +175,8 @@ public class MeritJobTests
         var unlocked = engine.TryUnlockStories("loli", false, true);
 
         Assert.Equal(new[] { "雨夜相遇", "第一个拥抱", "第一次等待" }, unlocked.Select(s => s.Title));
-        Assert.Equal(unlocked.Select(s => s.Title), t.Repo.Stories.GetUnlocked("loli").Select(s => s.Title));
+        Assert.Equal(unlocked.Select(s => s.Title),
+            t.Repo.Stories.GetUnlocked("loli").Select(s => s.Title));
         Assert.Equal(19, t.Repo.Stories.CountFor("loli"));
         Assert.Equal(15, t.Repo.Characters.Get("loli")!.AffinityPoints);
     }
