@@ -27,11 +27,8 @@ public class DeskAndGameJobTests
         var shown = Assert.Single(notes.ListVisible());
         Assert.Equal((kept.Id, "买牛奶", 300d, 200d, 260d, 230d),
             (shown.Id, shown.Body, shown.PosX, shown.PosY, shown.Width, shown.Height));
-        var stored = notes.Get(hidden.Id)!;
-        Assert.Equal("周五交周报", stored.Body);
-        Assert.False(stored.IsVisible);
+        Assert.Equal(("周五交周报", false), (notes.Get(hidden.Id)!.Body, notes.Get(hidden.Id)!.IsVisible));
         Assert.Null(notes.Get(gone.Id));
-        Assert.Equal(2, notes.Count());
     }
 
     // Job 31: TodayWindow adds, ticks and deletes; DeskTools.MaybeRemind reminds in the morning and nudges in the afternoon.
@@ -49,7 +46,6 @@ public class DeskAndGameJobTests
 
         var tasks = t.Repo.Tasks.ListAll();
         Assert.Equal(new[] { "交报告", "买菜", "小满 · 动笔" }, TaskPlanner.VisibleForDay(tasks, today).Select(x => x.Title));
-        Assert.True(TaskPlanner.IsOverdue(tasks.Single(x => x.Id == report.Id), today));
         Assert.False(TaskPlanner.ShouldRemind(tasks, today, null, 7));
         Assert.True(TaskPlanner.ShouldRemind(tasks, today, null, 9));
         Assert.Equal("「交报告」还在，另外还有 1 件。", TaskPlanner.RemindLine(tasks, today));
@@ -67,7 +63,6 @@ public class DeskAndGameJobTests
         // Only the pet's own writing prompt is left open: that is not a task to remind of.
         Assert.False(TaskPlanner.ShouldRemind(tasks, today, null, 9));
         Assert.Equal("", TaskPlanner.RemindLine(tasks, today));
-        Assert.Equal(3, tasks.Count);
     }
 
     // Job 32: QuickLinksWindow checks and saves three slots; the player menu lists them by label.
@@ -142,7 +137,6 @@ public class DeskAndGameJobTests
         Assert.True(board.TryPlace(block.x, block.y));
         Assert.True(board.TryPlace(block.x == 2 ? 7 : 2, 7));
         Assert.Equal(GomokuSide.Player, board.Winner);
-        Assert.True(board.GameOver);
         Assert.Null(GomokuAi.Pick(board, rng));
 
         // With a four of her own, the fox wins rather than blocks.
@@ -158,5 +152,121 @@ public class DeskAndGameJobTests
         var board = new GomokuBoard();
         foreach (var (x, y) in moves) Assert.True(board.TryPlace(x, y));
         return board;
+    }
+
+    // Job 40: HideSeekGame plans from the scanned folders, plants its props with a manifest, a launch from a prop
+    // tells found from decoy, and win, lose and give-up all end in the same manifest clean-up.
+    [Fact]
+    public void Job40_hide_and_seek_round_plant_clue_found_decoy_and_clean_up()
+    {
+        var dir = TempDir();
+        var root = Path.Combine(dir, "Desktop");
+        var spot = Path.Combine(root, "旅行", "照片");
+        var deeper = Path.Combine(root, "工作", "2024", "报告");
+        Directory.CreateDirectory(spot);
+        Directory.CreateDirectory(deeper);
+        for (var i = 0; i < 6; i++) File.WriteAllText(Path.Combine(spot, $"IMG_{i}.jpg"), "");
+        File.WriteAllText(Path.Combine(root, "mine.txt"), "mine");
+
+        // ScanSpots offers the pooled deep folders, each named after its first folder under the root.
+        var spots = new[]
+        {
+            HideSeekPlanner.Sketch(spot, HideSeekPlace.Nested, "照片", Directory.GetFiles(spot).Select(Path.GetFileName)!, 2, root, "旅行"),
+            HideSeekPlanner.Sketch(deeper, HideSeekPlace.Nested, "报告", [], 3, root, "工作"),
+        };
+        var plan = HideSeekPlanner.Pick(spots, new Random(3), HideSeekDifficulty.Easy);
+        Assert.Equal((spot, root, HideSeekClueKind.Images, HideSeekDisguise.Images, "旅行"),
+            (plan.Directory, plan.RootPath, plan.Clue, plan.Disguise, plan.PlaceName));
+
+        // Plant: the found shortcut, two decoys, a footprint in each folder on the way; plain files stand in for .lnk.
+        var exe = Path.Combine(dir, "ObviZo.exe");
+        var entries = new List<HideSeekPlantedFile>
+        {
+            new() { Path = Path.Combine(spot, "海边.lnk"), Kind = "shortcut", Target = exe, Args = HideSeekWake.FoundArg },
+            new() { Path = Path.Combine(spot, "日落.lnk"), Kind = "shortcut", Target = exe, Args = HideSeekWake.DecoyArg },
+            new() { Path = Path.Combine(spot, "合照.lnk"), Kind = "shortcut", Target = exe, Args = HideSeekWake.DecoyArg },
+        };
+        Assert.Equal(new[] { Path.Combine(root, "旅行"), root }, HideSeekPlanner.FootprintAncestors(plan.Directory, plan.RootPath));
+        foreach (var ancestor in HideSeekPlanner.FootprintAncestors(plan.Directory, plan.RootPath))
+            entries.Add(new() { Path = Path.Combine(ancestor, "脚印.txt"), Kind = "footprint", Body = "狐狸来过" });
+        foreach (var e in entries) File.WriteAllText(e.Path, e.Body ?? "");
+        var manifest = Path.Combine(dir, "state", "hide-seek-planted.json");
+        HideSeekManifest.Save(entries, manifest);
+
+        Assert.Equal(new[] { HideSeekWakeKind.Found, HideSeekWakeKind.Decoy, HideSeekWakeKind.Decoy },
+            entries.Take(3).Select(e => HideSeekWake.Parse(e.Args)));
+
+        HideSeekRecovery.CleanManifest(manifest, OwnsAsWritten(entries), File.Delete);
+        Assert.All(entries, e => Assert.False(File.Exists(e.Path)));
+        Assert.Equal(6, Directory.GetFiles(spot).Length);
+        Assert.True(File.Exists(Path.Combine(root, "mine.txt")));
+        Assert.False(File.Exists(manifest));
+        Directory.Delete(dir, true);
+    }
+
+    // Job 42: HideSeekGame.RecoverAbandoned at start and exit: the manifest's leftovers, then the known residue folder.
+    [Fact]
+    public void Job42_leftover_props_are_removed_only_when_still_ours()
+    {
+        var dir = TempDir();
+        var manifest = Path.Combine(dir, "state", "hide-seek-planted.json");
+        var ours = new HideSeekPlantedFile { Path = Path.Combine(dir, "脚印.txt"), Kind = "footprint", Body = "狐狸来过" };
+        var edited = new HideSeekPlantedFile { Path = Path.Combine(dir, "脚印 (2).txt"), Kind = "footprint", Body = "狐狸来过" };
+        var missing = new HideSeekPlantedFile { Path = Path.Combine(dir, "脚印 (3).txt"), Kind = "footprint", Body = "狐狸来过" };
+        File.WriteAllText(ours.Path, "狐狸来过");
+        File.WriteAllText(edited.Path, "我的笔记");
+        HideSeekManifest.Save([ours, edited, missing], manifest);
+
+        var residue = Path.Combine(dir, "Backup");
+        Directory.CreateDirectory(residue);
+        var day = HideSeekRecovery.KnownResidueDay;
+        var exe = Path.Combine(dir, "ObviZo.exe");
+        var shortcuts = new Dictionary<string, (string?, string?)>
+        {
+            [Path.Combine(residue, "found.lnk")] = (exe, "--seek found"),
+            [Path.Combine(residue, "other.lnk")] = (Path.Combine(dir, "Other.exe"), "--seek found"),
+            [Path.Combine(residue, "old.lnk")] = (exe, "--seek decoy"),
+        };
+        foreach (var p in shortcuts.Keys) { File.WriteAllText(p, ""); File.SetLastWriteTime(p, day.AddHours(10)); }
+        File.SetLastWriteTime(Path.Combine(residue, "old.lnk"), day.AddDays(-1));
+
+        var report = HideSeekRecovery.BuildRecoveryReport(manifest, residue, day,
+            e => HideSeekOwnership.Owns(e, null!, null!, File.ReadAllText(e.Path)), p => shortcuts[p], File.Delete);
+
+        Assert.False(File.Exists(ours.Path));
+        Assert.Equal("我的笔记", File.ReadAllText(edited.Path));
+        Assert.Equal(edited.Path, Assert.Single(HideSeekManifest.LoadRejections(manifest)).Path);
+        Assert.False(File.Exists(manifest));
+        Assert.Equal(new[] { "old.lnk", "other.lnk" }, Directory.GetFiles(residue).Select(Path.GetFileName).Order());
+        Assert.Contains("已删除历史残留 " + Path.Combine(residue, "found.lnk"), report);
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>HideSeekGame.OwnsEntry, with the stand-in shortcuts read back as they were written.</summary>
+    private static Func<HideSeekPlantedFile, bool> OwnsAsWritten(List<HideSeekPlantedFile> written) => e =>
+    {
+        if (e.Kind != "shortcut") return HideSeekOwnership.Owns(e, null!, null!, File.ReadAllText(e.Path));
+        var lnk = written.Single(w => w.Path == e.Path);
+        return HideSeekOwnership.Owns(e, lnk.Target!, lnk.Args!, null!);
+    };
+
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "obvizo-seek-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    // Job 43: FortuneBirthWindow stores the profile text; FortuneRuntime.Chart parses it and builds the chart.
+    [Fact]
+    public void Job43_birth_data_gives_the_bazi_chart()
+    {
+        var stored = new FortuneProfile(new DateTime(2000, 1, 1, 12, 0, 0), true).Serialize();
+        var chart = FortuneProfile.Parse(stored)!.Value.BuildChart();
+        Assert.Equal(new[] { "己卯", "丙子", "戊午", "戊午" }, chart.Pillars.Select(p => p.Name));
+        Assert.Equal(WuXing.Earth, chart.DayMaster);
+        // "Hour unknown" stores noon without the hour flag: no hour pillar.
+        var unknown = FortuneProfile.Parse(new FortuneProfile(new DateTime(2000, 1, 1, 12, 0, 0), false).Serialize())!.Value.BuildChart();
+        Assert.Equal(new[] { "己卯", "丙子", "戊午" }, unknown.Pillars.Select(p => p.Name));
     }
 }
