@@ -29,7 +29,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 22: a chat turn is stored and split into bubbles.
     [Fact]
-    public async Task ChatTurnIsStoredAndSplitIntoBubbles()
+    public async Task Job22_ChatTurnIsStoredAndSplitIntoBubbles()
     {
         var chat = new ChatController(Repo, "loli");
         var reply = await chat.SendAsync("好！明天见");
@@ -46,7 +46,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 23: a nudge is stored as an assistant turn and its bubbles come back to play.
     [Fact]
-    public async Task NudgeIsStoredAndItsBubblesReturned()
+    public async Task Job23_NudgeIsStoredAndItsBubblesReturned()
     {
         var chat = new ChatController(Repo, "loli");
         var done = await chat.NudgeAsync(ChatNudge.Cue(ChatNudgeKind.Miss, "", null));
@@ -62,7 +62,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 26: the background summary and portrait, as SendAsync starts them after a reply.
     [Fact]
-    public async Task ChatSummaryAndPortraitUpdateTheirSettings()
+    public async Task Job26_ChatSummaryAndPortraitUpdateTheirSettings()
     {
         var ids = new List<long>();
         for (var i = 0; i < ChatController.KeepRecentCount + ChatController.SummarizeBatchSize; i++)
@@ -80,7 +80,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 29: a journal entry, folded as the journal window kicks it, comes back later as a caring line.
     [Fact]
-    public async Task JournalFoldLeavesACareLineForLater()
+    public async Task Job29_JournalFoldLeavesACareLineForLater()
     {
         var page = Repo.Journal.AddPage(TimeUtils.Today());
         if (Repo.Journal.SaveBody(page.Id, "今天和妈妈通了电话。工作上的事有点烦。").MarksFresh)
@@ -96,7 +96,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 33: the letter from the road comes from the AI path, as MainWindow starts it after departure.
     [Fact]
-    public async Task TravelLetterComesFromTheAiPath()
+    public async Task Job33_TravelLetterComesFromTheAiPath()
     {
         var now = DateTime.Now;
         var offered = TravelPlanner.OfferIfDue(TravelRuntime.Load(Repo), 50, TimeUtils.Today(), now);
@@ -112,7 +112,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 34: the news fetch asks a search-capable server to search (enable_search).
     [Fact]
-    public async Task NewsFetchSendsEnableSearch()
+    public async Task Job34_NewsFetchSendsEnableSearch()
     {
         // A Qwen (DashScope) server is told by its address; the stand-in answers on any path.
         Repo.Settings.Set("ai_server_url", _server.Root + "/dashscope/compatible-mode/v1");
@@ -133,7 +133,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 45: the fox explains the fortune card, asked as FortuneSpeak.ExplainTodayAsync asks.
     [Fact]
-    public async Task FortuneCardIsExplained()
+    public async Task Job45_FortuneCardIsExplained()
     {
         I18n.Load(Path.Combine(_server.RepoRoot, "src", "Assets"), I18n.Hans);
         var chart = new FortuneProfile(new DateTime(1992, 3, 14, 9, 0, 0), true).BuildChart();

@@ -44,7 +44,7 @@ public class DialogueImportTests
     }
 
     [Fact]
-    public void ShippedDialoguesImportAndAFestivalLineComesBackOnItsDay()
+    public void Job35_ShippedDialoguesImportAndAFestivalLineComesBackOnItsDay()
     {
         I18n.ResetToHans();
         using var t = new TestDb();
@@ -59,7 +59,7 @@ public class DialogueImportTests
     }
 
     [Fact]
-    public void OnboardingStoryLoadsItsBeatsAndChoiceFromTheShippedFile()
+    public void Job02_OnboardingStoryLoadsItsBeatsAndChoiceFromTheShippedFile()
     {
         I18n.ResetToHans();
         var beats = LoginStory.Load(TestDb.ShippedAssets());

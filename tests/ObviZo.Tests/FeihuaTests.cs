@@ -7,7 +7,7 @@ public class FeihuaTests
     [Theory]
     [InlineData("zh-CN")]
     [InlineData("en")]
-    public void ShippedBookGivesASeedInEachPack(string locale)
+    public void Job39_ShippedBookGivesASeedInEachPack(string locale)
     {
         var book = FeihuaBook.LoadFromAssets(TestDb.ShippedAssets());
 

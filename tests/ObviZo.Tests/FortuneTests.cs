@@ -8,7 +8,7 @@ public class FortuneTests
     private static readonly BaziChart Chart = BaziChart.Build(new DateTime(1995, 1, 1, 12, 0, 0), true);
 
     [Fact]
-    public void Todays_card_names_the_day_officer_and_its_almanac_texts()
+    public void Job44_todays_card_names_the_day_officer_and_its_almanac_texts()
     {
         I18n.Load(TestDb.ShippedAssets(), "zh-CN");
         try
@@ -33,7 +33,7 @@ public class FortuneTests
     }
 
     [Fact]
-    public void Forget_clears_the_birth_data_and_the_readings()
+    public void Job47_forget_clears_the_birth_data_and_the_readings()
     {
         using var t = new TestDb();
         // What SaveBirth stores is a DPAPI blob, which Linux can't make; any stored value stands in.

@@ -3,7 +3,7 @@ namespace ObviZo.Tests;
 public class HideSeekTests
 {
     [Fact]
-    public void The_record_book_ledger_lists_hard_wins_fastest_first()
+    public void Job41_the_record_book_ledger_lists_hard_wins_fastest_first()
     {
         using var t = new TestDb();
         Assert.Equal(0, t.Repo.HideSeek.Ledger().WinCount);

@@ -26,7 +26,7 @@ public class InteractionTests : IDisposable
 
     // Job 48: Chat knows the game just played.
     [Fact]
-    public void ChatPromptShowsTheGameInPlayThenTheFinishedOne()
+    public void Job48_ChatPromptShowsTheGameInPlayThenTheFinishedOne()
     {
         PlayNow.Update("gomoku", "playing", 12);
         Assert.Contains("正在下五子棋，已经下了 12 手，还没分出胜负。", SystemPrompt());

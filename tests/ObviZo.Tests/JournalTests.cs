@@ -6,7 +6,7 @@ namespace ObviZo.Tests;
 public class JournalTests
 {
     [Fact]
-    public void NewDayGetsFreshPage_AndBlankOrDateTitleIsStoredEmpty()
+    public void Job28_NewDayGetsFreshPage_AndBlankOrDateTitleIsStoredEmpty()
     {
         I18n.ResetToHans();
         using var t = new TestDb();

@@ -6,7 +6,7 @@ namespace ObviZo.Tests;
 public class MeihuaTests
 {
     [Fact]
-    public void TimeCast_GivesBenHuAndBianGua()
+    public void Job46_TimeCast_GivesBenHuAndBianGua()
     {
         I18n.ResetToHans();
         // 2025-04-10 10:30 is 乙巳 year (巳 = 6), lunar 3/13, 巳时 (6).

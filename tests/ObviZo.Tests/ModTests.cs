@@ -5,7 +5,7 @@ namespace ObviZo.Tests;
 public class ModTests
 {
     [Fact]
-    public void A_mod_folder_is_scanned_applied_and_enabled_or_uninstalled_by_id()
+    public void Job18_a_mod_folder_is_scanned_applied_and_enabled_or_uninstalled_by_id()
     {
         using var t = new TestDb();
         var modsRoot = Path.Combine(t.Dir, "mods");

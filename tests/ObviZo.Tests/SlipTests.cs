@@ -9,7 +9,7 @@ public class SlipTests
     [Theory]
     [InlineData("智谱 GLM", "https://open.bigmodel.cn/api/paas/v4/chat/completions")]
     [InlineData("Gemini", "https://generativelanguage.googleapis.com/v1beta/openai/chat/completions")]
-    public void Preset_without_v1_reaches_its_chat_endpoint(string name, string endpoint)
+    public void Job21_preset_without_v1_reaches_its_chat_endpoint(string name, string endpoint)
     {
         var preset = AiProviderPresets.All.Single(p => p.Name == name);
         Assert.Equal(endpoint, AiChatService.BuildEndpoint(preset.Url));

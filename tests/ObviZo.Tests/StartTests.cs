@@ -25,7 +25,7 @@ public class StartTests
     }
 
     [Fact]
-    public void Merit_recorded_through_the_engine_lands_in_characters_daily_and_global_stats()
+    public void Job03_merit_recorded_through_the_engine_lands_in_characters_daily_and_global_stats()
     {
         using var t = new TestDb();
         using (var engine = new MeritEngine(t.Repo, "loli", startTimer: false))
@@ -41,7 +41,7 @@ public class StartTests
     }
 
     [Fact]
-    public void Hide_and_seek_hard_wins_unlock_the_steam_achievements()
+    public void Job19_hide_and_seek_hard_wins_unlock_the_steam_achievements()
     {
         using var steam = new SteamIntegration(480);
         steam.Initialize();
