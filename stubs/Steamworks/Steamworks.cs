@@ -13,20 +13,14 @@ namespace Steamworks
 
     public static class SteamClient
     {
-        public static bool IsValid { get; private set; }
-        public static uint AppId { get; private set; }
         public static string Name => Environment.UserName;
         public static SteamId SteamId => new() { Value = 0 };
 
-        public static void Init(uint appid, bool asyncCallbacks = true)
-        {
-            AppId = appid;
-            IsValid = true;
-        }
+        public static void Init(uint appid, bool asyncCallbacks = true) { }
 
         public static void RunCallbacks() { }
 
-        public static void Shutdown() => IsValid = false;
+        public static void Shutdown() { }
     }
 
     public static class SteamUserStats
@@ -67,8 +61,6 @@ namespace Steamworks.Data
         private readonly string _name;
 
         public Achievement(string name) => _name = name;
-
-        public string Identifier => _name;
 
         public bool State => SteamUserStats.Unlocked.Contains(_name);
 
