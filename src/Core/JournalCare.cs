@@ -69,7 +69,7 @@ public static class JournalCarePlanner
         bool say = false;
         if (eligible)
         {
-            // A fresh diary entry guarantees a line at the first dawn slot of the day. In other
+            // A fresh diary entry guarantees a line at the day's first period change. In other
             // slots it raises the odds to 70%.
             if (state.Fresh && firstPeriodOfDay && slot == CareSlot.Period)
                 say = true;

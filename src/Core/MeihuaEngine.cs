@@ -51,8 +51,8 @@ public static class MeihuaEngine
         // time-based.
         int upper = Ganzhi.Mod(year1 + month + day + nudge, 8);
         int lower = Ganzhi.Mod(year1 + month + day + hour1, 8);
-        // Mod yields 0–5, shifted to the 1–6 line range; e.g. sum 14 gives 14 mod 6 + 1 = 3.
-        int dong = Ganzhi.Mod(year1 + month + day + hour1, 6) + 1;
+        // The remainder by 6 is the line, a remainder of 0 meaning line 6; e.g. sum 14 gives line 2.
+        int dong = Ganzhi.Mod(year1 + month + day + hour1 - 1, 6) + 1;
         return Compose(now, nianZhi, month, day, shiChen, upper, lower, dong, "time");
     }
 
@@ -71,8 +71,8 @@ public static class MeihuaEngine
         int s1 = Ganzhi.Mod(n1, 8);
         int s2 = Ganzhi.Mod(n2, 8);
         // The moving line adds the 1-based 时辰, so the same pair in another 时辰 can move a different
-        // line.
-        int d6 = Ganzhi.Mod(n1 + n2 + (shiChen + 1), 6) + 1;
+        // line; as above, a remainder of 0 by 6 means line 6.
+        int d6 = Ganzhi.Mod(n1 + n2 + (shiChen + 1) - 1, 6) + 1;
         return Compose(now, nianZhi, month, day, shiChen, s1, s2, d6, "numbers");
     }
 

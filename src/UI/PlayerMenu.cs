@@ -63,8 +63,8 @@ public static class PlayerMenu
         play.Children.Add(CellRow("seek", I18n.T("menu.hide_seek"), () => Run(win, HideSeekGame.Start), nested: true));
         play.Children.Add(CellRow("journal", I18n.T("menu.seek_record"), () => Run(win, () => new HideSeekRecordWindow(App.Repo.HideSeek.Ledger()).Show()), nested: true));
         play.Children.Add(CellRow("gomoku", I18n.T("menu.gomoku"), () => Run(win, GomokuGame.Start), nested: true));
-        if (DoudizhuGame.Enabled) play.Children.Add(CellRow("cards", I18n.T("menu.doudizhu"), () => Run(win, DoudizhuGame.Start), nested: true));
-        play.Children.Add(CellRow("feihua", I18n.T("menu.feihua"), () => Run(win, FeihuaGame.Start), nested: true));
+        if (DoudizhuGame.Enabled) play.Children.Add(CellRow("note", I18n.T("menu.doudizhu"), () => Run(win, DoudizhuGame.Start), nested: true));
+        play.Children.Add(CellRow("chat", I18n.T("menu.feihua"), () => Run(win, FeihuaGame.Start), nested: true));
         root.Children.Add(SectionLabel("menu.section.play"));
         root.Children.Add(FolderRow("spark", I18n.T("menu.fate"), play));
         root.Children.Add(CellRow("coin", I18n.T("menu.fortune"), () => Run(win, () => FortuneCardWindow.Open(owner))));
