@@ -84,7 +84,6 @@ public class InputHook : IDisposable
     /// </summary>
     public void Start()
     {
-        if (_thread != null) return;
         Exception? error = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>

@@ -44,13 +44,8 @@ public static class FeihuaGame
 
         var pack = FeihuaRules.PackFor(I18n.Language);
         var book = FeihuaBook.LoadFromAssets(App.AssetsRoot);
-        var seed = book.PickSeed(pack, Random.Shared);
-        // Without a verse book for this language there is no seed to give, so no table opens.
-        if (seed == null)
-        {
-            App.MainWindow?.ShowFloatingText(I18n.T("feihua.no_book"), isQuote: true, delayMs: 0);
-            return;
-        }
+        // The shipped verse book holds seeds for every pack.
+        var seed = book.PickSeed(pack, Random.Shared)!;
 
         _win = new FeihuaWindow(book, pack, seed);
         _win.Closed += (_, _) => _win = null;

@@ -1,5 +1,5 @@
 // Stand-in AI server for local runs and tests: no model behind it.
-// It answers OpenAI-style POST .../chat/completions (any path ending so) on 127.0.0.1:PORT and builds
+// It answers OpenAI-style POST .../chat/completions (on any path) on 127.0.0.1:PORT and builds
 // each reply from the request itself, in the form its caller asks for, told apart by the system prompt:
 // JSON bubbles for a chat turn or nudge, 【】 sections and care lines for a portrait fold, a letter for
 // a travel letter, 接：/话： lines for feihua, plain text for the rest.
@@ -8,39 +8,23 @@
 // set says it searched and found nothing.
 // Usage: dotnet run --project stubs/ai-server -- PORT
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-if (args.Length < 1 || !int.TryParse(args[0], out var port) || port is < 1 or > 65535)
-{
-    Console.Error.WriteLine("usage: AiServer PORT");
-    return 2;
-}
-
+var port = int.Parse(args[0]);
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
-using var stop = new CancellationTokenSource();
-void OnSignal(PosixSignalContext c) { c.Cancel = true; stop.Cancel(); }
-using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
-using var sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
-stop.Token.Register(listener.Stop);
 Console.WriteLine($"listening on http://127.0.0.1:{port}/");
 
-while (!stop.IsCancellationRequested)
+while (true)
 {
-    HttpListenerContext ctx;
-    try { ctx = await listener.GetContextAsync(); }
-    catch (Exception) when (stop.IsCancellationRequested) { break; }
+    var ctx = await listener.GetContextAsync();
     _ = Task.Run(() => Server.Handle(ctx));
 }
-listener.Close();
-Console.WriteLine("stopped");
-return 0;
 
 static class Server
 {
@@ -49,29 +33,10 @@ static class Server
 
     public static async Task Handle(HttpListenerContext ctx)
     {
-        try
-        {
-            var path = ctx.Request.Url?.AbsolutePath.TrimEnd('/') ?? "";
-            if (ctx.Request.HttpMethod != "POST" || !path.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase))
-            {
-                await Write(ctx.Response, 404, Error("only POST .../chat/completions is served"));
-                return;
-            }
-            string body;
-            using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
-            JsonNode? req;
-            try { req = JsonNode.Parse(body); } catch (JsonException) { req = null; }
-            if (req?["messages"] is not JsonArray msgs)
-            {
-                await Write(ctx.Response, 400, Error("body must be JSON with a messages array"));
-                return;
-            }
-            await Write(ctx.Response, 200, Completion(req, msgs));
-        }
-        catch (Exception ex)
-        {
-            try { await Write(ctx.Response, 500, Error(ex.Message)); } catch (Exception) { }
-        }
+        string body;
+        using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
+        var req = JsonNode.Parse(body)!;
+        await Write(ctx.Response, Completion(req, req["messages"]!.AsArray()));
     }
 
     static JsonObject Completion(JsonNode req, JsonArray msgs)
@@ -123,12 +88,9 @@ static class Server
         };
     }
 
-    static JsonObject Error(string text) => new() { ["error"] = new JsonObject { ["message"] = text, ["type"] = "stub_error" } };
-
-    static async Task Write(HttpListenerResponse res, int status, JsonNode json)
+    static async Task Write(HttpListenerResponse res, JsonNode json)
     {
         var bytes = Encoding.UTF8.GetBytes(json.ToJsonString(Plain));
-        res.StatusCode = status;
         res.ContentType = "application/json; charset=utf-8";
         res.ContentLength64 = bytes.Length;
         await res.OutputStream.WriteAsync(bytes);
@@ -157,7 +119,6 @@ static class Reply
     static string Locale(string system, string user)
     {
         if (system.Contains("[Language lock]") || system.Contains("# Output format (required)") || system.Contains("[Speak first]")) return "en";
-        if (system.Contains("【語言鎖定】") || system.Contains("# 輸出格式")) return "zh-Hant";
         if (system.Contains("【语言锁定】") || system.Contains("# 输出格式")) return "zh-Hans";
         return (system + user).Any(IsHan) ? "zh-Hans" : "en";
     }
@@ -172,7 +133,7 @@ static class Reply
             // Speak-first turns: the cue's own first sentences, turned to face the user.
             var t = loc == "en"
                 ? Regex.Replace(Regex.Replace(Regex.Replace(Regex.Replace(nudge, @"\bYou\b", "Xiaoman"), @"\bThey\b", "You"), @"\bthem\b", "you"), @"\btheir\b", "your")
-                : nudge.Replace("你", loc == "zh-Hant" ? "小滿" : "小满").Replace("用户", "你").Replace("使用者", "你").Replace("他", "你");
+                : nudge.Replace("你", "小满").Replace("用户", "你").Replace("使用者", "你").Replace("他", "你");
             bubbles.AddRange(Sentences(t).Take(2).Select(s => Snip(s, loc == "en" ? 60 : 22)));
             thought = "stand-in nudge: spoke the cue's first lines";
         }
@@ -185,7 +146,6 @@ static class Reply
             bubbles.Add(loc switch
             {
                 "en" => $"Xiaoman read all {said.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length} words of that.",
-                "zh-Hant" => $"這句{said.Length}個字，小滿都看完了。",
                 _ => $"这句{said.Length}个字，小满都看完了。",
             });
             thought = $"stand-in chat turn: echoed the last user line ({said.Length} chars)";
@@ -266,7 +226,7 @@ static class Reply
         var place = Snip(cue.Success ? cue.Groups[2].Value : "", en ? 24 : 12);
         var to = Snip(cue.Success ? cue.Groups[3].Value : "", 10);
         var topicMatch = Regex.Match(system, "[这這]趟在[^，。\n]+，([^。\n]+)");
-        var topic = topicMatch.Success ? topicMatch.Groups[1].Value : (loc == "zh-Hant" ? "寫" : "写") + place + "的事";
+        var topic = topicMatch.Success ? topicMatch.Groups[1].Value : "写" + place + "的事";
         var heard = system.Contains("听说人间") || system.Contains("聽說人間") || system.Contains("I heard that in the human world");
         string[] paras = loc switch
         {
@@ -277,15 +237,6 @@ static class Reply
                 $"Life at {place} keeps her busy from morning to night. She is saving every small thing she sees, so she can tell you about them one by one when she is back." +
                     (heard ? " She looked for news from the human world today and heard none, so she will not make any up." : ""),
                 $"Please eat well, sleep early and rest when you are tired. Xiaoman misses you a lot on {date}.\nYours, Xiaoman",
-            ],
-            "zh-Hant" =>
-            [
-                "{称呼}！",
-                $"今天是{date}，小滿已經到了{place}。這封信是寫給{to}的，小滿想{topic}，就從落腳的地方說起。路上一直在想{to}現在在做什麼，有沒有好好吃飯，有沒有早點睡。",
-                $"{place}的日子過得很慢。這裡的人和事，小滿每天都要看好久，想{topic}的時候總覺得字不夠用。小滿把看到的東西都記下來，想等回去的時候一件一件講給{to}聽。" +
-                    (heard ? "今天小滿也去打聽了人間的新鮮事，沒有聽到什麼，就不亂寫了。" : "今天沒有去打聽人間的新聞，信裡只寫小滿自己看到的。"),
-                $"出門在外，小滿才發現自己很惦記家裡。{to}也要照顧好自己，累了就歇一歇，不要硬撐。天冷了記得加衣服，天熱了記得多喝水。小滿寫得很慢，一筆一筆都是想說的話。等小滿回來，再陪{to}說很久很久的話。",
-                $"{{称呼}}，小滿想說：{date}這一天，小滿在{place}一直想著{to}，想著回去的路。",
             ],
             _ =>
             [
@@ -321,14 +272,12 @@ static class Reply
         var read = loc switch
         {
             "en" => Ascii(last) is { Length: > 0 } a ? "Xiaoman read it: " + Snip(a, 60) : $"Xiaoman read all {user.Length} characters.",
-            "zh-Hant" => "小滿看到了：" + Snip(last, 40),
             _ => "小满看到了：" + Snip(last, 40),
         };
         if (!searched) return read;
         return read + loc switch
         {
             "en" => " Searched the web and found nothing.",
-            "zh-Hant" => "\n聯網搜過了，什麼也沒搜到。",
             _ => "\n联网搜过了，什么也没搜到。",
         };
     }

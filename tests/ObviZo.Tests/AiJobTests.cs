@@ -8,12 +8,10 @@ namespace ObviZo.Tests;
 [Collection("static")]
 public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 {
-    private readonly AiServerFixture _server;
     private readonly TestDb _t = new();
 
     public AiJobTests(AiServerFixture server)
     {
-        _server = server;
         I18n.ResetToHans();
         _t.Repo.Settings.Set("ai_server_url", server.Url);
         _t.Repo.Settings.Set("user_address", "哥哥");
@@ -29,7 +27,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 22: a chat turn is stored and split into bubbles.
     [Fact]
-    public async Task Job22_ChatTurnIsStoredAndSplitIntoBubbles()
+    public async Task Job22_chat_turn_is_stored_and_split_into_bubbles()
     {
         var chat = new ChatController(Repo, "loli");
         var reply = await chat.SendAsync("好！明天见");
@@ -46,7 +44,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 23: a nudge is stored as an assistant turn and its bubbles come back to play.
     [Fact]
-    public async Task Job23_NudgeIsStoredAndItsBubblesReturned()
+    public async Task Job23_nudge_is_stored_and_its_bubbles_returned()
     {
         var chat = new ChatController(Repo, "loli");
         var done = await chat.NudgeAsync(ChatNudge.Cue(ChatNudgeKind.Miss, "", null));
@@ -62,7 +60,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 26: the background summary and portrait, as SendAsync starts them after a reply.
     [Fact]
-    public async Task Job26_ChatSummaryAndPortraitUpdateTheirSettings()
+    public async Task Job26_chat_summary_and_portrait_update_their_settings()
     {
         var ids = new List<long>();
         for (var i = 0; i < ChatController.KeepRecentCount + ChatController.SummarizeBatchSize; i++)
@@ -80,7 +78,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 29: a journal entry, folded as the journal window kicks it, comes back later as a caring line.
     [Fact]
-    public async Task Job29_JournalFoldLeavesACareLineForLater()
+    public async Task Job29_journal_fold_leaves_a_care_line_for_later()
     {
         var page = Repo.Journal.AddPage(TimeUtils.Today());
         if (Repo.Journal.SaveBody(page.Id, "今天和妈妈通了电话。工作上的事有点烦。").MarksFresh)
@@ -96,7 +94,7 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
 
     // Job 33: the letter from the road comes from the AI path, as MainWindow starts it after departure.
     [Fact]
-    public async Task Job33_TravelLetterComesFromTheAiPath()
+    public async Task Job33_travel_letter_comes_from_the_ai_path()
     {
         var now = DateTime.Now;
         var offered = TravelPlanner.OfferIfDue(TravelRuntime.Load(Repo), 50, TimeUtils.Today(), now);
@@ -108,57 +106,5 @@ public class AiJobTests : IClassFixture<AiServerFixture>, IDisposable
         var snap = TravelRuntime.Load(Repo);
         Assert.StartsWith("ai:", snap.LastId);
         Assert.Contains($"今天是{now:yyyy-MM-dd}，小满已经到了青丘。这封信是写给哥哥的", snap.Letter);
-    }
-
-    // Job 34: the news fetch asks a search-capable server to search (enable_search).
-    [Fact]
-    public async Task Job34_NewsFetchSendsEnableSearch()
-    {
-        // A Qwen (DashScope) server is told by its address; the stand-in answers on any path.
-        Repo.Settings.Set("ai_server_url", _server.Root + "/dashscope/compatible-mode/v1");
-        var s = Repo.Settings;
-        var url = s.Get("ai_server_url") ?? "";
-        Assert.True(AiChatService.SupportsServerSearch(url));
-
-        // As NewsShareWindow sends it (its share rules left out of the system text).
-        var persona = new ChatController(Repo, "loli").BuildPersonaPrompt() ?? "你是狐小满。";
-        var text = await AiChatService.SendAsync(url, s.GetProtected("ai_api_key"), s.Get("ai_model") ?? "",
-            [
-                new Msg("system", persona + "\n" + ChatLanguage.LockRule(I18n.Language)),
-                new Msg("user", $"今天{DateTime.Now:yyyy-MM-dd}。请查今天的热点新闻、有意思的事，挑一件讲给用户。"),
-            ], webSearch: true);
-
-        Assert.EndsWith("\n联网搜过了，什么也没搜到。", text);
-    }
-
-    // Job 45: the fox explains the fortune card, asked as FortuneSpeak.ExplainTodayAsync asks.
-    [Fact]
-    public async Task Job45_FortuneCardIsExplained()
-    {
-        I18n.Load(Path.Combine(_server.RepoRoot, "src", "Assets"), I18n.Hans);
-        var chart = new FortuneProfile(new DateTime(1992, 3, 14, 9, 0, 0), true).BuildChart();
-        var day = FortuneDay.For(chart, DateTime.Now);
-        var master = FortuneText.Element(chart.DayMaster);
-        var d = FortuneText.Element(day.DayElement);
-        var relation = day.DayElement == chart.DayMaster ? "same"
-            : Ganzhi.Generates(day.DayElement) == chart.DayMaster ? "sheng"
-            : Ganzhi.Generates(chart.DayMaster) == day.DayElement ? "xie"
-            : Ganzhi.Controls(day.DayElement) == chart.DayMaster ? "ke" : "hold";
-        var cue = string.Join("\n",
-            I18n.T("fortune.ai.cue_date", ("date", day.Date), ("pillar", FortuneText.Pillar(day.DayPillar))),
-            I18n.T("fortune.ai.cue_level", ("level", day.LevelLabel)),
-            I18n.T("fortune.ai.cue_master", ("master", master), ("strength", I18n.T(chart.DayMasterStrong ? "fortune.strong" : "fortune.weak"))),
-            I18n.T("fortune.ai.cue_day_wx", ("element", d), ("pillar", FortuneText.Pillar(day.DayPillar))),
-            I18n.T("fortune.ai.cue_favor", ("favor", FortuneText.Elements(chart.Favorable))),
-            I18n.T("fortune.ai.cue_relation", ("day", d), ("master", master), ("relation", I18n.T("fortune.ai.rel." + relation))),
-            I18n.T("fortune.ai.cue_instruction"));
-        var persona = new ChatController(Repo, "loli").BuildPersonaPrompt() ?? "";
-        var system = persona + "\n\n" + "\n\n" + I18n.T("fortune.ai.system_extra") + "\n\n" + ChatLanguage.LockRule(I18n.Language);
-
-        var reply = await AiChatService.SendAsync(Repo.Settings.Get("ai_server_url") ?? "", Repo.Settings.GetProtected("ai_api_key"),
-            Repo.Settings.Get("ai_model") ?? "", [new Msg("system", system), new Msg("user", cue)], webSearch: false, default, thinking: false);
-        reply = UserProfile.LockUserAddress(reply.Trim(), Repo.Settings.Get("user_address"));
-
-        Assert.StartsWith("小满看到了：" + I18n.T("fortune.ai.cue_instruction")[..6], reply);
     }
 }

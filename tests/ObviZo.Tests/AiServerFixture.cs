@@ -9,9 +9,6 @@ public sealed class AiServerFixture : IDisposable
 {
     private readonly Process _server;
 
-    /// <summary>The folder that holds ObviZo.sln.</summary>
-    public string RepoRoot { get; }
-
     /// <summary>http://127.0.0.1:PORT, with no path.</summary>
     public string Root { get; }
 
@@ -21,11 +18,8 @@ public sealed class AiServerFixture : IDisposable
     public AiServerFixture()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        var root = dir;
-        while (root != null && !File.Exists(Path.Combine(root.FullName, "ObviZo.sln"))) root = root.Parent;
-        RepoRoot = root?.FullName ?? throw new InvalidOperationException("ObviZo.sln not found above " + dir.FullName);
         // The stand-in is built in the test build's own configuration (bin/<Configuration>/net10.0).
-        var dll = Path.Combine(RepoRoot, "stubs", "ai-server", "bin", dir.Parent!.Name, "net10.0", "AiServer.dll");
+        var dll = Path.Combine(TestDb.RepoRoot(), "stubs", "ai-server", "bin", dir.Parent!.Name, "net10.0", "AiServer.dll");
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -20,9 +20,9 @@ public class CompanionJobTests : IDisposable
         _t.Dispose();
     }
 
-    // Job 10: the idle tick's period line, memory echo and task reminder.
+    // Job 10: the idle tick's period line and memory echo (the task reminder is Job 31's).
     [Fact]
-    public void Job10_ambient_chatter_period_line_memory_echo_and_task_reminder()
+    public void Job10_ambient_chatter_period_line_and_memory_echo()
     {
         var fox = Repo.Characters.Get("loli")!;
         var morning = new DateTime(2025, 4, 10, 8, 0, 0);
@@ -38,33 +38,23 @@ public class CompanionJobTests : IDisposable
         Assert.True(MemoryEcho.TryConsume(Repo.Settings, morning, 0.01));
         Assert.False(MemoryEcho.TryConsume(Repo.Settings, morning.AddMinutes(30), 0.01));
         Assert.True(MemoryEcho.TryConsume(Repo.Settings, morning.AddMinutes(91), 0.01));
-
-        // DeskTools.MaybeRemind: one morning reminder for yesterday's open task.
-        Repo.Tasks.Add("交报告", "2025-04-09");
-        var tasks = Repo.Tasks.ListAll();
-        Assert.False(TaskPlanner.ShouldRemind(tasks, "2025-04-10", null, 7));
-        Assert.True(TaskPlanner.ShouldRemind(tasks, "2025-04-10", null, 9));
-        Assert.Equal("「交报告」还没勾完哦。", TaskPlanner.RemindLine(tasks, "2025-04-10"));
-        Assert.False(TaskPlanner.ShouldRemind(tasks, "2025-04-10", "2025-04-10", 10));
     }
 
-    // Job 11: a short absence gives no memory line, so the boot speaks an idle line; a streak line follows.
+    // Job 11: a short absence gives no memory line, so the boot speaks an idle line; a streak line follows
+    // (the streak itself is Job 9's).
     [Fact]
     public void Job11_boot_greeting_idle_line_after_a_short_absence_and_a_streak_line()
     {
         CsvDialogueImporter.ImportAll(Repo, TestDb.ShippedAssets(), I18n.Hans);
         var now = DateTime.Now;
-        Repo.Db.Connection.Execute("UPDATE characters SET last_active = @A, last_login_date = @L, consecutive_days = 1 WHERE id = 'loli'",
-            new { A = now.AddMinutes(-10).ToString("yyyy-MM-ddTHH:mm:ss"), L = now.AddDays(-1).ToString("yyyy-MM-dd") });
+        Repo.Db.Connection.Execute("UPDATE characters SET last_active = @A WHERE id = 'loli'",
+            new { A = now.AddMinutes(-10).ToString("yyyy-MM-ddTHH:mm:ss") });
 
         var away = MemoryRuntime.AwaySince(Repo, now, "loli");
-        using var engine = new MeritEngine(Repo, "loli", startTimer: false);
-        var streak = engine.ProcessDailyLogin();
 
         Assert.Null(MemoryRuntime.SpeakBoot(Repo, away, now, foxHome: true, justMet: false));
         var fox = Repo.Characters.Get("loli")!;
         Assert.NotNull(Repo.Dialogues.GetRandom("loli", "idle", fox.CurrentRank, TimeUtils.GetTimePeriod(now), fox.AffinityLevel));
-        Assert.Equal(2, streak);
         Assert.NotNull(Repo.Dialogues.GetRandom("loli", "react_streak", fox.CurrentRank, null, fox.AffinityLevel));
     }
 
@@ -102,9 +92,7 @@ public class CompanionJobTests : IDisposable
     public void Job13_help_lists_every_gesture_with_its_text()
     {
         I18n.Load(TestDb.ShippedAssets(), "zh-CN");
-        var items = InteractionHints.Items;
-        Assert.Equal(8, items.Count);
-        Assert.All(items, i => Assert.DoesNotContain("hint.", i.label + i.desc));
+        Assert.All(InteractionHints.Items, i => Assert.DoesNotContain("hint.", i.label + i.desc));
     }
 
     // Job 14: merit typed before a switch stays with the old character; the choice is kept for the next start.

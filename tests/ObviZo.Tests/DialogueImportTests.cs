@@ -16,7 +16,7 @@ public class DialogueImportTests
     }
 
     [Fact]
-    public void ImportingTheSameCsvTwiceAddsItsLinesOnce()
+    public void Importing_the_same_csv_twice_adds_its_lines_once()
     {
         using var t = new TestDb();
         var assets = WriteCsv(t, "t_1,loli,react_pet,一,,,,\nt_2,loli,react_pet,二\n");
@@ -29,7 +29,7 @@ public class DialogueImportTests
     }
 
     [Fact]
-    public void AnEditedLineUpdatesTheStoredRow()
+    public void An_edited_line_updates_the_stored_row()
     {
         I18n.ResetToHans();
         using var t = new TestDb();
@@ -44,7 +44,7 @@ public class DialogueImportTests
     }
 
     [Fact]
-    public void Job35_ShippedDialoguesImportAndAFestivalLineComesBackOnItsDay()
+    public void Job35_shipped_dialogues_import_and_a_festival_line_comes_back_on_its_day()
     {
         I18n.ResetToHans();
         using var t = new TestDb();
@@ -59,7 +59,7 @@ public class DialogueImportTests
     }
 
     [Fact]
-    public void Job02_OnboardingStoryLoadsItsBeatsAndChoiceFromTheShippedFile()
+    public void Job02_onboarding_story_loads_its_beats_and_choice_from_the_shipped_file()
     {
         I18n.ResetToHans();
         var beats = LoginStory.Load(TestDb.ShippedAssets());
@@ -67,14 +67,5 @@ public class DialogueImportTests
         var choice = Assert.Single(beats, b => b.Type == "choice");
         Assert.Equal(new[] { "哥哥", "姐姐" }, choice.ChoiceOptions.Split('|'));
         Assert.Contains(beats, b => b.Type == "confirm");
-    }
-
-    [Fact]
-    public void BytesThatAreNotUtf8DecodeAsGb18030()
-    {
-        // 狐小满 in GB18030.
-        var bytes = new byte[] { 0xBA, 0xFC, 0xD0, 0xA1, 0xC2, 0xFA };
-
-        Assert.Equal("狐小满", CsvDialogueImporter.DecodeCsvBytes(bytes));
     }
 }

@@ -7,7 +7,7 @@ public class FeihuaTests
     [Theory]
     [InlineData("zh-CN")]
     [InlineData("en")]
-    public void Job39_ShippedBookGivesASeedInEachPack(string locale)
+    public void Job39_shipped_book_gives_a_seed_in_each_pack(string locale)
     {
         var book = FeihuaBook.LoadFromAssets(TestDb.ShippedAssets());
 
@@ -15,7 +15,7 @@ public class FeihuaTests
     }
 
     [Fact]
-    public void RoundAcceptsASeedLineRejectsOneWithoutAndRefusesARepeat()
+    public void Round_accepts_a_seed_line_rejects_one_without_and_refuses_a_repeat()
     {
         var book = FeihuaBook.Parse("zh\t月\t举头望明月，低头思故乡\nzh\t月\t床前明月光，疑是地上霜\n" +
                                     "zh\t月\t海上生明月，天涯共此时\nzh\t月\t明月松间照，清泉石上流\n");
@@ -30,7 +30,7 @@ public class FeihuaTests
     }
 
     [Fact]
-    public void FoxHasNoLineOnceEveryBookLineOfTheSeedIsUsed()
+    public void Fox_has_no_line_once_every_book_line_of_the_seed_is_used()
     {
         var book = FeihuaBook.Parse("zh\t月\t举头望明月，低头思故乡\nzh\t月\t床前明月光，疑是地上霜\n");
         var used = new HashSet<string>();
@@ -44,7 +44,7 @@ public class FeihuaTests
     }
 
     [Fact]
-    public void FoxReplyIsParsedIntoItsLineAndTalk()
+    public void Fox_reply_is_parsed_into_its_line_and_talk()
     {
         var ok = FeihuaTalk.TryParse("接：海上生明月，天涯共此时\n话：小满又接上了，哼。", "月", english: false,
             out var talk, out var line);

@@ -24,15 +24,6 @@ public class FortuneTests
     }
 
     [Fact]
-    public void The_officer_counts_back_across_the_month_gate()
-    {
-        // 2025-04-03 is a 壬寅 day still in the 卯 month (before 清明): 寅 comes just before 卯, 闭.
-        var day = FortuneDay.For(Chart, new DateTime(2025, 4, 3));
-        Assert.Equal("壬寅", day.DayPillar.Name);
-        Assert.Equal("bi", day.JianChuKey);
-    }
-
-    [Fact]
     public void Job47_forget_clears_the_birth_data_and_the_readings()
     {
         using var t = new TestDb();

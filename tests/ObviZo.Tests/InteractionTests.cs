@@ -26,7 +26,7 @@ public class InteractionTests : IDisposable
 
     // Job 48: Chat knows the game just played.
     [Fact]
-    public void Job48_ChatPromptShowsTheGameInPlayThenTheFinishedOne()
+    public void Job48_chat_prompt_shows_the_game_in_play_then_the_finished_one()
     {
         PlayNow.Update("gomoku", "playing", 12);
         Assert.Contains("正在下五子棋，已经下了 12 手，还没分出胜负。", SystemPrompt());
@@ -42,7 +42,7 @@ public class InteractionTests : IDisposable
     }
 
     [Fact]
-    public void TouchIsCountedOncePerDay()
+    public void Touch_is_counted_once_per_day()
     {
         InteractionLogger.Touch(_t.Repo);
         InteractionLogger.Touch(_t.Repo);
@@ -51,7 +51,7 @@ public class InteractionTests : IDisposable
     }
 
     [Fact]
-    public void DoudizhuCountsWinsAndAlliesFromTheOutcome()
+    public void Doudizhu_counts_wins_and_allies_from_the_outcome()
     {
         InteractionLogger.Doudizhu(_t.Repo, "win:farmer:ally");
         InteractionLogger.Doudizhu(_t.Repo, "lose:landlord:opponent");
@@ -61,7 +61,7 @@ public class InteractionTests : IDisposable
     }
 
     [Fact]
-    public void NothingLoggedGivesNoBlocks()
+    public void Nothing_logged_gives_no_blocks()
     {
         Assert.Null(InteractionLogger.GetLatestGame(_t.Repo, "loli", "zh-Hans"));
         Assert.Null(InteractionLogger.GetRecentSummary(_t.Repo, "loli", 7, "zh-Hans"));

@@ -6,7 +6,7 @@ namespace ObviZo.Tests;
 public class JournalTests
 {
     [Fact]
-    public void Job28_NewDayGetsFreshPage_AndBlankOrDateTitleIsStoredEmpty()
+    public void Job28_new_day_gets_fresh_page_and_blank_or_date_title_is_stored_empty()
     {
         I18n.ResetToHans();
         using var t = new TestDb();

@@ -6,7 +6,7 @@ namespace ObviZo.Tests;
 public class MeihuaTests
 {
     [Fact]
-    public void Job46_TimeCast_GivesBenHuAndBianGua()
+    public void Job46_time_cast_gives_ben_hu_and_bian_gua()
     {
         I18n.ResetToHans();
         // 2025-04-10 10:30 is 乙巳 year (巳 = 6), lunar 3/13, 巳时 (6).
@@ -21,5 +21,17 @@ public class MeihuaTests
         // Numbers 3 and 3 in 巳时: 3 + 3 + 6 = 12 leaves 0, which moves line 6 of 离为火.
         var n = MeihuaEngine.DivinateByNumbers(new DateTime(2025, 4, 10, 10, 30, 0), 3, 3);
         Assert.Equal((6, "离", "丰"), (n.DongYao, n.BenGua.Name, n.BianGua.Name));
+    }
+
+    [Fact]
+    public void Year_branch_turns_at_lichun_not_jingzhe()
+    {
+        Assert.Equal(4, MeihuaEngine.NianZhi0Based(new DateTime(2024, 2, 20))); // 辰
+    }
+
+    [Fact]
+    public void Month_after_a_leap_month_keeps_its_number()
+    {
+        Assert.Equal(5, MeihuaEngine.Divinate(new DateTime(2023, 6, 20, 12, 0, 0)).Month);
     }
 }

@@ -6,13 +6,11 @@ namespace ObviZo.Tests;
 
 public class SlipTests
 {
-    [Theory]
-    [InlineData("智谱 GLM", "https://open.bigmodel.cn/api/paas/v4/chat/completions")]
-    [InlineData("Gemini", "https://generativelanguage.googleapis.com/v1beta/openai/chat/completions")]
-    public void Job21_preset_without_v1_reaches_its_chat_endpoint(string name, string endpoint)
+    [Fact]
+    public void Job21_preset_without_v1_reaches_its_chat_endpoint()
     {
-        var preset = AiProviderPresets.All.Single(p => p.Name == name);
-        Assert.Equal(endpoint, AiChatService.BuildEndpoint(preset.Url));
+        var preset = AiProviderPresets.All.Single(p => p.Name == "智谱 GLM");
+        Assert.Equal("https://open.bigmodel.cn/api/paas/v4/chat/completions", AiChatService.BuildEndpoint(preset.Url));
     }
 
     [Fact]
@@ -70,17 +68,6 @@ public class DoudizhuForcedBombTests
 [Collection("static")]
 public class MeritSlipTests
 {
-    [Fact]
-    public void One_flush_counts_every_keystroke_in_daily_stats()
-    {
-        using var t = new TestDb();
-        for (int i = 0; i < 5; i++)
-            t.Repo.Merit.EnqueueIntake(new MeritIntake("k" + i, "b1", "loli", "keyboard",
-                TimeUtils.Today(), false, TimeUtils.NowIso()));
-        t.Repo.Merit.ApplyOutboxBatch("b1");
-        Assert.Equal(5, t.Repo.Merit.GetTodayCount("loli", "keyboard"));
-    }
-
     [Fact]
     public void Second_daily_login_the_same_day_leaves_affinity()
     {

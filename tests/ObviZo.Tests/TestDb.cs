@@ -18,13 +18,16 @@ public sealed class TestDb : IDisposable
         Seed.SeedAll(Repo, force: false);
     }
 
-    /// <summary>The repository's src/Assets, found by walking up to the folder that holds ObviZo.sln.</summary>
-    public static string ShippedAssets()
+    /// <summary>The folder that holds ObviZo.slnx, found by walking up from the test build.</summary>
+    public static string RepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "ObviZo.sln"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "src", "Assets");
+        while (!File.Exists(Path.Combine(dir.FullName, "ObviZo.slnx"))) dir = dir.Parent!;
+        return dir.FullName;
     }
+
+    /// <summary>The repository's src/Assets.</summary>
+    public static string ShippedAssets() => Path.Combine(RepoRoot(), "src", "Assets");
 
     public void Dispose()
     {
