@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using ObviZo.Core;
 using ObviZo.Database;
 
@@ -111,37 +110,8 @@ public sealed class FeihuaWindow : Window
         buttons.Children.Add(_giveUp);
         panel.Children.Add(buttons);
 
-        var grid = new Grid();
-        grid.Children.Add(new Border
-        {
-            Background = new SolidColorBrush(Color.FromRgb(92, 59, 36)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(58, 36, 20)),
-            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(16)
-        });
-        grid.Children.Add(panel);
-        var shell = new Border
-        {
-            Child = grid, CornerRadius = new CornerRadius(16),
-            Effect = new DropShadowEffect
-            {
-                Color = Color.FromRgb(26, 12, 4), Opacity = 0.55, BlurRadius = 22, ShadowDepth = 5
-            }
-        };
-        var host = new Grid();
-        host.Children.Add(shell);
-        host.Children.Add(CloseMark());
-        Content = host;
-        SizeToContent = SizeToContent.WidthAndHeight;
-        MouseLeftButtonDown += (_, e) =>
-        {
-            // Children that handled the press (buttons, the close mark) are excluded.
-            if (e.Handled) return;
-            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
-        };
+        GomokuWindow.Frame(this, panel);
         Closed += OnClosed;
-        var area = SystemParameters.WorkArea;
-        Left = area.Left + 24;
-        Top = area.Top + 48;
         Loaded += (_, _) => _input.Focus();
     }
 
@@ -159,28 +129,6 @@ public sealed class FeihuaWindow : Window
         chip.MouseLeftButtonDown += (_, e) => e.Handled = true;
         chip.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
         return chip;
-    }
-
-    private FrameworkElement CloseMark()
-    {
-        var mark = new TextBlock
-        {
-            Text = "×", FontSize = 18,
-            FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI"), Foreground = new SolidColorBrush(Cream),
-            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
-        };
-        var hit = new Border
-        {
-            Width = 28, Height = 28, Background = Brushes.Transparent,
-            Cursor = Cursors.Hand, HorizontalAlignment = HorizontalAlignment.Right,
-            VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 6, 6, 0), Child = mark,
-            ToolTip = I18n.T("info.close")
-        };
-        hit.MouseLeftButtonDown += (_, e) => { e.Handled = true; };
-        hit.MouseLeftButtonUp += (_, e) => { e.Handled = true; Close(); };
-        hit.MouseEnter += (_, _) => mark.Opacity = 0.55;
-        hit.MouseLeave += (_, _) => mark.Opacity = 1.0;
-        return hit;
     }
 
     private void Submit()

@@ -131,6 +131,15 @@ public sealed class GomokuWindow : Window
         _again.MouseLeftButtonUp += (_, e) => { e.Handled = true; Restart(); };
         panel.Children.Add(_again);
 
+        Frame(this, panel);
+        Closed += OnClosed;
+        ArmPlayerWait();
+    }
+
+    /// <summary>The walnut frame with its close mark, dragged by the frame and text, near the
+    /// top-left of the work area; the Feihua table wears it too.</summary>
+    internal static void Frame(Window win, FrameworkElement panel)
+    {
         var grid = new Grid();
         grid.Children.Add(new Border
         {
@@ -149,25 +158,23 @@ public sealed class GomokuWindow : Window
         };
         var host = new Grid();
         host.Children.Add(shell);
-        host.Children.Add(CloseMark());
-        Content = host;
-        SizeToContent = SizeToContent.WidthAndHeight;
-        MouseLeftButtonDown += (_, e) =>
+        host.Children.Add(CloseMark(win));
+        win.Content = host;
+        win.SizeToContent = SizeToContent.WidthAndHeight;
+        win.MouseLeftButtonDown += (_, e) =>
         {
             // Children that handled the press (board, buttons) are excluded. Dragging starts only
             // from the frame and text.
             if (e.Handled) return;
-            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
+            if (e.ButtonState == MouseButtonState.Pressed) win.DragMove();
         };
-        Closed += OnClosed;
         // Opens near the top-left of the work area, clear of the taskbar.
         var area = SystemParameters.WorkArea;
-        Left = area.Left + 24;
-        Top = area.Top + 48;
-        ArmPlayerWait();
+        win.Left = area.Left + 24;
+        win.Top = area.Top + 48;
     }
 
-    private FrameworkElement CloseMark()
+    private static FrameworkElement CloseMark(Window win)
     {
         var mark = new TextBlock
         {
@@ -184,7 +191,7 @@ public sealed class GomokuWindow : Window
         };
         // Same reason as the replay button: the press must not start a window drag.
         hit.MouseLeftButtonDown += (_, e) => { e.Handled = true; };
-        hit.MouseLeftButtonUp += (_, e) => { e.Handled = true; Close(); };
+        hit.MouseLeftButtonUp += (_, e) => { e.Handled = true; win.Close(); };
         hit.MouseEnter += (_, _) => mark.Opacity = 0.55;
         hit.MouseLeave += (_, _) => mark.Opacity = 1.0;
         return hit;
