@@ -406,6 +406,11 @@ public partial class App : Application
         try
         {
             var exe = Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName;
+            // The single-instance mutex is released before launching so the new process can claim it.
+            if (Current is App app)
+            {
+                try { app._singleInstanceMutex?.ReleaseMutex(); } catch { }
+            }
             if (!string.IsNullOrEmpty(exe))
                 Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
         }
