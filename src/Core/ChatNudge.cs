@@ -22,7 +22,7 @@ public static class ChatNudge
     public static Decision Decide(
         string? storedDate, int count, string? lastIso, DateTime now, bool blocked)
     {
-        var date = now.ToString("yyyy-MM-dd");
+        var date = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // A new day clears both count and last, so the cooldown never carries across midnight.
         if (!string.Equals(storedDate, date, StringComparison.Ordinal))
         {

@@ -105,7 +105,7 @@ public sealed record FortuneDay(
             _ => FortuneLevel.Careful,
         };
 
-        string key = date.ToString("yyyy-MM-dd");
+        string key = date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         // Seeding from the fingerprint and the date text keeps every pick stable for one chart and
         // day while differing across charts on the same day.
         ulong seed = StableHash(chart.Fingerprint + "|" + key);

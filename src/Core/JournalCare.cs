@@ -53,8 +53,8 @@ public static class JournalCarePlanner
         if (slot == CareSlot.Clock)
             return new CarePick(null, state);
 
-        string today = now.ToString("yyyy-MM-dd");
-        string yesterday = now.Date.AddDays(-1).ToString("yyyy-MM-dd");
+        string today = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        string yesterday = now.Date.AddDays(-1).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
         // A new calendar day resets the count and the no-twice-in-a-row flag, so yesterday's
         // spoken lines do not block today.
@@ -191,7 +191,7 @@ public static class JournalCareRuntime
         JournalCareStore.Gate.Wait();
         try
         {
-            bool touched = repo.Journal.TouchedOn(now.ToString("yyyy-MM-dd"));
+            bool touched = repo.Journal.TouchedOn(now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             var pick = JournalCarePlanner.Choose(
                 JournalCareStore.Read(repo.Settings), slot, now, roll, firstPeriodOfDay, touched);
             // Saved even when nothing is said, because the date rollover and LastWasCare reset

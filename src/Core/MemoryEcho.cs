@@ -26,7 +26,7 @@ public static class MemoryEcho
     /// <summary>纯逻辑核，roll 由调用方投以便测试。</summary>
     public static Decision Decide(string? storedDate, int count, string? lastHm, DateTime now, double roll)
     {
-        string today = now.ToString("yyyy-MM-dd");
+        string today = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         // On a new day the count and last time reset before any check, so yesterday's late echo
         // never blocks this morning.
         if (storedDate != today) { count = 0; lastHm = null; }

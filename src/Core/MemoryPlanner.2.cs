@@ -240,7 +240,7 @@ namespace ObviZo.Core
         /// Content is cut to 40 characters when written.
         /// </summary>
         private static string Clip(string t) => t.Length <= 40 ? t : t.Substring(0, 40);
-        private static string IsoDate(DateTime now) => now.ToString("yyyy-MM-dd");
+        private static string IsoDate(DateTime now) => now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
         private static string IsoDate(string iso)
             => string.IsNullOrWhiteSpace(iso) || iso.Length < 10 ? "" : iso.Substring(0, 10);
@@ -248,8 +248,8 @@ namespace ObviZo.Core
         private static string DateAddDays(string today, int days)
         {
             // Unparsable input is returned as is, so cutoffs then compare against that raw text.
-            if (!DateTime.TryParse(today, out var d)) return today;
-            return d.AddDays(days).ToString("yyyy-MM-dd");
+            if (!DateTime.TryParse(today, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) return today;
+            return d.AddDays(days).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // 聊天关键词 → 记忆标签
@@ -343,8 +343,8 @@ namespace ObviZo.Core
         private static string? Commit(Database.Repo repo, MemoryState s, MemoryDecision d, DateTime now)
         {
             if (d.Kind is MemorySpeakKind.None or MemorySpeakKind.DefaultWake) return null;
-            var today = now.ToString("yyyy-MM-dd");
-            var nowIso = now.ToString("yyyy-MM-ddTHH:mm:ss");
+            var today = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            var nowIso = now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             var next = MemoryPlanner.Mark(s, d, today, nowIso);
             // State is saved before formatting, so a memory used today is counted even if
             // rendering fails.

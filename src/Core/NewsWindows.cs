@@ -21,7 +21,7 @@ public static class NewsWindows
     /// <summary>
     /// Keys use local date, so each slot of each day has its own text, tries and read flags.
     /// </summary>
-    public static string DayKey(DateTime now) => now.ToString("yyyy-MM-dd");
+    public static string DayKey(DateTime now) => now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
     public static string TextKey(string day, int slot) => $"news_share:{day}:{slot}";
 

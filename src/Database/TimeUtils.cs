@@ -2,8 +2,8 @@ namespace ObviZo.Database;
 
 public static class TimeUtils
 {
-    public static string NowIso() => DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
-    public static string Today() => DateTime.Now.ToString("yyyy-MM-dd");
+    public static string NowIso() => DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+    public static string Today() => DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
     
     public static string GetTimePeriod() => GetTimePeriod(DateTime.Now);
 

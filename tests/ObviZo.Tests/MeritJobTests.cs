@@ -161,6 +161,21 @@ public class MeritJobTests
         using (var engine = new MeritEngine(t.Repo, "loli", startTimer: false))
             Assert.Equal(2, engine.ProcessDailyLogin());
         Assert.Equal(2, t.Repo.Characters.Get("loli")!.ConsecutiveDays);
+
+        // A user whose culture counts years in another calendar keeps the streak too.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            // The first of two more days reads the date stored above, the second one stored here.
+            foreach (var days in new[] { 3, 4 })
+            {
+                t.Db.Execute("UPDATE characters SET last_login_date = date(last_login_date, '-1 day') WHERE id = 'loli'");
+                using var engine = new MeritEngine(t.Repo, "loli", startTimer: false);
+                Assert.Equal(days, engine.ProcessDailyLogin());
+            }
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
