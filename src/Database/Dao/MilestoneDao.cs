@@ -54,7 +54,8 @@ SELECT last_insert_rowid();", new
     public List<Milestone> CheckAndUnlock(string characterId, double totalMerit)
     {
         // The pending list is read outside the transaction, so two concurrent calls for the same
-        // character can both see the same unreached milestones.
+        // character can both see the same unreached milestones; the update below re-checks
+        // is_reached, so only one of them grants each.
         var pending = _db.Connection.Query<Milestone>(@"
 SELECT id AS Id, character_id AS CharacterId, threshold AS Threshold,
        reward_text AS RewardText, reward_category AS RewardCategory,
@@ -72,11 +73,14 @@ WHERE character_id = @C AND is_reached = 0 AND threshold <= @T",
         {
             // All milestones unlocked by one call share the same reached and unlock timestamp.
             var now = TimeUtils.NowIso();
+            var unlocked = new List<Milestone>();
             foreach (var m in pending)
             {
-                _db.Connection.Execute(
-                    "UPDATE milestones SET is_reached = 1, reached_date = @D WHERE id = @Id",
+                var changed = _db.Connection.Execute(
+                    "UPDATE milestones SET is_reached = 1, reached_date = @D WHERE id = @Id AND is_reached = 0",
                     new { D = now, Id = m.Id }, transaction: tx);
+                if (changed == 0) continue;
+                unlocked.Add(m);
                 _db.Connection.Execute(@"
 INSERT INTO unlocked_quotes (quote_text, category, unlock_date, source_milestone_id)
 VALUES (@Text, @Cat, @Date, @MId)", new
@@ -88,7 +92,7 @@ VALUES (@Text, @Cat, @Date, @MId)", new
                 }, transaction: tx);
             }
             tx.Commit();
-            return pending;
+            return unlocked;
         }
         finally { tx.Dispose(); }
     }
