@@ -484,7 +484,7 @@ CREATE INDEX IF NOT EXISTS idx_interaction_char_time
     {
         if (_disposed) return;
         _disposed = true;
-        if (_conn.IsValueCreated)
+        if (_conn.Values.Count > 0)
         {
             foreach (var c in _conn.Values)
             {
