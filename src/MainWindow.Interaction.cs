@@ -200,7 +200,15 @@ namespace ObviZo
             if (_isDragging)
             {
                 // For example, a 20-unit flick over 10 ms gives 2000 units/s, above the 1500 throw
-                // threshold.
+                // threshold. A release more than 0.1 s after the last sample, with the cursor held
+                // still, is measured over that rest, so it does not throw at the earlier speed.
+                var upMouse = GetCursorLogical();
+                double upDt = (DateTime.Now - _lastDragTime).TotalSeconds;
+                if (upDt > 0.1)
+                {
+                    _throwVx = (upMouse.X - _lastMousePos.X) / upDt;
+                    _throwVy = (upMouse.Y - _lastMousePos.Y) / upDt;
+                }
                 double speed = Math.Sqrt(_throwVx * _throwVx + _throwVy * _throwVy);
 
                 if (KeepGomokuSit())
