@@ -107,12 +107,14 @@ namespace ObviZo.UI
             Canvas.SetLeft(body2, 84);
             Canvas.SetTop(body2, 201);
             // 内容过长时逐步缩小字号，最小 15
+            body2.Height = double.NaN;
             body2.Measure(new Size(598, double.PositiveInfinity));
             // The text is measured at the body width with unbounded height, so DesiredSize.Height
             // is the full wrapped height. Each pass drops one point, down to a floor of 15. Text
             // still too tall at 15 is laid out anyway inside the fixed 680 height.
             while (body2.DesiredSize.Height > 684 && body2.FontSize > 15)
             { body2.FontSize -= 1; body2.Measure(new Size(598, double.PositiveInfinity)); }
+            body2.Height = 680;
             canvas.Children.Add(body2);
 
             TextBlock from = new TextBlock { Text = I18n.T("travel.signer"), FontFamily = UiTheme.LetterBody(), FontSize = 22, Foreground = new SolidColorBrush(Ink) };
