@@ -119,6 +119,8 @@ public partial class OnboardingWindow : Window
         // male.
         _gender = I18n.IsSister(address) ? "female" : "male";
         UserProfile.Address = address;
+        _awaitingCustom = false;
+        CustomPanel.Visibility = Visibility.Collapsed;
         ChoicePanel.Visibility = Visibility.Collapsed;
         ChoicePanel.Children.Clear();
         DialogueText.Text = UserProfile.Personalize(choiceBeat.Dialogue);
@@ -148,6 +150,8 @@ public partial class OnboardingWindow : Window
             UserProfile.Address = typed;
             _awaitingCustom = false;
             CustomPanel.Visibility = Visibility.Collapsed;
+            ChoicePanel.Visibility = Visibility.Collapsed;
+            ChoicePanel.Children.Clear();
             // A typed address shows the same follow-up line as a picked one, and the index moves
             // to the first choice beat to match.
             var choiceBeat = _beats.FirstOrDefault(b => b.Type == "choice");
