@@ -4,8 +4,8 @@ using Dapper;
 using System.Collections.Generic;
 
 /// <summary>
-/// Entity canon, worldline 0.1 §實體常駐真相: 「他記得」是 DB 的紀錄。上限 200 條每實體
-/// (Q12) — 滿了丟最舊, 永不刪角色、不靠遺忘壓容量。
+/// 「他記得」是 DB 的紀錄。上限 200 條每實體
+/// — 滿了丟最舊, 永不刪角色、不靠遺忘壓容量。
 /// </summary>
 public class InteractionDao
 {

@@ -11,8 +11,8 @@ using System.Collections.Generic;
 public readonly record struct JournalSave(JournalEntry Entry, bool MarksFresh, bool Changed);
 
 /// <summary>
-/// 日誌 DAO。2026-11-16 起是「一頁」模型：一筆 = 一頁(page_no 序), 存檔是覆寫而非
-/// 另插一列。裁決: Demand/2026-11-16_日誌改一頁一檔案.md。
+/// 日誌 DAO。「一頁」模型：一筆 = 一頁(page_no 序), 存檔是覆寫而非
+/// 另插一列。
 /// </summary>
 public class JournalDao
 {
@@ -49,7 +49,7 @@ WHERE updated_at LIKE @Prefix AND TRIM(body) != ''",
             new { Prefix = day + "%" }) > 0;
 
     /// <summary>
-    /// 接一頁：頁號取當下最大號 + 1(經本連線的單寫者序列化, NUMBERING_FLOW §5)。
+    /// 接一頁：頁號取當下最大號 + 1(經本連線的單寫者序列化)。
     /// 它成為最新頁(頁號最大)。
     /// </summary>
     public JournalEntry AddPage(string day)
@@ -92,8 +92,7 @@ UPDATE journal_pages SET body = @Body, updated_at = @T WHERE id = @Id",
     }
 
     /// <summary>
-    /// 改一頁的標題 — 使用者明確決定(2026-11-16), 「反核心」是一座牆不是一道命令
-    /// (Demand/2026-11-16_日誌改一頁一檔案.md §3)。標題不參與 fold, 不碰 updated_at
+    /// 改一頁的標題。標題不參與 fold, 不碰 updated_at
     /// (無 fold 工作要排, 也不該像寫日記一樣充滿存檔印章)。沒變回 false。
     /// </summary>
     public bool SaveTitle(long id, string title)

@@ -6,7 +6,7 @@ using Dapper;
 
 namespace ObviZo.Database.Dao;
 
-/// <summary>Performs the merit write (&#167;5.5): insert event, update
+/// <summary>Performs the merit write: insert event, update
 /// character's cached total + rank, upsert today's daily_stats, bump
 /// global_stats.</summary>
 public class MeritDao
@@ -39,7 +39,7 @@ public class MeritDao
     /// and outbox lookups.</summary>
     private static readonly object WriteLock = new();
 
-    /// <summary>&#167;5.5 merit algorithm. All mutations are one transaction;
+    /// <summary>The merit algorithm. All mutations are one transaction;
     /// returns null when the character is unknown or nothing was gained.</summary>
     public MeritEventResult? AddEvent(string characterId, string eventType, double? amount = null)
     {
@@ -91,7 +91,7 @@ public class MeritDao
     /// <summary>
     /// Applies one merit_outbox flush batch: reads the batch's pending rows in
     /// rowid order, dead-letters rows whose character is unknown, applies the
-    /// &#167;5.5 algorithm once per (character, day, night, event type) run,
+    /// merit algorithm once per (character, day, night, event type) run,
     /// marks the rows applied and commits, all in one transaction. Returns
     /// <see cref="MeritBatchOutcome.Empty"/> (Handled=false) when the batch has
     /// no pending rows.
@@ -327,7 +327,7 @@ WHERE date = @D AND character_id = @C",
             new { D = date, C = characterId }, transaction: tx) ?? 0;
     }
 
-    /// <summary>One cap window's ledger write: the &#167;5.5 bonus chain off
+    /// <summary>One cap window's ledger write: the bonus chain off
     /// <paramref name="listedGain"/> (night doubling, streak multiplier),
     /// clamped to the day's remaining cap, then the event, character,
     /// daily_stats and global_stats writes inside <paramref name="tx"/>.
@@ -389,7 +389,7 @@ ON CONFLICT(date, character_id) DO UPDATE SET
   {field} = {field} + excluded.{field}";
         _db.Connection.Execute(upsert, new { D = date, C = ch.Id, M = gained, N = count }, transaction: tx);
 
-        // §5.5 global_stats update (totalMerit + lastActiveCharacter).
+        // global_stats update (totalMerit + lastActiveCharacter).
         _db.Connection.Execute(@"
 UPDATE global_stats SET
   total_merit = total_merit + @G,
@@ -411,7 +411,7 @@ WHERE id = 1", new { G = gained, C = ch.Id }, transaction: tx);
         _ => null,
     };
 
-    /// <summary>&#167;5.4 get_today_total: today's merit for the character,
+    /// <summary>Today's merit for the character,
     /// 0 when none.</summary>
     public double GetTodayTotal(string characterId)
     {
@@ -421,7 +421,7 @@ WHERE date = @D AND character_id = @C",
             new { D = TimeUtils.Today(), C = characterId }) ?? 0;
     }
 
-    /// <summary>&#167;5.4 get_today_count: one event-type counter, 0 when none.</summary>
+    /// <summary>One event-type counter, 0 when none.</summary>
     public int GetTodayCount(string characterId, string eventType)
     {
         var field = StatField(eventType);

@@ -3,7 +3,7 @@ using Dapper;
 
 namespace ObviZo.Database.Dao;
 
-/// <summary>Cumulative outcome of one merit_outbox flush batch (§5.5),
+/// <summary>Cumulative outcome of one merit_outbox flush batch,
 /// returned after that batch's transaction committed.</summary>
 public sealed class MeritBatchOutcome
 {

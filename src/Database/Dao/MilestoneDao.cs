@@ -5,7 +5,7 @@ using Dapper;
 
 namespace ObviZo.Database.Dao;
 
-/// <summary>&#167;5.6: milestone storage and unlocking per character.</summary>
+/// <summary>Milestone storage and unlocking per character.</summary>
 public class MilestoneDao
 {
     private readonly Database _db;
@@ -47,7 +47,7 @@ SELECT last_insert_rowid();", new
     }
 
     /// <summary>
-    /// &#167;5.6 CheckAndUnlock: every milestone with threshold <= total, unreached,
+    /// Every milestone with threshold <= total, unreached,
     /// for the character; marks reached and grants each an unlocked_quotes row.
     /// Returns the newly unlocked milestones.
     /// </summary>
