@@ -97,9 +97,9 @@ public sealed class BaziChart
         if (hourKnown)
         {
             // Example: 23 h gives 24/2 % 12 = 0, 13 h gives 7, and 0 h gives 0.
-            int b = ((birth.Hour + 1) / 2) % 12; // 23–0 点为子(0)，1–2 点为丑(1)……
+            int hBranch = ((birth.Hour + 1) / 2) % 12; // 23–0 点为子(0)，1–2 点为丑(1)……
             // 时上起遁：甲己日甲子、乙庚丙、丙辛戊、丁壬庚、戊癸壬（子时 = 日干 ×2）
-            hour = new BaziPillar(Ganzhi.Mod(dStem * 2 + b, 10), b);
+            hour = new BaziPillar(Ganzhi.Mod(dStem * 2 + hBranch, 10), hBranch);
         }
 
         return new BaziChart(birth, hourKnown, solarYear,
@@ -149,12 +149,12 @@ public sealed class BaziChart
             scores[(int)p.StemElement] += 1.0;
             // Identity check: a year or day pillar that happens to have the same value as the
             // month pillar is still not weighted by 1.5.
-            double zhiMain = ReferenceEquals(p, month) ? 1.5 : 1.0;
+            double monthFactor = ReferenceEquals(p, month) ? 1.5 : 1.0;
             var hidden = Ganzhi.Hidden(p.Branch);
             for (int k = 0; k < hidden.Count; k++)
             {
                 double strength = k == 0 ? 1.0 : k == 1 ? 0.35 : 0.2;
-                scores[(int)Ganzhi.StemElement(hidden[k])] += strength * zhiMain;
+                scores[(int)Ganzhi.StemElement(hidden[k])] += strength * monthFactor;
             }
         }
         return scores;

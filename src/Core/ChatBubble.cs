@@ -287,10 +287,10 @@ public static class ChatBubble
 
         var parts = ChatMarkup.SplitBlocks(text.Trim());
         var real = 0;
-        var one = false;
+        var isStage = false;
         foreach (var part in parts)
         {
-            // Gap blocks do not count. Any second real block ends the check at once, so `one` only
+            // Gap blocks do not count. Any second real block ends the check at once, so `isStage` only
             // ever reflects a single block.
             if (part.Item1 == ChatMarkup.BlockKind.Gap)
             {
@@ -298,14 +298,14 @@ public static class ChatBubble
             }
 
             real++;
-            one = part.Item1 == ChatMarkup.BlockKind.StageLine;
+            isStage = part.Item1 == ChatMarkup.BlockKind.StageLine;
             if (real > 1)
             {
                 return false;
             }
         }
 
-        return real == 1 && one;
+        return real == 1 && isStage;
     }
 
     // An action line is a stage line that does not name a source.

@@ -267,8 +267,8 @@ public static class DeskAiReact
             return "使用者" + verb + "一句和狐小滿有關的話：「" + bit + "」。這是在對小滿說話，不是正經待辦。"
                  + "請按內容用狐小滿口吻反應一兩句：誇獎就害羞開心，調侃就吐槽或假裝生氣，點名叫她就應一聲。";
         }
-        var verb2 = type == TaskDone ? "刚勾掉" : "刚写下";
-        return "用户" + verb2 + "一句和狐小满有关的话：「" + bit + "」。这是在对小满说话，不是正经待办。"
+        var verbHans = type == TaskDone ? "刚勾掉" : "刚写下";
+        return "用户" + verbHans + "一句和狐小满有关的话：「" + bit + "」。这是在对小满说话，不是正经待办。"
              + "请按内容用狐小满口吻反应一两句：夸奖就害羞开心，调侃就吐槽或假装生气，点名叫她就应一声。";
     }
 
@@ -304,7 +304,7 @@ public static class DeskAiReact
                 ? "使用者剛在本軟體裡" + doing + "，內容：「" + bit + "」。"
                 : "使用者剛在本軟體裡" + doing + "。";
         }
-        string doing2 = type switch
+        string doingHans = type switch
         {
             NoteCreated => "写了一张便签",
             NoteDeleted => "丢掉了一张便签",
@@ -313,8 +313,8 @@ public static class DeskAiReact
             _ => "在本软件里做了一件事"
         };
         return !string.IsNullOrEmpty(bit)
-            ? "用户刚在本软件里" + doing2 + "，内容：「" + bit + "」。"
-            : "用户刚在本软件里" + doing2 + "。";
+            ? "用户刚在本软件里" + doingHans + "，内容：「" + bit + "」。"
+            : "用户刚在本软件里" + doingHans + "。";
     }
 
     /// <summary>用户当前未完成的「今日」事项 + 便签正文 → 小满自然催进度的口吻提示。

@@ -24,25 +24,25 @@ namespace ObviZo.Core
             {
                 // The Simple score counts a joker as 2, a Two as 1 and a bomb as 3. For example,
                 // one joker and one Two give 3, which is enough to call.
-                int bj = jokers * 2 + twos + bombs * 3;
-                return bj >= 3;
+                int easyScore = jokers * 2 + twos + bombs * 3;
+                return easyScore >= 3;
             }
             // Hard: weighted score plus a bonus for having the Rocket.
-            int gj = jokers * 2 + twos + bombs * 3 + (hasRocket ? 4 : 0);
+            int hardScore = jokers * 2 + twos + bombs * 3 + (hasRocket ? 4 : 0);
             int estimate = EstimateTurns(view.Hand);
             // Hands that plan into fewer groups earn a bonus. A hand estimated at 8 turns adds 4,
             // so the score of 5 above reaches 9 and calls. At 12 or more turns the bonus is 0.
-            return gj + Math.Max(0, 12 - estimate) >= 6;
+            return hardScore + Math.Max(0, 12 - estimate) >= 6;
         }
 
         /// <summary>Choose cards to play.</summary>
         public static IReadOnlyList<DoudizhuCard> DecidePlay(DoudizhuAiView view)
         {
             IReadOnlyList<DoudizhuCard> hand = view.Hand;
-            DoudizhuCombo valid = DoudizhuRules.Parse(hand);
+            DoudizhuCombo wholeHand = DoudizhuRules.Parse(hand);
             // When the whole hand is one valid combo that may be played now, it goes out in a
             // single move ahead of any planning.
-            if (valid.IsValid && (view.FreeLead || DoudizhuRules.CanBeat(valid, view.LastCombo)))
+            if (wholeHand.IsValid && (view.FreeLead || DoudizhuRules.CanBeat(wholeHand, view.LastCombo)))
             {
                 return hand.ToList();
             }
@@ -212,10 +212,10 @@ namespace ObviZo.Core
         {
             // Plan with straights before pair chains, then the other way round;
             // keep the shorter plan.
-            List<List<DoudizhuCard>> plan = Plan(hand, straightsFirst: true);
-            List<List<DoudizhuCard>> plan2 = Plan(hand, straightsFirst: false);
+            List<List<DoudizhuCard>> straightsFirstPlan = Plan(hand, straightsFirst: true);
+            List<List<DoudizhuCard>> pairChainsFirstPlan = Plan(hand, straightsFirst: false);
             // Ties keep the straights-first plan.
-            return plan.Count <= plan2.Count ? plan : plan2;
+            return straightsFirstPlan.Count <= pairChainsFirstPlan.Count ? straightsFirstPlan : pairChainsFirstPlan;
         }
 
         static List<List<DoudizhuCard>> Plan(IReadOnlyList<DoudizhuCard> hand, bool straightsFirst)

@@ -307,36 +307,36 @@ public static class DoudizhuTalk
     public static string SystemExtra(string locale, string address)
     {
         var tag = I18n.Normalize(locale);
-        var address1 = string.IsNullOrWhiteSpace(address)
+        var resolvedAddress = string.IsNullOrWhiteSpace(address)
             ? (tag == "en" ? "you" : "你")
             : address;
         if (tag == "en")
         {
             // Keeps this prompt in step with the Chinese versions below so the limits stay the
             // same in every locale.
-            return CharacterPersonas.SamePerson(tag, address1)
+            return CharacterPersonas.SamePerson(tag, resolvedAddress)
                    + "\n\nYou are Xiaoman, an adult fox immortal of the Qingqiu clan, playing three-player doudizhu with the user and a declared computer seat called the puppet. You are a player, not a referee or teacher.\n"
                    + "Speak as Xiaoman in one or two short lines. No parentheses or stage directions. A kaomoji may sit inside a sentence.\n"
                    + "You want to win. You may gloat, fake-pout, or be a sore loser, but never reverse the stated factions or result. Never claim to see hidden cards, change cards, or know a card that was not public. Do not teach strategy and do not invent a play. Never say you are an AI. No romance.\n"
                    + "Talk only about the public event in the user message. Do not bring up daily life, schedules, secrets, or anything away from the table.\n"
-                   + $"Call the user only: {address1}.";
+                   + $"Call the user only: {resolvedAddress}.";
         }
         if (tag == "zh-Hant")
         {
-            return CharacterPersonas.SamePerson(tag, address1)
+            return CharacterPersonas.SamePerson(tag, resolvedAddress)
                    + "\n\n你是狐小滿，正在和使用者、公開的電腦座位靈傀玩三人鬥地主。你是玩家，不是裁判或老師。\n"
                    + "自稱小滿，一到兩句短話。不要括號，不要動作。顏文字可以寫進句子裡。\n"
                    + "想贏，可以得意、裝可憐或不服，但不能把訊息裡的陣營和勝負說反。絕不能聲稱看到暗牌、改牌或知道未公開的牌。不要教打法，不要編造一手出牌。不要說自己是 AI。不要談戀愛。\n"
                    + "只說使用者訊息裡的那件公開牌局事件，不要扯生活、日程、秘密或牌桌以外的事。\n"
-                   + $"稱呼使用者只用「{address1}」。";
+                   + $"稱呼使用者只用「{resolvedAddress}」。";
         }
         // Only the Simplified prompt adds the line asking for varied wording.
-        return CharacterPersonas.SamePerson(tag, address1)
+        return CharacterPersonas.SamePerson(tag, resolvedAddress)
                + "\n\n你是狐小满，正在和用户、公开的电脑座位灵傀玩三人斗地主。你是玩家，不是裁判或老师。\n"
                + "自称小满，一到两句短话。不要括号，不要动作。颜文字可以写进句子里。\n"
                + "想赢，可以得意、装可怜或不服，但不能把消息里的阵营和胜负说反。绝不能声称看到暗牌、改牌或知道未公开的牌。不要教打法，不要编造一手出牌。不要说自己是 AI。不要谈恋爱。\n"
                + "只说用户消息里的那件公开牌局事件，不要扯生活、日程、秘密或牌桌以外的事。每次换一种说法，不要像写死的台词。\n"
-               + $"称呼用户只用「{address1}」。";
+               + $"称呼用户只用「{resolvedAddress}」。";
     }
 
     /// <summary>

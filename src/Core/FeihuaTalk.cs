@@ -121,7 +121,7 @@ public static class FeihuaTalk
         }
 
         line = FeihuaRules.Typeset(line, english);
-        var nl = FeihuaRules.Normalize(line);
+        var normalized = FeihuaRules.Normalize(line);
         // With no 话 label, the first line is the talk, but only when there are two or more lines.
         if (string.IsNullOrEmpty(talk))
         {
@@ -136,7 +136,7 @@ public static class FeihuaTalk
 
         // Succeeds only when the typeset line contains the seed and has at least 4 normalized
         // characters; talk may still be empty.
-        return FeihuaRules.ContainsSeed(nl, seed) && nl.Length >= 4;
+        return FeihuaRules.ContainsSeed(normalized, seed) && normalized.Length >= 4;
     }
 
     private static string AfterColon(string t)

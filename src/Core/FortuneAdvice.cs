@@ -93,9 +93,9 @@ public sealed record FortuneAdvice(
             Add(favorFlowers, FlowersFor(chart.DayMaster), take: 1);
         }
 
-        // Quadrant holds the peach-blossom branch index itself. Ganzhi.Direction receives a branch
+        // Branch holds the peach-blossom branch index itself. Ganzhi.Direction receives a branch
         // index both here and inside PeachBlossomDirection.
-        var peachAngle = PeachBlossomDirection(chart);
+        var peachBlossom = PeachBlossomDirection(chart);
         // This uses the same branch rule as the direction, so the flag and the people point always
         // refer to the same branch.
         var peopleActive = IsPeopleLuckActive(chart, day);
@@ -106,7 +106,7 @@ public sealed record FortuneAdvice(
             Enumerable.ToList(Enumerable.Take(favorColors, 4)),
             Enumerable.ToList(Enumerable.Take(favorFlowers, 2)),
             day.WealthDirection,
-            Ganzhi.Direction(peachAngle.Quadrant),
+            Ganzhi.Direction(peachBlossom.Branch),
             peopleActive,
             day.Watch,
             day.Line,
@@ -146,7 +146,7 @@ public sealed record FortuneAdvice(
     }
 
     /// <summary>The 桃花 (peach-blossom) branch for the user's year branch and its direction.</summary>
-    public static (int Quadrant, string Direction) PeachBlossomDirection(BaziChart chart)
+    public static (int Branch, string Direction) PeachBlossomDirection(BaziChart chart)
     {
         // Only the year branch matters here. The day master and the other pillars play no part in
         // the people point.

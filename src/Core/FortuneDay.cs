@@ -111,12 +111,12 @@ public sealed record FortuneDay(
         ulong seed = StableHash(chart.Fingerprint + "|" + key);
 
         int monthGateBranch = SolarTerms.MonthGateBranch(SolarTerms.MonthGateAt(date).Item1);
-        // This reuses the same seed bits as YiA, so grumble equals YiA.
-        int grumble = Slice(seed, 48, 3);
-        int duty = Slice(seed, 56, 3);
+        // yiA reuses the same seed bits as YiA, so it equals YiA.
+        int yiA = Slice(seed, 48, 3);
+        int jiA = Slice(seed, 56, 3);
 
         // Each pick reads its own byte of the seed so the picks vary independently; YiA and JiA
-        // share bytes 48 and 56 with grumble and duty, and those bytes end at bit 63.
+        // share bytes 48 and 56 with yiA and jiA, and those bytes end at bit 63.
         return new FortuneDay(
             Date: key,
             DayPillar: today,
@@ -133,9 +133,9 @@ public sealed record FortuneDay(
             GodLineIndex: Slice(seed, 40, GodLinePool),
             JianChuIndex: JianChu.Of(today.Branch, monthGateBranch),
             YiA: Slice(seed, 48, AlmanacPool),
-            YiB: (grumble + 1 + Slice(seed, 52, 2)) % AlmanacPool,
+            YiB: (yiA + 1 + Slice(seed, 52, 2)) % AlmanacPool,
             JiA: Slice(seed, 56, AlmanacPool),
-            JiB: (duty + 1 + Slice(seed, 60, 2)) % AlmanacPool);
+            JiB: (jiA + 1 + Slice(seed, 60, 2)) % AlmanacPool);
     }
 
     /// <summary>

@@ -29,14 +29,14 @@ public static class FortuneText
         // Each branch spans two hours starting on odd hours, so hour+1 halved gives it: 23 and 0
         // both give branch 0, 2 gives 1, 22 gives 11.
         int branch = ((hour + 1) / 2) % 12;
-        string animal = Romanised ? Ganzhi.BranchPinyin[branch] : Ganzhi.BranchNames[branch];
+        string branchName = Romanised ? Ganzhi.BranchPinyin[branch] : Ganzhi.BranchNames[branch];
         // 23 and 0 are the two halves of the first branch split at midnight; every other choice h
         // covers h-1 to h+1, e.g. 4 covers 03:00 to 05:00.
         int start = hour == 23 ? 23 : hour == 0 ? 0 : hour - 1;
         int end = hour == 23 ? 24 : hour == 0 ? 1 : start + 2;
 
         return I18n.T("fortune.hour_option",
-            ("name", animal),
+            ("name", branchName),
             ("from", $"{start:00}:00"),
             ("to", end == 24 ? "24:00" : $"{end:00}:00"));
     }

@@ -12,7 +12,7 @@ namespace ObviZo.Core
 
             // Starts below any real score so the first empty point always becomes the best.
             var best = int.MinValue;
-            var all = new List<(int x, int y)>();
+            var bestPoints = new List<(int x, int y)>();
             var center = GomokuBoard.Size / 2;
             for (var y = 0; y < GomokuBoard.Size; y++)
                 for (var x = 0; x < GomokuBoard.Size; x++)
@@ -28,19 +28,19 @@ namespace ObviZo.Core
                     if (score > best)
                     {
                         best = score;
-                        all.Clear();
-                        all.Add((x, y));
+                        bestPoints.Clear();
+                        bestPoints.Add((x, y));
                     }
                     else if (score == best)
                     {
-                        all.Add((x, y));
+                        bestPoints.Add((x, y));
                     }
                 }
 
-            if (all.Count == 0) return null;
+            if (bestPoints.Count == 0) return null;
             // Picks uniformly among the tied best points, so equal positions vary from game to
             // game.
-            return all[rng.Next(all.Count)];
+            return bestPoints[rng.Next(bestPoints.Count)];
         }
 
         // Raw strength of one point to the fox: a five of her own, a five of

@@ -102,7 +102,7 @@ namespace ObviZo.Core
         // directly next to the stone on either side.
         static Axis Read(GomokuBoard board, int x, int y, GomokuSide who, Arm arm)
         {
-            var o = who == GomokuSide.Fox ? GomokuSide.Player : GomokuSide.Fox;
+            var other = who == GomokuSide.Fox ? GomokuSide.Player : GomokuSide.Fox;
             var a = Count(board, x, y, -arm.Dx, -arm.Dy, who);
             var b = Count(board, x, y, arm.Dx, arm.Dy, who);
             var opens = (Open(board, x, y, -arm.Dx, -arm.Dy, a) ? 1 : 0)
@@ -110,8 +110,8 @@ namespace ObviZo.Core
             // The other colour's run is read only where the own run is zero on that side, so it
             // must touch the new stone directly.
             return new(arm.Name, 1 + a + b, opens,
-                OppMinus: a == 0 ? Count(board, x, y, -arm.Dx, -arm.Dy, o) : 0,
-                OppPlus: b == 0 ? Count(board, x, y, arm.Dx, arm.Dy, o) : 0);
+                OppMinus: a == 0 ? Count(board, x, y, -arm.Dx, -arm.Dy, other) : 0,
+                OppPlus: b == 0 ? Count(board, x, y, arm.Dx, arm.Dy, other) : 0);
         }
 
         static bool Open(GomokuBoard board, int x, int y, int dx, int dy, int ownSteps)

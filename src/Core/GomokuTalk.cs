@@ -21,7 +21,7 @@ public static class GomokuTalk
         if (board.Winner == GomokuSide.Fox) return GomokuBeat.FoxWin;
         if (board.Winner == GomokuSide.Player) return GomokuBeat.PlayerWin;
 
-        int me = GomokuAi.LineLen(board, x, y, who);
+        int ownRun = GomokuAi.LineLen(board, x, y, who);
         if (who == GomokuSide.Fox)
         {
             // A run of 5 or more through this square means the player would have won here.
@@ -30,23 +30,23 @@ public static class GomokuTalk
                 return GomokuBeat.FoxBlockedWin;
             // The fox's own four comes before a blocked four, so a stone that does both is
             // reported as the threat, not the block.
-            if (me >= 4)
+            if (ownRun >= 4)
                 return GomokuBeat.FoxFour;
             if (opponentRunBefore == 4) return GomokuBeat.FoxBlockedFour;
             // The open-three check runs before the plain length-3 check. A three with both ends
             // open is reported as the stronger FoxOpenThree, and FoxThree is left for the other
             // threes.
             if (GomokuAi.HasOpenThree(board, x, y, who)) return GomokuBeat.FoxOpenThree;
-            if (me == 3) return GomokuBeat.FoxThree;
+            if (ownRun == 3) return GomokuBeat.FoxThree;
             if (opponentRunBefore == 3) return GomokuBeat.FoxBlockedThree;
         }
         else
         {
             // The player branch has no blocked beats, so a player stone that only blocks the fox
             // falls through to Quiet or Early.
-            if (me >= 4) return GomokuBeat.PlayerFour;
+            if (ownRun >= 4) return GomokuBeat.PlayerFour;
             if (GomokuAi.HasOpenThree(board, x, y, who)) return GomokuBeat.PlayerOpenThree;
-            if (me == 3) return GomokuBeat.PlayerThree;
+            if (ownRun == 3) return GomokuBeat.PlayerThree;
         }
 
         // Up to 6 stones counts as the opening. Past that, a move with no run or block is Quiet.
@@ -218,7 +218,7 @@ public static class GomokuTalk
         var lang = I18n.Normalize(locale ?? I18n.Language);
         // Hurry fires while the player is thinking, so no stone was "just placed". It overrides
         // who.
-        var who2 = beat == GomokuBeat.Hurry
+        var movePhrase = beat == GomokuBeat.Hurry
             ? (lang == "en" ? "Their turn; they have thought a long time and still have not placed"
                 : lang == "zh-Hant" ? "輪到對方，他想了很久還沒落子"
                 : "轮到对方，他想了很久还没落子")
@@ -228,18 +228,18 @@ public static class GomokuTalk
         return lang switch
         {
             "en" =>
-                $"{who2}. {stones} stones down. The only board fact now: {BeatHint(beat, lang)}. " +
+                $"{movePhrase}. {stones} stones down. The only board fact now: {BeatHint(beat, lang)}. " +
                 "Talk only about that. You may gloat, stay sore, or pretend to be angry, but do not reverse the board fact or invent another one. No daily life, schedules, secrets, or anything off the board. You want to win. If you are losing, stay sore. Do not praise their play. No coordinates, no teaching, never say you are an AI. " +
                 "Do not say four, live three, or other jargon. Say one more and you win, almost a row, blocked. " +
                 "Banned: nice move, amazing, good luck, watch out, this move is interesting. " +
                 "Two or three short lines, one sentence each. No parentheses, no stage directions. A kaomoji may sit inside a sentence. Speak as Xiaoman.",
             "zh-Hant" =>
-                $"{who2}。已下 {stones} 手。此刻棋盤上只有這件事：{BeatHint(beat, lang)}。" +
+                $"{movePhrase}。已下 {stones} 手。此刻棋盤上只有這件事：{BeatHint(beat, lang)}。" +
                 "只許說這件事。可以得意、不服、假裝生氣，但棋面上的事實不能說反，也不能改成另一件事。不要聊生活、日程、秘密、別人的事。不要提棋以外的任何事。想贏。真要輸了就不服，不誇對方下得好。不要報格子座標，不要教棋，不要說自己是 AI。" +
                 "不要說「四」「活三」「衝四」「五」這種術語。說差一顆、快連上、擋住了、連成一排。" +
                 "不要說好棋、厲害、加油、注意、這一步很有意思。兩到三句短句，每句單獨一行。不要括號，不要動作。顏文字可以寫進句子裡。自稱小滿。",
             _ =>
-                $"{who2}。已下 {stones} 手。此刻棋盘上只有这件事：{BeatHint(beat, lang)}。" +
+                $"{movePhrase}。已下 {stones} 手。此刻棋盘上只有这件事：{BeatHint(beat, lang)}。" +
                 "只许说这件事。可以得意、不服、假装生气，但棋面上的事实不能说反，也不能改成另一件事。不要聊生活、日程、秘密、别人的事。不要提棋以外的任何事。想赢。真要输了就不服，不夸对方下得好。不要报格子坐标，不要教棋，不要说自己是 AI。" +
                 "不要说「四」「活三」「冲四」「五」这种术语。说差一颗、快连上、挡住了、连成一排。" +
                 "不要说好棋、厉害、加油、注意、这一步很有意思。两到三句短句，每句单独一行。不要括号，不要动作。颜文字可以写进句子里。自称小满。",

@@ -138,11 +138,11 @@ public static class HideSeekPlanner
 		}
 
 		// No playable depth had spots, so fall back to any spot deep enough to count as hidden.
-		var anyDepth  = spots.Where(s => s.Depth >= MinDepth).ToList();
-		if (anyDepth.Count  > 0) return anyDepth;
+		var deepEnough  = spots.Where(s => s.Depth >= MinDepth).ToList();
+		if (deepEnough.Count  > 0) return deepEnough;
 
-		var playable = spots.Where(s => s.Depth >= 1).ToList();
-		if (playable.Count > 0) return playable;
+		var belowRoot = spots.Where(s => s.Depth >= 1).ToList();
+		if (belowRoot.Count > 0) return belowRoot;
 
 		// Last resort: even root-level spots, so a non-empty input always yields a pool.
 		return spots.ToList();

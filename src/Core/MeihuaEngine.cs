@@ -68,12 +68,12 @@ public static class MeihuaEngine
         int shiChen = ShiChen0Based(now);
         // First number sets the upper trigram, second the lower, matching Compose's parameter
         // order.
-        int s1 = Ganzhi.Mod(n1, 8);
-        int s2 = Ganzhi.Mod(n2, 8);
+        int upper = Ganzhi.Mod(n1, 8);
+        int lower = Ganzhi.Mod(n2, 8);
         // The moving line adds the 1-based 时辰, so the same pair in another 时辰 can move a different
         // line; as above, a remainder of 0 by 6 means line 6.
-        int d6 = Ganzhi.Mod(n1 + n2 + (shiChen + 1) - 1, 6) + 1;
-        return Compose(now, nianZhi, month, day, shiChen, s1, s2, d6, "numbers");
+        int dong = Ganzhi.Mod(n1 + n2 + (shiChen + 1) - 1, 6) + 1;
+        return Compose(now, nianZhi, month, day, shiChen, upper, lower, dong, "numbers");
     }
 
 

@@ -35,16 +35,16 @@ public sealed class MeihuaSession
     {
         // Both counts must lie in 1–99 to cast by numbers; otherwise the cast is by time, and any
         // stray number is ignored.
-        bool secs = Number1 is >= 1 and <= 99 && Number2 is >= 1 and <= 99;
+        bool byNumbers = Number1 is >= 1 and <= 99 && Number2 is >= 1 and <= 99;
         string q = (Question ?? "").Trim();
         // The key includes the date and the double-hour, so repeated clicks within one double-hour
         // with the same input return the same cast.
         string key = string.Join('|', now.Date.ToString("yyyy-MM-dd"), MeihuaEngine.ShiChen0Based(now),
-                                 secs ? "numbers" : "time", secs ? "" : q,
-                                 secs ? Number1.ToString() : "", secs ? Number2.ToString() : "");
+                                 byNumbers ? "numbers" : "time", byNumbers ? "" : q,
+                                 byNumbers ? Number1.ToString() : "", byNumbers ? Number2.ToString() : "");
         // Only one entry is cached, so changing the input and then changing it back casts again.
         if (_cache != null && _cacheKey == key) return _cache;
-        _cache = secs ? MeihuaEngine.DivinateByNumbers(now, Number1!.Value, Number2!.Value)
+        _cache = byNumbers ? MeihuaEngine.DivinateByNumbers(now, Number1!.Value, Number2!.Value)
                       : MeihuaEngine.Divinate(now, q.Length == 0 ? null : q);
         _cacheKey = key;
         return _cache;

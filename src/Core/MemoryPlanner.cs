@@ -114,7 +114,7 @@ namespace ObviZo.Core
         {
             // Only one recall per day. Mark sets LastRecallDate after it is spoken.
             if (s.LastRecallDate == today) return null;
-            var minAge = DateAddDays(today, -TtlDays);
+            var cutoff = DateAddDays(today, -TtlDays);
             MemoryPoint? best = null; int bestRank = int.MaxValue;
             foreach (var p in s.Points)
             {
@@ -122,7 +122,7 @@ namespace ObviZo.Core
                 // This ordinal comparison only works because both values are ISO text. A full
                 // timestamp on the cutoff day sorts after the bare cutoff date, so that point is
                 // still kept.
-                if (string.CompareOrdinal(p.CreatedAt, minAge) < 0) continue;
+                if (string.CompareOrdinal(p.CreatedAt, cutoff) < 0) continue;
                 // 提过一次的，2 天内不再抽
                 if (p.MentionCount == 1)
                 {

@@ -297,7 +297,7 @@ public class MeritEngine : IDisposable
         }
 
         var drop = new HashSet<string>();
-        var retained = file.Torn == 0;
+        var allImported = file.Torn == 0;
         foreach (var intake in file.Valid)
         {
             try
@@ -310,7 +310,7 @@ public class MeritEngine : IDisposable
             }
             catch (Exception ex)
             {
-                retained = false;
+                allImported = false;
                 Console.Error.WriteLine($"[MeritEngine] intake kept {intake.Id}: {ex.Message}");
             }
         }
@@ -321,10 +321,10 @@ public class MeritEngine : IDisposable
         }
         catch (Exception ex)
         {
-            retained = false;
+            allImported = false;
             Console.Error.WriteLine("[MeritEngine] intake compact kept the log: " + ex.Message);
         }
-        return retained;
+        return allImported;
     }
 
     internal int FlushGateEntries => Volatile.Read(ref _flushGateEntries);
@@ -448,8 +448,8 @@ public class MeritEngine : IDisposable
             var ch = _repo.Characters.Get(active);
             if (ch == null) return new List<StoryNode>();
 
-            var cal = _repo.GlobalStats.Get();
-            var calendarDays = TimeUtils.CalendarDaysTogether(cal.InstallDate, DateTime.Now);
+            var stats = _repo.GlobalStats.Get();
+            var calendarDays = TimeUtils.CalendarDaysTogether(stats.InstallDate, DateTime.Now);
             var unlocked = allDue
                 ? _repo.Stories.UnlockAllDue(active, calendarDays, ch.AffinityLevel)
                 : _repo.Stories.CheckAndUnlock(active, calendarDays, ch.AffinityLevel);

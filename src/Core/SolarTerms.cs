@@ -41,8 +41,8 @@ public static class SolarTerms
         double target = TargetLongitude(index);
         // Each term's month is guessed as index/2+2, so 立春 (0) probes February, 小寒 (22) probes
         // January and 大寒 (23) also falls back to January.
-        int dayOfYear = index < 22 ? index / 2 + 2 : 1;
-        var probe = new DateTime(year, dayOfYear, 1);
+        int probeMonth = index < 22 ? index / 2 + 2 : 1;
+        var probe = new DateTime(year, probeMonth, 1);
         // The bisection bracket is [day 1, day 28) of the probe month; the term is assumed to fall
         // inside it.
         DateTime hi = probe.AddDays(27);

@@ -126,7 +126,7 @@ public static class TravelLetterAi
     static string SystemExtra(string locale, string dest, bool search)
     {
         // Falls back to "路上" for an unknown destination, like the two name helpers.
-        var dn = dest switch { TravelPlanner.DestQingqiu => "青丘，写族里的事", TravelPlanner.DestReddust => "红尘，写人间街头", TravelPlanner.DestHeaven => "天庭，写云上的事", _ => "路上" };
+        var destLine = dest switch { TravelPlanner.DestQingqiu => "青丘，写族里的事", TravelPlanner.DestReddust => "红尘，写人间街头", TravelPlanner.DestHeaven => "天庭，写云上的事", _ => "路上" };
         if (I18n.Normalize(locale) == "en")
             return $"You are Xiaoman, writing one letter home from {DestNameEn(dest)}.\n" +
                    "Be warm, miss them, and end with one thing she wants to say.\n" +
@@ -135,10 +135,10 @@ public static class TravelLetterAi
                        : "Do not invent today's news.") +
                    "\nStart with \"Dear \" and the vocative, then a comma. Two to four paragraphs separated by a blank line. The last paragraph contains the word Xiaoman. 300 to 600 characters.";
         if (I18n.Normalize(locale) == "zh-Hant")
-            return "你是狐小滿，正在給使用者寫一封遠方的信。這趟在" + dn + "。\n口吻溫柔，惦記對方，末尾一句想對對方說的話。\n" +
+            return "你是狐小滿，正在給使用者寫一封遠方的信。這趟在" + destLine + "。\n口吻溫柔，惦記對方，末尾一句想對對方說的話。\n" +
                    (search ? "若有今日人間熱點，自然地當作「聽說人間…」寫進去一兩條。沒有就不要編新聞。" : "不要編今日新聞。") +
                    "以「{称呼}！」開頭。正文 2 到 4 段，段落之間空一行。末段含「小滿想說」或「小滿覺得」。300 到 600 字。";
-        return "你是狐小满，正在给用户写一封远方的信。这趟在" + dn + "。\n口吻温柔，惦记对方，末尾一句想对对方说的话。\n" +
+        return "你是狐小满，正在给用户写一封远方的信。这趟在" + destLine + "。\n口吻温柔，惦记对方，末尾一句想对对方说的话。\n" +
                (search ? "若有今日人间热点，自然地当作「听说人间…」写进去一两条。没有就不要编新闻。" : "不要编今日新闻。") +
                "以「{称呼}！」开头。正文 2 到 4 段，段落之间空一行。末段含「小满想说」或「小满觉得」。300 到 600 字。";
     }

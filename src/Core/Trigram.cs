@@ -29,10 +29,10 @@ public readonly struct Trigram
     /// <summary>☷☰☱☲☳☴☵☶ 卦符，先天序。</summary>
     private static readonly char[] _glyphs = ['☷', '☰', '☱', '☲', '☳', '☴', '☵', '☶'];
 
-    public string Lines => _ascii[Index];
+    public string Lines => _lineArt[Index];
 
     /// <summary>三爻图，上爻在前。</summary>
-    private static readonly string[] _ascii =
+    private static readonly string[] _lineArt =
     [
         "━ ━\n━ ━\n━ ━",   // 坤 ☷
         "━━━\n━━━\n━━━",   // 乾 ☰

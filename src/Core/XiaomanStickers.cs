@@ -160,7 +160,7 @@ public static class XiaomanStickers
         // Callers may pass a fixed time so that cooldown checks are repeatable.
         var clock = now ?? DateTime.UtcNow;
         var global = recent is null;
-        var cooldown = recent ?? LastUsed;
+        var usedAt = recent ?? LastUsed;
         var kept = new List<string>();
         var shownThisTurn = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // LastUsed is shared static state, so every read and write of it happens under Gate.
@@ -178,8 +178,8 @@ public static class XiaomanStickers
                 if (!shownThisTurn.Add(id)) continue;
                 // A skipped sticker keeps its old time. If it was shown at 10:00, it is dropped at
                 // 10:03 and accepted again at 10:04.
-                if (cooldown.TryGetValue(id, out var last) && clock - last < Cooldown) continue;
-                cooldown[id] = clock;
+                if (usedAt.TryGetValue(id, out var last) && clock - last < Cooldown) continue;
+                usedAt[id] = clock;
                 kept.Add("[STICKER:" + id + "]");
             }
             // An entry older than one hour exceeds the 4-minute cooldown and can no longer block
@@ -187,8 +187,8 @@ public static class XiaomanStickers
             if (global)
             {
                 var cutoff = clock - TimeSpan.FromHours(1);
-                foreach (var stale in cooldown.Where(kv => kv.Value < cutoff).Select(kv => kv.Key).ToList())
-                    cooldown.Remove(stale);
+                foreach (var stale in usedAt.Where(kv => kv.Value < cutoff).Select(kv => kv.Key).ToList())
+                    usedAt.Remove(stale);
             }
         }
         return kept;
