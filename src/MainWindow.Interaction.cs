@@ -32,8 +32,8 @@ namespace ObviZo
             // Converts physical pixels to device-independent units. For example, at 150% scaling
             // M11 is 1.5, so pixel 1500 becomes 1000. Before the window has a presentation source,
             // the scale defaults to 1.
-            double dpi = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
-            return new Point(p.X / dpi, p.Y / dpi);
+            double dpiScale = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
+            return new Point(p.X / dpiScale, p.Y / dpiScale);
         }
 
         /// <summary>Walk up from src — a press on a bang dot must not also

@@ -233,9 +233,9 @@ namespace ObviZo
             debugMenu.Items.Add(clearDailyCap);
 
             // Force the travel offer ❗ for testing
-            var forceQingqiu = new MenuItem { Header = "强制出现游历 ❗" };
-            forceQingqiu.Click += (_, _) => DebugForceTravelOffer();
-            debugMenu.Items.Add(forceQingqiu);
+            var forceTravelOffer = new MenuItem { Header = "强制出现游历 ❗" };
+            forceTravelOffer.Click += (_, _) => DebugForceTravelOffer();
+            debugMenu.Items.Add(forceTravelOffer);
 
             var forceLetters = new MenuItem { Header = "强制收信" };
             forceLetters.Items.Add(LetterDebugItem("青丘探亲", "qingqiu"));

@@ -310,8 +310,8 @@ namespace ObviZo
             {
                 // Quote data wins. The hardcoded pool is used only for keys with no mapped line
                 // type or no line available.
-                var lines = App.CharacterManager!.GetDialogue(lineType);
-                if (lines != null) { ShowFloatingText(lines, isQuote: true); return; }
+                var mappedLine = App.CharacterManager!.GetDialogue(lineType);
+                if (mappedLine != null) { ShowFloatingText(mappedLine, isQuote: true); return; }
             }
             // Hardcoded fallback per character
             if (!I18n.IsSimplified(I18n.Language)) return; // hardcoded per-character fallback lines are Simplified-only by design — English gets silence, never Chinese.

@@ -394,7 +394,7 @@ CREATE INDEX IF NOT EXISTS idx_interaction_char_time
         // Comment lines are dropped before splitting on ';', so a semicolon inside a comment
         // cannot cut a statement in two. Statements themselves must not contain ';' inside string
         // literals.
-        var stmts = string.Join('\n',
+        var script = string.Join('\n',
             """
             -- Add affinity columns to characters (ignore if already exist)
             ALTER TABLE characters ADD COLUMN affinity_level INTEGER NOT NULL DEFAULT 1;
@@ -413,9 +413,9 @@ CREATE INDEX IF NOT EXISTS idx_interaction_char_time
             """.Split('\n').Where(line => !line.TrimStart().StartsWith("--")));
 
         // Split by ';' after stripping SQL comments
-        var lines = stmts.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var statements = script.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // Order matters: idx_dialogue_source needs the source_id column added just before it.
-        foreach (var stmt in lines)
+        foreach (var stmt in statements)
         {
             if (string.IsNullOrWhiteSpace(stmt)) continue;
             // Every error is swallowed, not only duplicate columns, so a statement that fails for

@@ -92,11 +92,11 @@ public static class ChatNudgeHost
 
             // A fresh controller is used for the request; the first one only checked
             // configuration.
-            var creator = new ChatController(repo, characterId);
-            var out_ = await creator.NudgeAsync(cue).ConfigureAwait(false);
+            var nudgeController = new ChatController(repo, characterId);
+            var nudgeResult = await nudgeController.NudgeAsync(cue).ConfigureAwait(false);
             // A null result or a reply with no bubbles shows nothing, but the budget is already
             // spent.
-            if (out_ is not { } done || done.Bubbles.Count == 0) return;
+            if (nudgeResult is not { } done || done.Bubbles.Count == 0) return;
 
             // UI work is marshalled to the dispatcher because continuations above run off the UI
             // thread after ConfigureAwait(false).

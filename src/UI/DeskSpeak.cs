@@ -187,7 +187,7 @@ public static class DeskSpeak
         var idle = tracker == null ? TimeSpan.Zero : now - tracker.LastInputUtc;
 
         int hourCount;
-        int deskInputCount;
+        int proactiveSinceInput;
         lock (ProactiveGate)
         {
             var hourAgo = now.AddHours(-1);
@@ -197,12 +197,12 @@ public static class DeskSpeak
             // With no tracker every reply in the last hour counts as since-input, because now is
             // used as the cutoff.
             var sinceInput = tracker?.LastInputUtc ?? now;
-            deskInputCount = 0;
+            proactiveSinceInput = 0;
             foreach (var t in ProactiveAt)
-                if (t >= sinceInput) deskInputCount++;
+                if (t >= sinceInput) proactiveSinceInput++;
         }
 
-        return DeskAiReact.ShouldStayQuiet(recentLevel, idle, hourCount, deskInputCount);
+        return DeskAiReact.ShouldStayQuiet(recentLevel, idle, hourCount, proactiveSinceInput);
     }
 
     private static void NoteProactive()

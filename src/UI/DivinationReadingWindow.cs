@@ -26,7 +26,7 @@ public sealed class DivinationReadingWindow : Window
 
         var ink = new SolidColorBrush(InkColor);
         var mute = new SolidColorBrush(MuteColor);
-        var ver = new SolidColorBrush(CinnabarColor);
+        var cinnabar = new SolidColorBrush(CinnabarColor);
         // The relation drives both the grade headline and the final verdict line.
         var tiYong = MeihuaInterpret.Relation(result);
         var grade = MeihuaInterpret.Grade(tiYong);
@@ -35,7 +35,7 @@ public sealed class DivinationReadingWindow : Window
         var subject = string.IsNullOrWhiteSpace(question) ? I18n.T("divination.matter_unsaid") : I18n.T("divination.sheet.matter", ("q", question.Trim()));
         column.Children.Add(Line(subject, ink, 14));
         column.Children.Add(Line(I18n.T("divination.sheet.figure"), mute, 13));
-        column.Children.Add(Line(result.BenGua.NameFull, ver, 14, bold: true));
+        column.Children.Add(Line(result.BenGua.NameFull, cinnabar, 14, bold: true));
         var hexView = HexagramView.Build(result.BenGua, result.DongYao);
         hexView.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         hexView.Margin = new Thickness(0, 2, 0, 4);
@@ -45,7 +45,7 @@ public sealed class DivinationReadingWindow : Window
 
         column.Children.Add(Line(I18n.T("divination.sheet.pro"), mute, 13));
         // The grade is shown through a localized key.
-        column.Children.Add(Line(I18n.T($"divination.grade.{MeihuaInterpret.GradeKey(grade)}"), ver, 22, bold: true));
+        column.Children.Add(Line(I18n.T($"divination.grade.{MeihuaInterpret.GradeKey(grade)}"), cinnabar, 22, bold: true));
 
         column.Children.Add(Line(I18n.T("divination.sheet.book"), mute, 13));
         column.Children.Add(Line(result.BenGua.Tuan, ink, 14));
@@ -59,7 +59,7 @@ public sealed class DivinationReadingWindow : Window
         column.Children.Add(Line(I18n.T("divination.sheet.ending"), mute, 13));
         column.Children.Add(Line(MeihuaInterpret.Line(result, "final", tiYong.Final), ink, 14));
 
-        column.Children.Add(Line(I18n.T("divination.section.reading"), ver, 16, bold: true));
+        column.Children.Add(Line(I18n.T("divination.section.reading"), cinnabar, 16, bold: true));
         _spoken = new TextBlock
         {
             FontSize = 14,

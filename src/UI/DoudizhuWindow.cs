@@ -815,7 +815,7 @@ public sealed class DoudizhuWindow : Window
     {
         private readonly TextBlock _name;
         private readonly TextBlock _role;
-        private readonly TextBlock _left;
+        private readonly TextBlock _remaining;
         private readonly StackPanel _trick;
         private readonly Border _glow;
 
@@ -839,8 +839,8 @@ public sealed class DoudizhuWindow : Window
             _role = new TextBlock { Text = "", FontSize = 12, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush(DoudizhuWindow.Gold) };
             head.Children.Add(_role);
             stack.Children.Add(head);
-            _left = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(WpfColor.FromRgb(196, 168, 120)) };
-            stack.Children.Add(_left);
+            _remaining = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(WpfColor.FromRgb(196, 168, 120)) };
+            stack.Children.Add(_remaining);
             StackPanel trick = new() { Orientation = Orientation.Horizontal, MinHeight = 50, Margin = new Thickness(0, 4, 0, 0) };
             _trick = trick;
             stack.Children.Add(_trick);
@@ -862,7 +862,7 @@ public sealed class DoudizhuWindow : Window
             {
                 _role.Text = BidText(round, seat);
             }
-            _left.Text = I18n.T("doudizhu.left", ("n", round.RemainingOf(seat).ToString()));
+            _remaining.Text = I18n.T("doudizhu.left", ("n", round.RemainingOf(seat).ToString()));
             // The gold border marks whose turn it is, and is dropped once the round is finished.
             _glow.BorderBrush = round.CurrentSeat == seat && round.Phase != DoudizhuPhase.Finished
                 ? new SolidColorBrush(DoudizhuWindow.Gold)

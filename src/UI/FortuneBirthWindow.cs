@@ -46,7 +46,7 @@ public sealed class FortuneBirthWindow : Window
         var profile = FortuneRuntime.Profile(App.Repo);
         // With no saved profile the pickers start on 1 January 1995 at noon. The hour picker
         // ignores this value and starts on the unknown entry.
-        var now = profile?.Birth ?? new DateTime(1995, 1, 1, 12, 0, 0);
+        var initial = profile?.Birth ?? new DateTime(1995, 1, 1, 12, 0, 0);
 
         var stack = new StackPanel { Margin = new Thickness(22, 18, 22, 18) };
         stack.Children.Add(new TextBlock
@@ -72,8 +72,8 @@ public sealed class FortuneBirthWindow : Window
         _month.ItemsSource = months;
         // A stored year outside MinYear..MaxYear is clamped so that SelectedItem always matches an
         // entry in the list.
-        _year.SelectedItem = Math.Clamp(now.Year, FortuneProfile.MinYear, FortuneProfile.MaxYear);
-        _month.SelectedItem = now.Month;
+        _year.SelectedItem = Math.Clamp(initial.Year, FortuneProfile.MinYear, FortuneProfile.MaxYear);
+        _month.SelectedItem = initial.Month;
         // The handlers are attached only after year and month are set, and RefillDays runs once by
         // hand. Until both are ints, RefillDays returns and leaves the day list empty.
         _year.SelectionChanged += (_, _) => RefillDays();
@@ -81,7 +81,7 @@ public sealed class FortuneBirthWindow : Window
         RefillDays();
         // The stored day is applied only after the day list exists. If it is not in that list,
         // SelectedItem stays null and the first day is chosen.
-        _day.SelectedItem = now.Day;
+        _day.SelectedItem = initial.Day;
         if (_day.SelectedItem is null && _day.Items.Count > 0)
             _day.SelectedIndex = 0;
 

@@ -23,7 +23,7 @@ public sealed class GomokuWindow : Window
     /// </summary>
     private static readonly double BoardPx = Pad * 2 + (N - 1) * Cell;
     private static readonly Color Cream = Color.FromRgb(243, 224, 192);
-    private static readonly Color Line = Color.FromRgb(74, 44, 20);
+    private static readonly Color GridLineColor = Color.FromRgb(74, 44, 20);
     private static readonly Color Gold = Color.FromRgb(212, 176, 104);
 
     private readonly Canvas _canvas, _stones;
@@ -209,9 +209,9 @@ public sealed class GomokuWindow : Window
             {
                 // A cheap per-pixel hash gives values 0..255 for grain noise without a random
                 // generator, so the texture is the same every run.
-                var h2 = ((xx * 374761393) ^ (yy * 668265263)) & 255;
+                var hash = ((xx * 374761393) ^ (yy * 668265263)) & 255;
                 // Maps the hash to roughly -5..+5 brightness around the base colour.
-                var grain = (h2 - 128) / 128.0 * 5;
+                var grain = (hash - 128) / 128.0 * 5;
                 // Darkens by up to 8 toward the bottom row, giving a vertical shading gradient.
                 var ring = yy / 128.0 * 8;
                 int R = Clamp(232 + grain - ring), G = Clamp(196 + grain * 0.65 - ring * 0.70);
@@ -231,7 +231,7 @@ public sealed class GomokuWindow : Window
 
     private void DrawGrid()
     {
-        var brush = new SolidColorBrush(Line);
+        var brush = new SolidColorBrush(GridLineColor);
         for (int i = 0; i < N; i++)
         {
             double p = Pad + i * Cell;

@@ -572,7 +572,7 @@ public static class HideSeekGame
     {
         var poolByDepth = new Dictionary<int, List<FolderSketch>> { [2] = new(), [3] = new(), [5] = new() };
         var spots = new List<FolderSketch>();
-        var q = new Queue<(string path, HideSeekPlace place, int depth, string? lastName, string root)>();
+        var q = new Queue<(string path, HideSeekPlace place, int depth, string? firstChildName, string root)>();
         EnqueueRoot(q, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), HideSeekPlace.Desktop);
         EnqueueRoot(q, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), HideSeekPlace.Documents);
         EnqueueRoot(q, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), HideSeekPlace.Downloads);
@@ -581,7 +581,7 @@ public static class HideSeekGame
         int exploredDirs = 0;
         while (q.Count > 0 && exploredDirs < MaxVisited)
         {
-            var (path, place, depth, lastName, rootPath) = q.Dequeue();
+            var (path, place, depth, firstChildName, rootPath) = q.Dequeue();
             exploredDirs++;
             string[] files;
             try { files = Directory.GetFiles(path); }
@@ -592,7 +592,7 @@ public static class HideSeekGame
             var label = depth == 0 ? place.ToString() : Path.GetFileName(path);
             var spotPlace = depth == 0 ? place : HideSeekPlace.Nested;
             var sketch = HideSeekPlanner.Sketch(
-                path, spotPlace, label, files.Select(Path.GetFileName)!, depth, rootPath, lastName);
+                path, spotPlace, label, files.Select(Path.GetFileName)!, depth, rootPath, firstChildName);
             // Only depths 2, 3 and 5 are pooled, at most 25 each. Depths 0 and 1 go to the
             // fallback list, and depth-4 folders are walked but never offered as spots.
             if (poolByDepth.TryGetValue(depth, out var pool))
@@ -606,7 +606,7 @@ public static class HideSeekGame
                 string[] subs;
                 try { subs = Directory.GetDirectories(path); }
                 catch { continue; }
-                var noisy = new List<string>();
+                var candidates = new List<string>();
                 foreach (var sub in subs)
                 {
                     string subName;
@@ -621,11 +621,11 @@ public static class HideSeekGame
                         if ((attrs & FileAttributes.ReparsePoint) != 0) continue;
                     }
                     catch { continue; }
-                    noisy.Add(sub);
+                    candidates.Add(sub);
                 }
                 // A random subset of at most FanOut subfolders per directory, so each start
                 // explores a different part of the tree.
-                foreach (var sub in noisy.OrderBy(_ => rng.Next()).Take(FanOut))
+                foreach (var sub in candidates.OrderBy(_ => rng.Next()).Take(FanOut))
                 {
                     // Stops enqueuing once visited plus queued folders would reach MaxVisited, so
                     // the whole scan never touches more than 400 folders.
@@ -633,8 +633,8 @@ public static class HideSeekGame
                     var subName = Path.GetFileName(sub);
                     // Every descendant carries the name of its top-level folder under the root,
                     // not its direct parent's.
-                    var childLast = depth == 0 ? subName : lastName;
-                    q.Enqueue((sub, place, depth + 1, childLast, rootPath));
+                    var childFirstChildName = depth == 0 ? subName : firstChildName;
+                    q.Enqueue((sub, place, depth + 1, childFirstChildName, rootPath));
                 }
             }
         }
@@ -644,6 +644,6 @@ public static class HideSeekGame
         return pooled.Count > 0 ? pooled : spots;
     }
 
-    private static void EnqueueRoot(Queue<(string path, HideSeekPlace place, int depth, string? lastName, string root)> q, string path, HideSeekPlace place)
+    private static void EnqueueRoot(Queue<(string path, HideSeekPlace place, int depth, string? firstChildName, string root)> q, string path, HideSeekPlace place)
     { if (string.IsNullOrEmpty(path) || !Directory.Exists(path)) return; q.Enqueue((path, place, 0, null, path)); }
 }

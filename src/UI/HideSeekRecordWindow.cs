@@ -22,7 +22,7 @@ public sealed class HideSeekRecordWindow : Window
         ResizeMode = ResizeMode.NoResize;
         FontFamily = UiTheme.LetterBody();
 
-        var navy = new SolidColorBrush(Color.FromRgb(58, 40, 24));
+        var ink = new SolidColorBrush(Color.FromRgb(58, 40, 24));
         var muted = new SolidColorBrush(Color.FromRgb(106, 74, 50));
         UIElement inner;
         // With no wins there is no best time, so the empty message replaces the list and the
@@ -36,7 +36,7 @@ public sealed class HideSeekRecordWindow : Window
                 TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 LineHeight = 32, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
-                Foreground = navy
+                Foreground = ink
             };
         }
         else
@@ -46,7 +46,7 @@ public sealed class HideSeekRecordWindow : Window
             {
                 Text = I18n.T("seek.book.best", ("s", ledger.BestSeconds!.Value.ToString())),
                 FontSize = 20, TextAlignment = TextAlignment.Center,
-                HorizontalAlignment = HorizontalAlignment.Center, Foreground = navy
+                HorizontalAlignment = HorizontalAlignment.Center, Foreground = ink
             });
             stack.Children.Add(new TextBlock
             {
@@ -65,7 +65,7 @@ public sealed class HideSeekRecordWindow : Window
                     Text = I18n.T("seek.book.row", ("n", i.ToString()), ("s", sec.ToString())),
                     FontSize = 18, TextAlignment = TextAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Margin = new Thickness(0, 8, 0, 0), Foreground = navy
+                    Margin = new Thickness(0, 8, 0, 0), Foreground = ink
                 });
                 i++;
             }

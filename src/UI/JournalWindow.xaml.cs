@@ -98,15 +98,15 @@ namespace ObviZo.UI
             // current page.
             if (JournalBook.NeedsFreshPage(latest, today))
                 latest = App.Repo.Journal.AddPage(today);
-            Show(latest.Id);
+            ShowPage(latest.Id);
             RefreshHint();
         }
 
-        private void Show(long id)
+        private void ShowPage(long id)
         {
             _pages = App.Repo.Journal.ListAll();
             // Falls back to the last page when the id is gone; if the book is empty a page for
-            // today is added and the list reloaded, so Show always ends on a real page.
+            // today is added and the list reloaded, so ShowPage always ends on a real page.
             var page = _pages.FirstOrDefault(p => p.Id == id) ?? _pages.LastOrDefault();
             if (page == null)
             {
@@ -228,7 +228,7 @@ namespace ObviZo.UI
         private void Step(int delta)
         {
             // Reloads the list instead of trusting _pages, so a step follows the stored order even
-            // if pages changed since the last Show.
+            // if pages changed since the last ShowPage.
             var all = App.Repo.Journal.ListAll();
             var index = all.FindIndex(p => p.Id == _pageId);
             var target = index + delta;
@@ -240,18 +240,18 @@ namespace ObviZo.UI
         private void OnNewPage(object sender, RoutedEventArgs e)
         {
             // The pending edit is written to the page being left before any new page is added,
-            // because Show replaces _pageId.
+            // because ShowPage replaces _pageId.
             FlushTurn();
             var entry = App.Repo.Journal.AddPage(TimeUtils.Today());
-            Show(entry.Id);
+            ShowPage(entry.Id);
         }
 
         private void TurnTo(long id)
         {
-            // Flushes the current page before switching; Show overwrites _pageId, so a later timer
+            // Flushes the current page before switching; ShowPage overwrites _pageId, so a later timer
             // tick would otherwise save the old text onto the new page.
             FlushTurn();
-            Show(id);
+            ShowPage(id);
         }
 
         private void FlushTurn()
@@ -292,20 +292,20 @@ namespace ObviZo.UI
 
         private void Persist()
         {
-            // _pageId stays 0 until Show has picked a page, so a tick or close before the book
+            // _pageId stays 0 until ShowPage has picked a page, so a tick or close before the book
             // opens writes nothing.
             if (_pageId == 0) return;
-            var blanked = App.Repo.Journal.SaveTitle(_pageId, JournalBook.StoredTitle(TitleBox.Text, _day));
-            // When the stored title came back blanked and the box is empty, the box is refilled
+            var titleChanged = App.Repo.Journal.SaveTitle(_pageId, JournalBook.StoredTitle(TitleBox.Text, _day));
+            // When the stored title changed and the box is empty, the box is refilled
             // with the date line under _loading, so the refill itself is not saved as a new edit.
-            if (blanked && string.IsNullOrWhiteSpace(TitleBox.Text))
+            if (titleChanged && string.IsNullOrWhiteSpace(TitleBox.Text))
             {
                 _loading = true;
                 TitleBox.Text = JournalBook.DateLine(_day);
                 _loading = false;
                 SyncSpineTitle();
             }
-            // Only a save that marks fresh rearms the fold timer; a blanked title alone flashes
+            // Only a save that marks fresh rearms the fold timer; a title change alone flashes
             // the saved mark but starts no summary pass.
             if (App.Repo.Journal.SaveBody(_pageId, BodyBox.Text).MarksFresh)
             {
@@ -316,7 +316,7 @@ namespace ObviZo.UI
                 _foldTimer.Start();
                 FlashSaved();
             }
-            else if (blanked) FlashSaved();
+            else if (titleChanged) FlashSaved();
         }
 
         private void FlashSaved()

@@ -97,25 +97,25 @@ namespace ObviZo.UI
             canvas.Children.Add(new Image { Source = UiPng("letter-paper.png"), Width = PaperW, Height = PaperH, Stretch = Stretch.Fill });
 
             string text = ComposeLetter(LetterTypesetter.Parse(body));
-            TextBlock body2 = new TextBlock
+            TextBlock bodyText = new TextBlock
             {
                 Text = text, FontFamily = UiTheme.LetterBody(), FontSize = 20,
                 Foreground = new SolidColorBrush(Ink), TextWrapping = TextWrapping.Wrap,
                 LineHeight = 40, LineStackingStrategy = LineStackingStrategy.BlockLineHeight, TextAlignment = TextAlignment.Left,
                 Width = 598, Height = 680
             };
-            Canvas.SetLeft(body2, 84);
-            Canvas.SetTop(body2, 201);
+            Canvas.SetLeft(bodyText, 84);
+            Canvas.SetTop(bodyText, 201);
             // 内容过长时逐步缩小字号，最小 15
-            body2.Height = double.NaN;
-            body2.Measure(new Size(598, double.PositiveInfinity));
+            bodyText.Height = double.NaN;
+            bodyText.Measure(new Size(598, double.PositiveInfinity));
             // The text is measured at the body width with unbounded height, so DesiredSize.Height
             // is the full wrapped height. Each pass drops one point, down to a floor of 15. Text
             // still too tall at 15 is laid out anyway inside the fixed 680 height.
-            while (body2.DesiredSize.Height > 684 && body2.FontSize > 15)
-            { body2.FontSize -= 1; body2.Measure(new Size(598, double.PositiveInfinity)); }
-            body2.Height = 680;
-            canvas.Children.Add(body2);
+            while (bodyText.DesiredSize.Height > 684 && bodyText.FontSize > 15)
+            { bodyText.FontSize -= 1; bodyText.Measure(new Size(598, double.PositiveInfinity)); }
+            bodyText.Height = 680;
+            canvas.Children.Add(bodyText);
 
             TextBlock from = new TextBlock { Text = I18n.T("travel.signer"), FontFamily = UiTheme.LetterBody(), FontSize = 22, Foreground = new SolidColorBrush(Ink) };
             Canvas.SetLeft(from, 520); Canvas.SetTop(from, 900);
@@ -155,8 +155,8 @@ namespace ObviZo.UI
 
         static string ComposeLetter(LetterParts parts)
         {
-            System.Collections.Generic.List<string> sb = new();
-            if (parts.Greeting.Length > 0) sb.Add(UserProfile.Personalize(parts.Greeting));
+            System.Collections.Generic.List<string> paragraphs = new();
+            if (parts.Greeting.Length > 0) paragraphs.Add(UserProfile.Personalize(parts.Greeting));
             foreach (string p in parts.Body)   // 正文段落：段首缩进，以引号开头的段落不缩进
             {
                 string t = UserProfile.Personalize(p).Trim();
@@ -166,12 +166,12 @@ namespace ObviZo.UI
                 // Only full-width corner brackets count as quotes. The two full-width spaces form
                 // the indent, and the ordinal comparison avoids culture rules.
                 if (!t.StartsWith("「", StringComparison.Ordinal) && !t.StartsWith("『", StringComparison.Ordinal)) t = "　　" + t;
-                sb.Add(t);
+                paragraphs.Add(t);
             }
-            if (parts.Closing.Length > 0) sb.Add(UserProfile.Personalize(parts.Closing));
+            if (parts.Closing.Length > 0) paragraphs.Add(UserProfile.Personalize(parts.Closing));
             // The parts are joined with a single newline, with no blank line between paragraphs.
             // The TextBlock wraps the text itself.
-            return string.Join("\n", sb);
+            return string.Join("\n", paragraphs);
         }
 
         // 按目的地选择落款

@@ -299,9 +299,9 @@ namespace ObviZo.UI
                     }, false, cts.Token, false).ConfigureAwait(false);
 
                 text = TrimReply(text);
-                var uname = repo.Settings.Get("user_address", null);
+                var userAddress = repo.Settings.Get("user_address", null);
                 // Runs after trimming so the address rule applies to the final text shown.
-                text = UserProfile.LockUserAddress(text, uname);
+                text = UserProfile.LockUserAddress(text, userAddress);
                 return string.IsNullOrWhiteSpace(text) ? null : text;
             }
             catch
@@ -321,7 +321,7 @@ namespace ObviZo.UI
             // A blank question is replaced with a localized "matter unsaid" so the cue never
             // carries an empty field.
             string q = string.IsNullOrWhiteSpace(question) ? I18n.T("divination.matter_unsaid") : question.Trim();
-            var sb = new[]
+            var lines = new[]
             {
                 I18n.T("divination.ai.cue_context", ("date", r.AskedAt.ToString("yyyy-MM-dd HH:mm")), ("shichen", MeihuaEngine.ShiChenLabel(r.ShiChen))),
                 I18n.T("divination.ai.cue_question", ("q", q)),
@@ -337,7 +337,7 @@ namespace ObviZo.UI
                 I18n.T("divination.ai.cue_ending", ("line", MeihuaInterpret.Line(r, "final", rel.Final))),
                 I18n.T("divination.ai.cue_instruction"),
             };
-            return string.Join("\n", sb);
+            return string.Join("\n", lines);
         }
 
         /// <summary>

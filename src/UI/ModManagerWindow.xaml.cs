@@ -94,24 +94,24 @@ namespace ObviZo.UI
 
         private void OnToggleEnabled(object sender, RoutedEventArgs e)
         {
-            if (sender is CheckBox cb && cb.Tag is string name)
+            if (sender is CheckBox cb && cb.Tag is string modId)
             {
                 // Uses the checkbox state after the click. The Tag holds the mod id bound in the
                 // template.
-                App.ModLoader?.Enable(name, cb.IsChecked == true);
-                StatusText.Text = $"{name}: {(cb.IsChecked == true ? "启用" : "禁用")}";
+                App.ModLoader?.Enable(modId, cb.IsChecked == true);
+                StatusText.Text = $"{modId}: {(cb.IsChecked == true ? "启用" : "禁用")}";
             }
         }
 
         private void OnUninstall(object sender, RoutedEventArgs e)
         {
-            if (sender is Button btn && btn.Tag is string name)
+            if (sender is Button btn && btn.Tag is string modId)
             {
-                if (MessageBox.Show($"确定要卸载 {name} 吗？", "MOD 管理",
+                if (MessageBox.Show($"确定要卸载 {modId} 吗？", "MOD 管理",
                         MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
                     // Reloads the list after uninstalling so the removed mod disappears.
-                    App.ModLoader?.Uninstall(name);
+                    App.ModLoader?.Uninstall(modId);
                     Refresh();
                 }
             }

@@ -188,10 +188,10 @@ public class SpeechBubble : Window
     {
         base.OnSourceInitialized(e);
         // 气泡不该当窗口：不激活、不进 Alt-Tab。
-        var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        int ex = GetWindowLong(h, GWL_EXSTYLE);
+        var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+        int exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
         // Applied to the real HWND after it exists; ShowActivated alone does not stop a click from
         // activating the window.
-        SetWindowLong(h, GWL_EXSTYLE, ex | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+        SetWindowLong(hwnd, GWL_EXSTYLE, exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
     }
 }

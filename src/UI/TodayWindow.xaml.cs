@@ -74,7 +74,7 @@ public partial class TodayWindow : Window
 
     private Border MakeRow(DeskTask task, string today)
     {
-        var grid = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 4) };
+        var row = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 4) };
 
         var del = new Button
         {
@@ -124,16 +124,16 @@ public partial class TodayWindow : Window
 
         // Children are added right-docked first, then left, so the title, as the last child, fills
         // what remains.
-        grid.Children.Add(del);
-        grid.Children.Add(check);
-        grid.Children.Add(title);
+        row.Children.Add(del);
+        row.Children.Add(check);
+        row.Children.Add(title);
 
         return new Border
         {
             Background = new SolidColorBrush(WinMedia.Color.FromArgb(0x18, 0xFF, 0xFF, 0xFF)),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(4),
-            Child = grid,
+            Child = row,
         };
     }
 

@@ -32,10 +32,10 @@ public class TrayIcon : IDisposable
         };
         var menu = new ContextMenu();
 
-        var sparkItem = new MenuItem { Header = I18n.T("tray.show"), };
+        var showItem = new MenuItem { Header = I18n.T("tray.show"), };
         // The show item and the double-click share one rule: during hide-and-seek the tray gives
         // up the game instead of touching the main window.
-        sparkItem.Click += (_, _) =>
+        showItem.Click += (_, _) =>
         {
             // 正在捉迷藏则放弃之，否则显示主窗
             if (HideSeekGame.IsPlaying)
@@ -46,7 +46,7 @@ public class TrayIcon : IDisposable
                 App.MainWindow.Activate();
             }
         };
-        menu.Items.Add(sparkItem);
+        menu.Items.Add(showItem);
 
         // The Click handler is attached only when AI is enabled, so a disabled item raises no chat
         // event even if it were re-enabled later.

@@ -158,12 +158,12 @@ public static class UiArt
     /// <summary>关闭×：无底，只有×字样。静止 100%、悬停 55%；松开鼠标即关闭窗口。</summary>
     private static FrameworkElement CloseMark(Window win, Thickness margin)
     {
-        var ink = new SolidColorBrush(Color.FromRgb(0xB8, 0x42, 0x2A));
+        var cinnabar = new SolidColorBrush(Color.FromRgb(0xB8, 0x42, 0x2A));
         var mark = new TextBlock
         {
             Text = "×", FontSize = 18,
             FontFamily = new System.Windows.Media.FontFamily("Segoe UI, Microsoft YaHei UI"),
-            Foreground = ink, HorizontalAlignment = HorizontalAlignment.Center,
+            Foreground = cinnabar, HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
         var b = new Border

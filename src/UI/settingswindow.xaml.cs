@@ -97,29 +97,29 @@ public partial class SettingsWindow : Window
 
         AboutTeamList.Children.Clear();
         // Team entries pair a localization key for the role with literal text that is shown as is.
-        foreach (var (line1, line2) in Credits.Team)
+        foreach (var (roleKey, name) in Credits.Team)
         {
             var row = new Grid { Margin = new Thickness(0, 4, 0, 4) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = System.Windows.GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            var t1 = new TextBlock
+            var roleText = new TextBlock
             {
-                Text = I18n.T(line1),
+                Text = I18n.T(roleKey),
                 FontFamily = serif,
                 Foreground = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0xC4, 0xB4, 0x8A)),
                 Margin = new Thickness(0, 0, 16, 0)
             };
-            var t2 = new TextBlock
+            var nameText = new TextBlock
             {
-                Text = line2,
+                Text = name,
                 FontFamily = serif,
                 Foreground = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0xF4, 0xF0, 0xE8))
             };
-            Grid.SetColumn(t2, 1);
-            row.Children.Add(t1);
-            row.Children.Add(t2);
+            Grid.SetColumn(nameText, 1);
+            row.Children.Add(roleText);
+            row.Children.Add(nameText);
             AboutTeamList.Children.Add(row);
         }
 
@@ -395,12 +395,12 @@ public partial class SettingsWindow : Window
     private void UpdateStats()
     {
         var sb = new System.Text.StringBuilder();
-        var g = App.Repo.GlobalStats.Get();
+        var stats = App.Repo.GlobalStats.Get();
         // The "0.###" format shows at most three decimals, so 12.34567 appears as 12.346.
-        sb.AppendLine(I18n.T("settings.stats_merit", ("n", g.TotalMerit.ToString("0.###"))));
+        sb.AppendLine(I18n.T("settings.stats_merit", ("n", stats.TotalMerit.ToString("0.###"))));
         // Runtime is shown in whole minutes; integer division makes 119 seconds display as 1.
-        sb.AppendLine(I18n.T("settings.stats_runtime", ("n", (g.TotalRuntimeSeconds / 60).ToString())));
-        sb.AppendLine(I18n.T("settings.stats_install", ("date", g.InstallDate ?? "")));
+        sb.AppendLine(I18n.T("settings.stats_runtime", ("n", (stats.TotalRuntimeSeconds / 60).ToString())));
+        sb.AppendLine(I18n.T("settings.stats_install", ("date", stats.InstallDate ?? "")));
         sb.AppendLine();
         sb.AppendLine(I18n.T("settings.stats_chars"));
         foreach (var c in App.Repo.Characters.GetAll())

@@ -61,16 +61,16 @@ public class MeritDao
         var timestamp = TimeUtils.NowIso();
         // The timestamp and day key are read once, so every write in this call shares the same
         // instant and daily_stats row.
-        var dateUtc = TimeUtils.Today();
+        var today = TimeUtils.Today();
 
         using var tx = _db.Connection.BeginTransaction();
         try
         {
             // The day total is read inside the transaction so the cap check and the upsert see the
             // same daily_stats state.
-            var todayTotal = TodayTotal(tx, characterId, dateUtc);
+            var todayTotal = TodayTotal(tx, characterId, today);
             var result = WriteSlice(tx, character, baseMerit, ref todayTotal,
-                eventType, timestamp, dateUtc, TimeUtils.IsNightTime());
+                eventType, timestamp, today, TimeUtils.IsNightTime());
             // A null slice means the cap was already reached or the gain rounded to zero; rolling
             // back leaves no partial rows.
             if (result is null)
@@ -139,7 +139,7 @@ ORDER BY rowid", new { B = batchId }).AsList();
                         new { E = d.Error, d.Id }, transaction: tx);
 
                 // Running day totals per (character, day), shared across runs.
-                var day = new Dictionary<(string, string), double>();
+                var dayTotals = new Dictionary<(string, string), double>();
                 double gain = 0;
                 string? settled = null;
                 int oldR = 0, newR = 0; bool hadRank = false, anyCap = false;
@@ -155,7 +155,7 @@ ORDER BY rowid", new { B = batchId }).AsList();
                     var d = run.Key.EventDate;
                     // The first run for a (character, day) reads the stored total; later runs
                     // continue from the running total so the cap spans runs.
-                    if (!day.TryGetValue((c.Id, d), out var total))
+                    if (!dayTotals.TryGetValue((c.Id, d), out var total))
                         total = TodayTotal(tx, c.Id, d);
                     // OldRank is taken from the first run's character before any gain; NewRank
                     // tracks the last run that gained.
@@ -166,19 +166,19 @@ ORDER BY rowid", new { B = batchId }).AsList();
                     var ts = run.Min(r => r.CreatedAt) ?? TimeUtils.NowIso();
                     // A run is valued as per-event merit times row count, e.g. 5 clicks give 0.4 *
                     // 5 = 2.0 before bonuses.
-                    var r = WriteSlice(tx, c, per * run.Count(), ref total,
+                    var slice = WriteSlice(tx, c, per * run.Count(), ref total,
                         run.Key.EventType, ts, d, run.Key.Night, run.Count());
                     // The total is stored back even when the run gains nothing.
-                    day[(c.Id, d)] = total;
+                    dayTotals[(c.Id, d)] = total;
                     // A capped run writes nothing, but its rows are still marked applied below.
-                    if (r is null) { anyCap = true; continue; }
-                    gain += r.Gain;
+                    if (slice is null) { anyCap = true; continue; }
+                    gain += slice.Gain;
                     settled = c.Id;
-                    newR = r.NewRank;
+                    newR = slice.NewRank;
                     // The cached character is advanced in memory so the next run for it builds on
                     // the new total and rank.
-                    c.TotalMerit = r.NewTotal;
-                    c.CurrentRank = r.NewRank;
+                    c.TotalMerit = slice.NewTotal;
+                    c.CurrentRank = slice.NewRank;
                 }
 
                 // Probe hook: injected failure before commit (fires once).
