@@ -54,22 +54,20 @@ namespace ObviZo
                     IsCheckable = ch.IsUnlocked,
                     IsChecked = ch.IsUnlocked && ch.Id == App.Engine!.ActiveCharacterId,
                 };
-                // Each click handler gets its own copy of the loop variable.
-                var charLocal = ch; // closure capture
                 item.Click += (_, _) =>
                 {
-                    if (charLocal.IsUnlocked)
+                    if (ch.IsUnlocked)
                     {
                         // Switching updates the engine, the stored setting and the loaded art
                         // together. A failed art load still leaves the switch in place.
-                        App.Engine!.SwitchCharacter(charLocal.Id);
-                        App.Repo!.Settings.Set("active_character", charLocal.Id);
-                        try { App.CharacterManager!.LoadCharacter(charLocal.Id); } catch { }
+                        App.Engine!.SwitchCharacter(ch.Id);
+                        App.Repo!.Settings.Set("active_character", ch.Id);
+                        try { App.CharacterManager!.LoadCharacter(ch.Id); } catch { }
                         RefreshDisplay();
                     }
                     else
                     {
-                        var popup = new CharacterPreviewWindow(charLocal);
+                        var popup = new CharacterPreviewWindow(ch);
                         popup.Show();
                     }
                 };

@@ -244,8 +244,7 @@ public static class ChatBubble
     private static int SpeechLength(System.Text.StringBuilder buf)
     {
         var count = 0;
-        var text = buf.ToString();
-        foreach (var ch in text)
+        foreach (var ch in buf.ToString())
         {
             if (!char.IsWhiteSpace(ch) && !IsPunct(ch))
             {

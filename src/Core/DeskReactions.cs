@@ -96,7 +96,7 @@ public static class DeskEvents
         // through I18n keys, so a language switch takes effect on the next call.
         var zh = I18n.IsSimplified(I18n.Language);
         // An unknown type yields "", so callers must treat an empty line as nothing to say.
-        string line = type switch
+        return type switch
         {
             NoteCreated =>
                 zh && aboutMe && bit.Length > 0
@@ -121,7 +121,6 @@ public static class DeskEvents
             TravelReturn => I18n.T("desk.travel_return"),
             _ => ""
         };
-        return line;
     }
 }
 

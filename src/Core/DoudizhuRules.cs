@@ -453,8 +453,7 @@ public static class DoudizhuRules
                 // joker.
                 if (kickers.Values.All(v => v == 2))
                 {
-                    var allowed = kickers.Keys.All(r => (byte)r < (byte)DoudizhuRank.BlackJoker);
-                    if (allowed)
+                    if (kickers.Keys.All(r => (byte)r < (byte)DoudizhuRank.BlackJoker))
                     {
                         return new DoudizhuCombo(DoudizhuComboType.AirplanePairs, ranks[^1], tripleCount, n);
                     }

@@ -109,8 +109,7 @@ public static class FeihuaRules
         // still allowed, so "windy" matches.
         while ((i = low.IndexOf(s, i, StringComparison.Ordinal)) >= 0)
         {
-            var before = i == 0 || !char.IsLetter(low[i - 1]);
-            if (before)
+            if (i == 0 || !char.IsLetter(low[i - 1]))
                 return true;
             i++;
         }

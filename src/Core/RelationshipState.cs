@@ -125,8 +125,8 @@ public static class RelationshipState
         {
             // The count shown is never below 1, even when the stage was reached with no stored
             // rejections.
-            string wrap = Wrap(locale, address, Math.Max(1, rel.RejectCount), "rel.tone.accept");
-            return new(ConfessionKind.AlreadyAccepted, wrap, rel.RejectCount, today);
+            return new(ConfessionKind.AlreadyAccepted, Wrap(locale, address, Math.Max(1, rel.RejectCount), "rel.tone.accept"),
+                rel.RejectCount, today);
         }
         // Same-day checks come before breakthrough, so a second confession on the same day only
         // repeats the tone and is never counted.

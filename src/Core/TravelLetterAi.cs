@@ -40,10 +40,9 @@ public static class TravelLetterAi
     public static async Task ComposeAsync(Repo repo, string characterId, string dest, DateTime today,
         Sender? sender = null, TimeSpan? timeout = null)
     {
-        var budget = timeout ?? Timeout;
         // The timeout covers the whole exchange, including the injected sender, because the token
         // is passed through.
-        var cts = new CancellationTokenSource(budget);
+        var cts = new CancellationTokenSource(timeout ?? Timeout);
         try
         {
             var url = repo.Settings.Get("ai_server_url", null) ?? "";

@@ -65,8 +65,7 @@ public static class UserPortrait
         // Missing setting: enabled.
         if (string.IsNullOrWhiteSpace(raw)) return true;
         // Anything other than true, 1 or yes, including "on", disables the portrait.
-        var v = raw.ToLowerInvariant();
-        return v is "true" or "1" or "yes";
+        return raw.ToLowerInvariant() is "true" or "1" or "yes";
     }
 
     public static string? Get(SettingsDao s)

@@ -135,19 +135,17 @@ public sealed class DoudizhuWindow : Window
         outer.Children.Add(bottomSec);
 
         // 己方出牌区（正中）
-        StackPanel playerTrick = new()
+        _playerTrick = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Center,
             MinHeight = CardW,
             Margin = new Thickness(0, 0, 0, 2)
         };
-        _playerTrick = playerTrick;
         outer.Children.Add(_playerTrick);
 
         // 手牌（点选）
-        Canvas handCanvas = new() { Width = 720, Height = 96, HorizontalAlignment = HorizontalAlignment.Center, Background = System.Windows.Media.Brushes.Transparent };
-        _handCanvas = handCanvas;
+        _handCanvas = new Canvas { Width = 720, Height = 96, HorizontalAlignment = HorizontalAlignment.Center, Background = System.Windows.Media.Brushes.Transparent };
         outer.Children.Add(_handCanvas);
 
         // 叫地主 / 出牌 / 不出 / 重选 按钮
@@ -823,14 +821,13 @@ public sealed class DoudizhuWindow : Window
         {
             Margin = new Thickness(4);
             StackPanel stack = new();
-            Border box = new()
+            _glow = new Border
             {
                 Background = new SolidColorBrush(WpfColor.FromArgb(34, 246, 235, 212)),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(8, 6, 8, 6),
                 Child = stack
             };
-            _glow = box;
             Children.Add(_glow);
 
             StackPanel head = new() { Orientation = Orientation.Horizontal };
@@ -841,8 +838,7 @@ public sealed class DoudizhuWindow : Window
             stack.Children.Add(head);
             _remaining = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(WpfColor.FromRgb(196, 168, 120)) };
             stack.Children.Add(_remaining);
-            StackPanel trick = new() { Orientation = Orientation.Horizontal, MinHeight = 50, Margin = new Thickness(0, 4, 0, 0) };
-            _trick = trick;
+            _trick = new StackPanel { Orientation = Orientation.Horizontal, MinHeight = 50, Margin = new Thickness(0, 4, 0, 0) };
             stack.Children.Add(_trick);
         }
 

@@ -163,7 +163,7 @@ public static class HideSeekGame
                 var delay = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
                 // Runs once, 1.5 s later. The watcher is re-enabled from the saved setting, not
                 // forced on, and from then on it ignores planted paths.
-                delay.Tick += (_, _) => { delay.Stop(); var e = App.Repo.Settings.GetBool("listen_files"); w.ApplyEnabled(e); w.IgnorePath = IsPlanted; };
+                delay.Tick += (_, _) => { delay.Stop(); w.ApplyEnabled(App.Repo.Settings.GetBool("listen_files")); w.IgnorePath = IsPlanted; };
                 delay.Start();
             }
         }

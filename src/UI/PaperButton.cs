@@ -35,7 +35,7 @@ public static class PaperButton
             VerticalAlignment = VerticalAlignment.Center,
         };
 
-        var fill = isPrimary ? Cinnabar : (Brush)Brushes.Transparent;
+        var fill = isPrimary ? Cinnabar : Brushes.Transparent;
         var hoverFill = isPrimary ? CinnabarDeep : Paper;
         Brush edge = isPrimary ? CinnabarDeep : Mute;
 
@@ -43,7 +43,7 @@ public static class PaperButton
         {
             CornerRadius = new CornerRadius(6),
             BorderBrush = edge,
-            BorderThickness = new Thickness(isPrimary ? 1 : 1),
+            BorderThickness = new Thickness(1),
             Background = fill,
             Padding = new Thickness(20, 7, 20, 7),
             Cursor = Cursors.Hand,

@@ -54,9 +54,7 @@ public static class PlayerMenu
         // An empty or unset setting gives an empty folder; the heading and edit button still show.
         foreach (var slot in QuickLinks.Parse(App.Repo.Settings.Get("quick_links")))
         {
-            // A separate local per slot so each click handler opens its own link's URL.
-            var captured = slot;
-            links.Children.Add(CellRow("link", QuickLinks.Label(captured, 8), () => Run(win, () => QuickLinks.Open(captured.Url)), nested: true));
+            links.Children.Add(CellRow("link", QuickLinks.Label(slot, 8), () => Run(win, () => QuickLinks.Open(slot.Url)), nested: true));
         }
         root.Children.Add(FolderRow("link", I18n.T("menu.quick"), links, extra: EditTrail(win, owner)));
         var play = new StackPanel();

@@ -499,8 +499,7 @@ public partial class SettingsWindow : Window
             {
                 // Locked characters are never switched to; confirming one only opens a preview
                 // window.
-                var win = new CharacterPreviewWindow(ch);
-                win.Show();
+                new CharacterPreviewWindow(ch).Show();
             }
         }
         // The window closes before a relaunch so the dialog is gone when the app restarts.
