@@ -254,7 +254,7 @@ namespace ObviZo
 
             // 功德 text stays near the character's left
             double startX = isQuote ? 5 : 48 + _rng.Next(-8, 9);
-            double startY = isQuote ? MAX_FLOATING_TEXTS : 50 + _rng.Next(-10, MAX_FLOATING_TEXTS);
+            double startY = isQuote ? 10 : 50 + _rng.Next(-10, 10);
 
             Canvas.SetLeft(tb, startX);
             Canvas.SetTop(tb, startY);

@@ -196,7 +196,7 @@ namespace ObviZo
                     // granting this roll. The && chain short-circuits, so TryConsume, which may
                     // spend a quota, runs only when the first two pass.
                     bool echo = DeskAiReact.WantAi(App.Repo.Settings.Get("ai_server_url"), App.Repo.Settings.GetBool("ai_desk_react"), false)
-                        && DeskAiReact.MemoryContext(portrait, summary, 240, null).Length > 0
+                        && DeskAiReact.MemoryContext(portrait, summary, DeskAiReact.MemoryClip, null).Length > 0
                         && MemoryEcho.TryConsume(App.Repo.Settings, DateTime.Now, _rng.NextDouble());
                     if (echo)
                     {
@@ -655,10 +655,8 @@ namespace ObviZo
             try
             {
                 double today = App.Repo.Merit.GetTodayTotal(ch.Id);
-                // The displayed cap is fixed at 120 here, independent of the engine's own cap
-                // logic.
-                double cap = 120;
-                DailyProgressText.Text = I18n.T("hud.today", ("cur", today.ToString("F1")), ("cap", cap.ToString("F0")));
+                DailyProgressText.Text = I18n.T("hud.today", ("cur", today.ToString("F1")),
+                    ("cap", Database.Dao.MeritDao.DAILY_MERIT_CAP.ToString("F0")));
             }
             catch { }
         }

@@ -154,7 +154,7 @@ public class ChatController
                 hasPortrait = true;
             }
             // Today's diary text is capped at 1500 characters.
-            var today = JournalFoldPlan.TodayBody(_repo.Journal.ListAll(), TimeUtils.Today(), 1500);
+            var today = JournalFoldPlan.TodayBody(_repo.Journal.ListAll(), TimeUtils.Today(), JournalFoldPlan.TodayChatChars);
             if (today.Length > 0)
             {
                 systemParts.Add("【今天的日记原文】\n" + today);

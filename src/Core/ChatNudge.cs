@@ -14,7 +14,7 @@ public static class ChatNudge
 
     /// <summary>繁忙时，想念、问候与未完成事项的提醒都不开口。</summary>
     public static bool BusyBlocks(ChatNudgeKind kind, double activity) =>
-        activity > 0.7 && kind is ChatNudgeKind.Miss or ChatNudgeKind.Greet or ChatNudgeKind.Overdue;
+        activity > DeskAiReact.BusyActivity && kind is ChatNudgeKind.Miss or ChatNudgeKind.Greet or ChatNudgeKind.Overdue;
 
     public readonly record struct Decision(bool Take, string Date, int Count, string LastIso);
 

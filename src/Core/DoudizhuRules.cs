@@ -405,9 +405,8 @@ public static class DoudizhuRules
                 continue;
             }
 
-            // Rank values 3 to 14 are used directly, which assumes the enum places Three at 3 and
-            // Ace at 14 and keeps Two and jokers out of the run.
-            for (var start = 3; start <= 14 - tripleCount + 1; start++)
+            // Runs go from Three to Ace, which keeps Two and jokers out of the run.
+            for (var start = (byte)DoudizhuRank.Three; start <= (byte)DoudizhuRank.Ace - tripleCount + 1; start++)
             {
                 var ranks = Enumerable.Range(start, tripleCount).Select(r => (DoudizhuRank)(byte)r).ToList();
                 if (ranks.Any(r => !counts.TryGetValue(r, out var value) || value < 3))

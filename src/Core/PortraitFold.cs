@@ -39,7 +39,7 @@ public static class PortraitFold
         return string.Join("\n", slice.Select(m =>
         {
             // Each message is capped at 500 characters plus an ellipsis to bound prompt size.
-            var content = m.Content.Length <= 500 ? m.Content : m.Content[..500] + "…";
+            var content = m.Content.Length <= ChatController.MaxMessageChars ? m.Content : m.Content[..ChatController.MaxMessageChars] + "…";
             return (m.Role == "user" ? "用户" : "角色") + ": " + content;
         }));
     }

@@ -934,7 +934,7 @@ public sealed class DoudizhuWindow : Window
                     FontSize = 12,
                     FontWeight = System.Windows.FontWeights.Bold,
                     Margin = new Thickness(3, 2, 0, 0),
-                    Foreground = new SolidColorBrush(red ? WpfColor.FromRgb(184, 58, 40) : WpfColor.FromRgb(42, 26, 16))
+                    Foreground = new SolidColorBrush(red ? DoudizhuWindow.Red : DoudizhuWindow.Ink)
                 }
             };
         }

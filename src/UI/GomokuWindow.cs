@@ -16,7 +16,7 @@ public sealed class GomokuWindow : Window
 {
     private const double Cell = 28;
     private const double Pad = 36;
-    private const int N = 15;
+    private const int N = GomokuBoard.Size;
     /// <summary>
     /// Total canvas side in pixels: 36 * 2 + 14 * 28 = 464, so the outer grid lines sit 36 px
     /// inside each edge.

@@ -599,9 +599,9 @@ public static class HideSeekGame
             {
                 if (pool.Count < PerDepth) pool.Add(sketch);
             }
-            else if (depth < 2) spots.Add(sketch);
+            else if (depth < HideSeekPlanner.MinDepth) spots.Add(sketch);
 
-            if (depth < 5)
+            if (depth < HideSeekPlanner.MaxDepth)
             {
                 string[] subs;
                 try { subs = Directory.GetDirectories(path); }
