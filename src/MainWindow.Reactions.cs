@@ -291,7 +291,7 @@ namespace ObviZo
         private void SpeakReaction(string reactType)
         {
             var charId = App.Engine!.ActiveCharacterId;
-            // Prefer quotes.yaml entries; fall back to hardcoded.
+            // Prefer dialogue lines from the database; fall back to hardcoded.
             string? lineType = reactType switch
             {
                 "squish" => "react_click",

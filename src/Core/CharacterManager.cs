@@ -3,7 +3,7 @@ using ObviZo.Database;
 
 namespace ObviZo.Core;
 
-/// <summary>Animation frames and state, W3.4+ per-character dialogue.</summary>
+/// <summary>Animation frames and state, plus per-character dialogue.</summary>
 public class CharacterManager : IDisposable
 {
     private readonly Repo _repo;
@@ -443,7 +443,7 @@ public class CharacterManager : IDisposable
     }
 
     /// <summary>
-    /// Festival greeting (W3.5). Rank-filtered, any time period.
+    /// Festival greeting. Rank-filtered, any time period.
     /// festivalKey narrows the pick to lines for that festival;
     /// without a key the untagged festival pool is used.
     /// </summary>

@@ -55,7 +55,7 @@ public partial class InfoPopup : Window
       catch { }
   }
 
-  /// <summary>Display interactive state buttons, hover/click to preview bear sprite changes.</summary>
+  /// <summary>Display interactive state buttons, hover/click to preview fox sprite changes.</summary>
   public void SetInteractiveItems(List<(string label, string desc, AnimState? state)> items)
   {
       ContentScroll.Visibility = Visibility.Collapsed;

@@ -35,7 +35,7 @@ VALUES (@Id, @Type, @Summary, @At)",
         Trim(characterId);
     }
 
-    // 「ACT 節律追蹤」用: 今天(TimeUtils.DayOf 界線)這角色做過沒。
+    // 這角色在 day(本地 yyyy-MM-dd，比對 created_at 前綴)做過沒。
     public bool HasToday(string characterId, string eventType, string day) =>
         _db.Connection.QueryFirstOrDefault<int?>(@"
 SELECT 1 FROM interaction_events

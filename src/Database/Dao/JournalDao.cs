@@ -32,7 +32,7 @@ FROM journal_pages";
             Select + " WHERE id = @Id", new { Id = id });
 
     /// <summary>全部頁 依頁號(page_no) — 核心只認頁號序, 不看時間(zh-TW 排序歷史坑)。
-    /// 頁號招牌: date_stamp 是印章時鐘不是結構(日誌核心/Q-jswer-003)。</summary>
+    /// 頁號招牌: date_stamp 是印章時鐘不是結構。</summary>
     public List<JournalEntry> ListAll() =>
         _db.Connection.Query<JournalEntry>(Select + " ORDER BY page_no").AsList();
 
@@ -79,7 +79,7 @@ VALUES (@No, @Day, '', @T, @T, 0)",
         if (current.Body == body)
         {
             // 內容沒變: 不寫庫, 不印章。
-            // 不改 updated_at (Frictionless Core Law: 沒改字不留痕)。
+            // 不改 updated_at：沒改字不留痕。
             return new JournalSave(current, false, false);
         }
         var now = TimeUtils.NowIso();
