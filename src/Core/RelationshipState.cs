@@ -82,7 +82,7 @@ public static class RelationshipState
         // FamilyDirect can never break through, however many rejections there are.
         if (tier == AddressTier.FamilyDirect) return false;
         if (rejectCount < RequiredRejects(tier)) return false;
-        string today = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        string today = TimeUtils.Today();
         // At most one confession a day can succeed.
         if (lastConfession == today) return false;
         return true;
@@ -114,7 +114,7 @@ public static class RelationshipState
     /// </summary>
     public static ConfessionDecision Decide(Repo repo, ChatController chat, string? text, string? locale)
     {
-        string today = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        string today = TimeUtils.Today();
         if (!chat.IsConfigured || !ConfessionDetector.IsConfession(text))
             return new(ConfessionKind.None, null, 0, today);
 
