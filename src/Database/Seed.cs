@@ -315,10 +315,11 @@ public static class Seed
                 counts["dialogues"] += batch.Count;
             }
 
-            // Milestones are not deleted on force before AddMany, so a forced reseed adds another
-            // batch of 12 for each character.
+            // Existing milestones are deleted first on force, so reseeding replaces them
+            // instead of adding another batch of 12.
             if (repo.Milestones.GetAllFor(c.Id).Count == 0 || force)
             {
+                if (force) repo.Milestones.DeleteFor(c.Id);
                 var batch = new List<Milestone>();
                 foreach (var ms in MilestoneThresholds)
                 {

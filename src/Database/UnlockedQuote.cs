@@ -1,7 +1,8 @@
 namespace ObviZo.Database
 {
     /// <summary>
-    /// A null SourceMilestoneId means the quote does not come from a milestone.
+    /// A null SourceMilestoneId means the quote does not come from a milestone, or its milestone
+    /// was deleted by a forced reseed.
     /// </summary>
     public class UnlockedQuote
     {

@@ -141,6 +141,11 @@ public class MeritJobTests
         Assert.Equal(3, t.Repo.Quotes.Count());
         Assert.Equal("心若静，一切皆静；心若安，一切皆安。",
             Assert.Single(t.Repo.Quotes.GetAll("zen")).QuoteText);
+
+        // A forced reseed replaces the milestones and keeps the quotes they unlocked.
+        Seed.SeedAll(t.Repo, force: true);
+        Assert.Equal(12, t.Repo.Milestones.GetAllFor("loli").Count);
+        Assert.Equal(3, t.Repo.Quotes.Count());
     }
 
     [Fact]

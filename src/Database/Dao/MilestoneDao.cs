@@ -97,6 +97,12 @@ VALUES (@Text, @Cat, @Date, @MId)", new
         finally { tx.Dispose(); }
     }
 
+    /// <summary>Deletes the character's milestones; the quotes they unlocked stay, no longer linked to one.</summary>
+    public void DeleteFor(string characterId) => _db.Connection.Execute(@"
+UPDATE unlocked_quotes SET source_milestone_id = NULL
+WHERE source_milestone_id IN (SELECT id FROM milestones WHERE character_id = @C);
+DELETE FROM milestones WHERE character_id = @C", new { C = characterId });
+
     public List<Milestone> GetAllFor(string characterId)
     {
         return _db.Connection.Query<Milestone>(@"
